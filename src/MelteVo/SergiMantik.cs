@@ -104,8 +104,6 @@ public static partial class Sg
         new Kosul { ["durum"] = new[] { "yayinda", "arsiv" }, ["tarih <="] = tarih ?? Tr.Bugun() },
         "tarih DESC, id DESC", 1).FirstOrDefault();
 
-    public sealed record BazFiyatSatiri(decimal Fiyat, decimal? SatisRef, string Liste, string Tarih);
-
     /// <summary>Ürün (+sınıf) için zamana göre geçerli baz fiyat satırı: taslak olmayan (yayında
     /// veya arşiv) listelerin, `zaman` tarihine kadar girilmiş en son kalemi. Önce sınıflı
     /// kalem, yoksa genel (sınıfsız) kalem. Yoksa null.</summary>
@@ -128,11 +126,6 @@ public static partial class Sg
     /// <summary>Bir ürün kalemi için kabulde geçerli birim fiyat. randimana_bagli yöntemde referans
     /// iç ürünün fiyatı randıman oranıyla çarpılıp işleme payı düşülerek hesaplanır. Hata alanı
     /// doluysa fiyat hesaplanamamıştır.</summary>
-    public record KalemFiyati(decimal Baz, decimal Birim, string Aciklama, string Liste, string? Hata)
-    {
-        public static KalemFiyati Hatali(string hata) => new(0, 0, "", "", hata);
-    }
-
     public static KalemFiyati KalemFiyat(Uygulama app, Kayit urun, string? sinif, string zaman, decimal duz = 0, decimal sabit = 0, decimal? randiman = null)
     {
         decimal baz;
@@ -236,7 +229,7 @@ public static partial class Sg
     #region Emanetli fiyatlama
 
     /// <summary>Bir cari ve ürün için fiyatlanmamış emanet bakiyeleri; giriş (FIFO) sırasıyla.</summary>
-    public static List<Kayit> EmanetSatirlari(Uygulama app, long? cariId, long? urunId = null)
+    public static List<Kayit> EmanetSatirlari(Uygulama app, long? cariId = null, long? urunId = null)
     {
         string sql = "SELECT k.`id`, k.`alim_fisi_id`, k.`sinif_kodu`, k.`odenecek_kg`, k.`emanet_kalan_kg`, k.`kalite_duzeltme_yuzde`, k.`sabit_duzeltme_tl`, "
                    + "k.`tahmini_tutar`, k.`birim_fiyat`, k.`parti_id`, f.`fis_no`, f.`tarih_saat`, f.`urun_id`, f.`cari_id`, f.`randiman`, f.`fiyatlama_son_tarih` "

@@ -336,7 +336,7 @@ public static partial class Sg
         return null;
     }
 
-    public static System.Collections.Generic.List<(string Ad, decimal Kg)> Kalibre(JsonObject o)
+    public static System.Collections.Generic.List<(string Kalibre, decimal Gram)> Kalibre(JsonObject o)
     {
         var r = new System.Collections.Generic.List<(string, decimal)>();
         if (o["kalibre"] is JsonObject kg)

@@ -92,7 +92,7 @@ namespace SergiPro
                 long hid = h.Id;
                 satirlar.Add(new object[]
                 {
-                    app.GorunumAdi("cari", h.Tam("cari_id")), Ui.Baglanti(h.Metin("hareket_no"), () => Gezgin.Ac("cari_hareket", hid)), Ui.IkiSatir(Sg.Hareketler.TryGetValue(h.Metin("tur"), out var t) ? t.baslik : h.Metin("tur"), h.MetinVeyaNull("girdi_aciklama")),
+                    app.GorunumAdi("cari", h.Tam("cari_id")), Ui.Baglanti(h.Metin("hareket_no"), () => Gezgin.Ac("cari_hareket", hid)), Ui.IkiSatir(Sg.Hareketler.TryGetValue(h.Metin("tur"), out var t) ? t.Baslik : h.Metin("tur"), h.MetinVeyaNull("girdi_aciklama")),
                     Tr.TarihBicim(h["tarih"]), Sg.TarihMetni(h.MetinVeyaNull("vade_tarihi")), gecikme <= 0 ? "—" : Ui.Rozet(gecikme + " gün", "kirmizi"), Tr.ParaBicim(h["borc"]),
                 });
                 if (!cariIds.Contains(h.Tam("cari_id"))) cariIds.Add(h.Tam("cari_id"));
@@ -132,7 +132,7 @@ namespace SergiPro
             {
                 ((Panel)kutu).Children.Add(Ui.Uyari(Sg.GrupAdi(g.Grup) + ": kendi mal " + Tr.SayiBicim(g.KendiMal, 0) + " kg — emanet mal işlenmiş ya da satılmış.", "hata"));
             }
-            ((Panel)kutu).Children.Add(Ui.Kart(SgPano.PozisyonTablosu(sonuc), "Ürün grubu bazında açık pozisyon (ham eşdeğer kg)"));
+            ((Panel)kutu).Children.Add(Ui.Kart(SgPano.PozisyonTablosu(sonuc, false), "Ürün grubu bazında açık pozisyon (ham eşdeğer kg)"));
             ((Panel)kutu).Children.Add(Ui.Kart(PozisyonSayfasi.Trend(app), "Kapanış trendi (net pozisyon, kg)"));
             // Fiyat duyarlılığı: emanet borç yükü ve pozisyonun fiyat hareketine göre net etkisi
             var satirlar = new List<object[]>();
@@ -235,7 +235,7 @@ namespace SergiPro
             foreach (var h in app.Db.Satirlar("SELECT * FROM `cari_hareket` WHERE `cari_id` = ? ORDER BY `tarih` ASC, `id` ASC", cariId))
             {
                 bakiye += h.Ondalik("alacak") - h.Ondalik("borc");
-                string aciklama = (Sg.Hareketler.TryGetValue(h.Metin("tur"), out var t) ? t.baslik : h.Metin("tur")) + (h.Metin("aciklama").Length > 0 ? " · " + h.Metin("aciklama") : "") + (h.Metin("girdi_aciklama").Length > 0 ? " · " + h.Metin("girdi_aciklama") : "");
+                string aciklama = (Sg.Hareketler.TryGetValue(h.Metin("tur"), out var t) ? t.Baslik : h.Metin("tur")) + (h.Metin("aciklama").Length > 0 ? " · " + h.Metin("aciklama") : "") + (h.Metin("girdi_aciklama").Length > 0 ? " · " + h.Metin("girdi_aciklama") : "");
                 liste.Add(new EkstreSatiri(h.Metin("tarih"), h.Metin("hareket_no"), aciklama, h.Ondalik("borc"), h.Ondalik("alacak"), Sg.Yuvarla(bakiye), h.Bool("kapandi")));
             }
             return liste;

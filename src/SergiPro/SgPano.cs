@@ -9,7 +9,7 @@ namespace SergiPro;
 /// <summary>Ana sayfa panoları — toptancının günün işleri.</summary>
 public static class SgPano
 {
-    public static UIElement FiyatKarti(Uygulama app)
+    public static object FiyatKarti(Uygulama app)
     {
         var liste = GecerliListe(app);
         if (liste is null)
@@ -45,7 +45,7 @@ public static class SgPano
         return kutu;
     }
 
-    public static UIElement PozisyonKarti(Uygulama app)
+    public static object PozisyonKarti(Uygulama app)
     {
         var poz = Pozisyon(app);
         var kutu = Ui.Dikey();
@@ -90,7 +90,7 @@ public static class SgPano
             satirlar, bos: "Stok ya da emanet yok.", satirRengi: i => renkler[i], sigma: !kisa);
     }
 
-    public static UIElement BugunkuAlim(Uygulama app)
+    public static object BugunkuAlim(Uygulama app)
     {
         bool para = ParaGorur(app) || app.Kimlik.RolIzinli("kantar");
         var satirlar = app.Db.Satirlar(
@@ -115,7 +115,7 @@ public static class SgPano
             new TabloSutunu("Emanet kg", Sigma: true), new TabloSutunu("Fiyatlı tutar", Sigma: true), new TabloSutunu("Ort. ₺/kg", Sigma: true)], tablo);
     }
 
-    public static UIElement EmanetMaliyet(Uygulama app)
+    public static object EmanetMaliyet(Uygulama app)
     {
         var bekleyenler = EmanetSatirlari(app);
         decimal toplam = bekleyenler.Sum(s => s.Ondalik("emanet_kalan_kg"));
@@ -142,7 +142,7 @@ public static class SgPano
         return Ui.Dikey(12, izgara, tablo);
     }
 
-    public static UIElement Odenecekler(Uygulama app)
+    public static object Odenecekler(Uygulama app)
     {
         var bakiye = app.Db.Satirlar(
             "SELECT h.`cari_id`, SUM(h.`alacak`) - SUM(h.`borc`) AS `b` FROM `cari_hareket` h JOIN `cari` c ON c.`id` = h.`cari_id`" +
@@ -177,7 +177,7 @@ public static class SgPano
         ]);
     }
 
-    public static UIElement DepoDoluluk(Uygulama app)
+    public static object DepoDoluluk(Uygulama app)
     {
         var aktifler = app.Listele("depo", new Kosul { ["aktif"] = 1 }, "kod ASC");
         if (aktifler.Count == 0)
@@ -205,7 +205,7 @@ public static class SgPano
         return kutu;
     }
 
-    public static UIElement AnalizBekleyen(Uygulama app)
+    public static object AnalizBekleyen(Uygulama app)
     {
         string yakin = Tr.TarihEkle(Tr.Bugun(), 15);
         var bekleyen = app.Db.Satirlar(
@@ -235,7 +235,7 @@ public static class SgPano
         return kutu;
     }
 
-    public static UIElement Randiman7(Uygulama app)
+    public static object Randiman7(Uygulama app)
     {
         string baslangic = Tr.TarihEkle(Tr.Bugun(), -6);
         var emirler = app.Listele("isleme_emri", new Kosul { ["durum"] = "tamamlandi", ["tarih >="] = baslangic, ["islem_turu !="] = "birlestirme" }, "tarih ASC");
@@ -255,7 +255,7 @@ public static class SgPano
         return kutu;
     }
 
-    public static UIElement Sevkiyatlar(Uygulama app)
+    public static object Sevkiyatlar(Uygulama app)
     {
         var planlanan = app.Listele("sevkiyat", new Kosul { ["durum"] = "planlandi" }, "tarih ASC", 5);
         var yaklasan = app.Listele("satis_sozlesme", new Kosul { ["durum"] = new[] { "acik", "kismi" } }, "teslim_bitis ASC", 5);
@@ -286,7 +286,7 @@ public static class SgPano
             satirlar, bos: "Planlı sevkiyat ya da açık sözleşme yok.");
     }
 
-    public static UIElement KaliteTrendi(Uygulama app)
+    public static object KaliteTrendi(Uygulama app)
     {
         string baslangic = Tr.TarihEkle(Tr.Bugun(), -6) + " 00:00:00";
         var gunler = app.Db.Satirlar(

@@ -1,5 +1,5 @@
-using ALMERO.Veri;
-using static ALMERO.Veri.Cevir;
+using CY.Veri;
+using static CY.Veri.Cevir;
 using static System.Text.RegularExpressions.Regex;
 
 #pragma warning disable IDE0130
@@ -40,7 +40,7 @@ public static partial class Sg
                 ["toplam_kg"] = h.ToplamKg, ["toplam_tutar"] = h.ToplamTutar, ["fiyat_farki"] = h.FiyatFarki,
                 ["bekleme_ucreti"] = h.BeklemeUcreti
             }, fid);
-            foreach (long fk in eskiKalemler) EmanetYenile(app, fk, recalc: true);
+            foreach (long fk in eskiKalemler) EmanetYenile(app, fk, fisiYenile: true);
             topKg = h.ToplamKg; tutar = h.ToplamTutar; bekleme = h.BeklemeUcreti;
         }
         var kalemIds = app.Db.KolonTam("SELECT `alim_kalem_id` FROM `fiyatlama_kalem` WHERE `emanet_fiyatlama_id` = ?", fid).Distinct().ToList();
@@ -48,7 +48,7 @@ public static partial class Sg
         string no = f.Metin("fiyatlama_no");
         if (onayGecti)
         {
-            foreach (long kid in kalemIds) EmanetYenile(app, kid, recalc: true);
+            foreach (long kid in kalemIds) EmanetYenile(app, kid, fisiYenile: true);
             long? makbuzId = null;
             if (cari != null && !FaturaliMi(cari))
             {
@@ -92,7 +92,7 @@ public static partial class Sg
             if (m != null) IcKaydet(app, "makbuz", new() { ["durum"] = "iptal" }, m.Id);
             foreach (var t in new[] { "fatura_alacak", "komisyon_alacak", "depolama_ucreti" })
                 HareketYaz(app, new() { ["emanet_fiyatlama_id"] = fid, ["tur"] = t }, null);
-            foreach (long kid in kalemIds) EmanetYenile(app, kid, recalc: true);
+            foreach (long kid in kalemIds) EmanetYenile(app, kid, fisiYenile: true);
         }
     }
 
@@ -104,7 +104,7 @@ public static partial class Sg
             throw new Hata("Makbuzu e-Müstahsil'e aktarılmış fiyatlama silinemez.");
         var kalemIds = app.Db.KolonTam("SELECT `alim_kalem_id` FROM `fiyatlama_kalem` WHERE `emanet_fiyatlama_id` = ?", f.Id);
         app.Db.Sorgu("DELETE FROM `fiyatlama_kalem` WHERE `emanet_fiyatlama_id` = ?", f.Id);
-        foreach (long kid in kalemIds) EmanetYenile(app, kid, recalc: true);
+        foreach (long kid in kalemIds) EmanetYenile(app, kid, fisiYenile: true);
     }
 
     public static bool FaturaliMi(Kayit cari)

@@ -54,11 +54,4 @@ public static partial class Sg
 
     /// <summary>Baz fiyat satiri.</summary>
     public sealed record BazFiyatSatiri(decimal Fiyat, decimal? SatisRef, string Liste, string Tarih);
-
-    /// <summary>Fiyatlama tek satir sonucu.</summary>
-    public sealed partial record FiyatlamaSatiri(
-        long AlimKalemId, long AlimFisiId, string FisNo, string AlimTarihi, string SinifKodu,
-        decimal FiyatlananKg, int BeklemeGun,
-        decimal BazFiyat, decimal KaliteDuzeltme, decimal SabitDuzeltme,
-        decimal BirimFiyat, decimal Tutar, decimal TahminiTutar, decimal FiyatFarki);
 }

@@ -186,7 +186,7 @@ public static class AlimBelgeleri
                 Tr.ParaBicim(k["baz_fiyat"])
             }).ToList(), kolonHiza: [1, 2, 3, 4]);
 
-        var gunlukUcret = Sg.AyarOndalik(app, "emanet_gunluk_ton_ucreti");
+        var gunlukUcret = Sg.AyarOndalik(app, "emanet_gunluk_ton_ucreti", 0m);
         b.Bolum("Fiyatlama koşulları");
         b.Paragraf("1. Emanet ürün, üreticinin talebiyle istediği gün kısmen ya da tamamen fiyatlanır; en eski emanetten başlanarak (FIFO) düşülür.");
         b.Paragraf("2. Fiyatlamada fiyatlama gününün baz fiyatı uygulanır; alım anında tespit edilen kalite farkı (yukarıdaki düzeltmeler) korunur.");
@@ -271,7 +271,7 @@ public static class AlimBelgeleri
             hareketler.Select(h => (IReadOnlyList<string>)new[]
             {
                 h.Metin("hareket_no"), Tr.TarihBicim(h["tarih"]),
-                Sg.Hareketler.TryGetValue(h.Metin("tur"), out var ht) ? ht.etiket : h.Metin("tur"),
+                Sg.Hareketler.TryGetValue(h.Metin("tur"), out var ht) ? ht.Baslik : h.Metin("tur"),
                 Sg.TarihMetni(h.MetinVeyaNull("vade_tarihi")), Tr.ParaBicim(h["borc"]),
                 h.Bool("kapandi") ? "Mahsup edildi" : "Açık"
             }).ToList(), kolonHiza: [4]);

@@ -364,23 +364,12 @@ public static partial class Sg
 
         PozisyonGrubu GrupGetir(Kayit urun)
         {
-            var grup = urun.Metin("grup");
-            if (!gruplar.TryGetValue(grup, out var pg))
-            {
-                gruplar[grup] = pg = new PozisyonGrubu { Grup = grup };
-            }
-
-            return pg;
+            return PozisyonGrubuAl(urun, gruplar);
         }
 
         PozisyonUrunu UrunSatiri(Kayit urun)
         {
-            if (!urunSatir.TryGetValue(urun.Id, out var pu))
-            {
-                urunSatir[urun.Id] = pu = new PozisyonUrunu { Urun = urun, Grup = urun.Metin("grup") };
-            }
-
-            return pu;
+            return PozisyonUrunuAl(urun, urunSatir, app, gun, zaman);
         }
 
         // 1) Fiziksel stok (parti)

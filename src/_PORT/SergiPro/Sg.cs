@@ -12,8 +12,8 @@ public static partial class Sg
         string Tur,
         string Baslik,
         string Ayrinti,
-        string Varlik,
-        long Id);
+        string? Varlik = null,
+        long Id = 0);
 
     #endregion
 

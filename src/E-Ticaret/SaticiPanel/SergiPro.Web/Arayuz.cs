@@ -37,7 +37,7 @@ public static class SgArayuz
     // Komut çubuğu.
     var dugmeler = new WrapPanel();
     void ir(UIElement b) { if (b is FrameworkElement f) f.Margin = new Thickness(0, 0, 8, 8); dugmeler.Children.Add(b); }
-    if (emanet > 0 && app.Kimlik.RolIzinli(new[] { "muhasebe" })) ir(Ui.Buton("Emanet fiyatla", "ana", "etiket", () => Gezgin.Sayfa("fiyatlama-masasi", new MasaParam<long>(id))));
+    if (emanet > 0 && app.Kimlik.RolIzinli(new[] { "muhasebe" })) ir(Ui.Buton("Emanet fiyatla", "ana", "etiket", () => Gezgin.Sayfa("fiyatlama-masasi", new { cari = id })));
     if (para)
     {
       ir(Ui.Buton("Ekstre yazdır", "ikincil", "yazdir", () => Gezgin.Yazdir("cari", id, "ekstre")));
@@ -88,7 +88,7 @@ public static class SgArayuz
     }
     long id = f.Id;
     gövde.Children.Add(Ui.Yatay(8, Ui.Buton("Fişi yazdır", "hayalet", "yazdir", () => Gezgin.Yazdir("alim_fisi", id, "alim-fisi")),
-      f.Metin("durum") == "tartimda" ? Ui.Buton("Kantar ekranı", "ikincil", "terazi", () => Gezgin.Sayfa("kantar", new KantarParam<long>(id))) : null));
+      f.Metin("durum") == "tartimda" ? Ui.Buton("Kantar ekranı", "ikincil", "terazi", () => Gezgin.Sayfa("kantar", new { fis = id })) : null));
     return Ui.Bolum("Fiyat hesabı dökümü (fişe basılır)", gövde);
   }
 
@@ -151,7 +151,7 @@ public static class SgArayuz
     }
     icerik.Children.Add(Ui.UstBaslik("İleri izleme (bir sonraki halka)"));
     icerik.Children.Add(Ui.Tablo(new[] { new TabloSutunu("Belge"), new TabloSutunu("Tarih"), "Müşteri / işlem", new TabloSutunu("Durum"), new TabloSutunu("Kg", sag: true) }, ileriSatir, bos: "Bu partiden işleme ya da sevkiyat yok."));
-    icerik.Children.Add(Ui.Yatay(8, Ui.Buton("Etiket", "ikincil", "etiket", () => Gezgin.Yazdir("parti", pid, "parti-etiketi")), Ui.Buton("İzlenebilirlik", "hayalet", "harita", () => Gezgin.Sayfa("ihracat", new IhracatParam<long>(pid)))));
+    icerik.Children.Add(Ui.Yatay(8, Ui.Buton("Etiket", "ikincil", "etiket", () => Gezgin.Yazdir("parti", pid, "parti-etiketi")), Ui.Buton("İzlenebilirlik", "hayalet", "harita", () => Gezgin.Sayfa("ihracat", new { parti = pid }))));
     return Ui.Bolum("Parti özeti ve izlenebilirlik", icerik);
   }
 
@@ -205,7 +205,7 @@ public static class SgArayuz
     icerik.Children.Add(Ui.Tablo(new[] { new TabloSutunu("Satır"), new TabloSutunu("Parti"), "Ürün", new TabloSutunu("Kg", sag: true), new TabloSutunu("₺/kg", sag: true) },
       satirlar, bos: "Satır yok."));
     long id = e.Id;
-    icerik.Children.Add(Ui.Yatay(8, Ui.Buton("Randıman ekranı", "ikincil", "fabrika", () => Gezgin.Sayfa("isleme", new IslemeParam<long>(id))),
+    icerik.Children.Add(Ui.Yatay(8, Ui.Buton("Randıman ekranı", "ikincil", "fabrika", () => Gezgin.Sayfa("isleme", new { emir = id })),
       Ui.Buton("Rapor", "hayalet", "yazdir", () => Gezgin.Yazdir("isleme_emri", id, "isleme-raporu"))));
     return Ui.Bolum("Randıman ve maliyet", icerik);
   }

@@ -1,8 +1,9 @@
+using System.IO;
 using System.Security;
 using System.Text;
-using ALMERO.Arayuz;
-using ALMERO.Belge;
-using ALMERO.Veri;
+using CY.Arayuz;
+using CY.Belge;
+using CY.Veri;
 
 namespace SergiPro;
 
