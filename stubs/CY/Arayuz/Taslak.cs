@@ -25,8 +25,10 @@ public static class Baslat
 
 public static class CyYonetici { }
 
-public static class Gezgin
+public static partial class Gezgin
 {
+    /// <summary>Açık firma veritabanı (Baslat atar).</summary>
+    public static Uygulama? Uygulama { get; internal set; }
     public static void Sayfa(string ad, object? parametre = null) => throw new NotImplementedException();
     public static void Rapor(string ad, object? parametre = null) => throw new NotImplementedException();
     public static void Liste(string varlik, object? filtre = null) => throw new NotImplementedException();

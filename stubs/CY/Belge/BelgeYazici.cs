@@ -34,6 +34,8 @@ public class BelgeYazici
     public void Karekod(string veri, double boyut) => throw new NotImplementedException();
     public void Bosluk(double yukseklik) => throw new NotImplementedException();
     public void Cizgi() => throw new NotImplementedException();
+    /// <summary>Belgenin kendi başına açılabilen HTML metni.</summary>
+    public string Html() => throw new NotImplementedException();
 }
 
 public static class BelgeBicim
@@ -44,6 +46,10 @@ public static class BelgeBicim
 public static class BelgeServisi
 {
     public static BelgeYazici Yazici(Uygulama app, string baslik, string? altBaslik = null, string? belgeNo = null, DateTime? tarih = null) => throw new NotImplementedException();
+    /// <summary>Kaydın belgesini yazar ve HTML'ini döner; belge bu varlığın değilse ya da BelgeKosulu tutmazsa Hata.</summary>
+    public static string Yazdir(Uygulama app, string varlik, long id, string belge) => throw new NotImplementedException();
+    /// <summary>Kayıt için koşulu tutan belgeler (kod, başlık).</summary>
+    public static List<(string Kod, string Baslik)> Belgeler(Uygulama app, string varlik, Kayit kayit) => throw new NotImplementedException();
     public static void TabloYaz(BelgeYazici b, IReadOnlyList<string> basliklar, IEnumerable<IReadOnlyList<string?>> satirlar, IReadOnlyList<int>? kolonHiza = null, IReadOnlyList<string>? toplamlar = null) => throw new NotImplementedException();
 }
 
