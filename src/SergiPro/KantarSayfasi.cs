@@ -80,12 +80,14 @@ public static class KantarSayfasi
         foreach (var kod in OlcumKodlari) K(OlcumParametresi(kod), Sg.JsonSayi(olcum[kod]));
         foreach (var (a, alan) in new[] { ("nem", "nem"), ("so2", "so2"), ("yabanci_madde", "yabanci_madde"), ("randiman", "randiman") })
             if (!p.ContainsKey(a)) K(a, f[alan]);
-        foreach (var (kal, gram) in Sg.Kalibre(olcum)) { K("kalibre_" + kal, gram); p["kalibre_kaydi"] = "1"; }
+        var kalibre = Sg.Kalibre(olcum);
+        foreach (var (kal, gram) in kalibre) { K("kalibre_" + kal, gram); p["kalibre_kaydi"] = "1"; }
         var kalemler = app.Kalemler("alim_fisi", f.Id);
-        if (kalemler.Count > 0) { K("sinif", kalemler[0]["sinif_kodu"]); K("depo", kalemler[0]["depo_id"]); }
+        if (kalemler.Count > 0) K("depo", kalemler[0]["depo_id"]);
+        if (kalemler.Count > 0 && !(KalibreFiyatli(urun) && kalibre.Count > 0)) K("sinif", kalemler[0]["sinif_kodu"]);
         if (f.Metin("alim_turu") == "karma")
         {
-            if (KalibreFiyatli(urun) && Sg.Kalibre(olcum).Count > 0)
+            if (KalibreFiyatli(urun) && kalibre.Count > 0)
                 foreach (var k in kalemler.Where(k => k.Tam("emanet") == 1)) p["kalibre_emanet_" + k.Metin("sinif_kodu")] = "1";
             else K("emanet_yuzde", kalemler.Where(k => k.Tam("emanet") == 1).Sum(k => k.Ondalik("pay_yuzde")));
         }
@@ -195,7 +197,7 @@ public static class KantarSayfasi
         var depolar = app.Listele("depo", new Kosul { ["aktif !="] = 0 }, "ad ASC");
 
         var kimlik = new List<(UIElement, AlanGenisligi)> { (cariSec, AlanGenisligi.Yarim), (urunSec, AlanGenisligi.Yarim), (turSec, AlanGenisligi.Ucte) };
-        if (tur == "karma" && !(KalibreFiyatli(urun) && KalibreGirilir(urun, b))) kimlik.Add((Sayi("emanet_yuzde", "Emanet payı", 0, "%"), AlanGenisligi.Ucte));
+        if (tur == "karma" && !KalibreFiyatli(urun)) kimlik.Add((Sayi("emanet_yuzde", "Emanet payı", 0, "%"), AlanGenisligi.Ucte));
         kimlik.Add((Secim("depo", "Depo", depolar.Select(x => new SecimOgesi(x.Id.ToString(Sg.Inv), x.Metin("ad"))), "Varsayılan depo"), AlanGenisligi.Ucte));
         kimlik.Add((Metin("plaka", "Plaka", "ör. 44 AFK 512"), AlanGenisligi.Ucte));
         kimlik.Add((Metin("sofor", "Şoför"), AlanGenisligi.Ucte));
@@ -235,7 +237,7 @@ public static class KantarSayfasi
                 : ": boş tartım bekliyor. Dara ve ekspertiz değerlerini girip tamamlayın."), fis.Metin("durum") == "onay_bekliyor" ? "uyari" : "bilgi"),
             Ui.UstBaslik("Üretici ve ürün"), Ui.Form(kimlik.ToArray()),
             Ui.UstBaslik("Tartım"), tartim,
-            urun == null ? null : Ui.UstBaslik("Ekspertiz" + (urun.Metin("ekspertiz_sablonu") is { Length: > 0 } sablon ? " · " + sablon : "")),
+            urun == null ? null : Ui.UstBaslik("Ekspertiz" + (urun.Metin("ekspertiz_sablonu") is { Length: > 0 } sablon ? " · " + app.Goster("urun", "ekspertiz_sablonu", sablon) : "")),
             urun == null ? Ui.Ipucu("Ekspertiz kriterleri ürün seçilince gelir.") : Ui.Form(ekspertiz.ToArray()),
             sinif.Count == 0 ? null : Ui.UstBaslik(KalibreGirilir(urun, b) ? "Kalibre dağılımı (numune gramı)" : "Sınıf"),
             sinif.Count == 0 ? null : Ui.Form(sinif.ToArray()),
@@ -352,6 +354,8 @@ public static class KantarSayfasi
         if (g.CariId == 0 || g.UrunId == 0 || g.DoluKg is null or <= 0) { app.Bildir("uyari", "Üretici, ürün ve dolu tartımı girin."); return; }
         if (g.AlimTuru == "karma" && KalibreFiyatli(app.Bul("urun", g.UrunId)) && g.Kalibre.Count > 0 && g.KalibreEmanet.Count == 0)
         { app.Bildir("uyari", "Karma alımda emanete kalan kalibreleri işaretleyin (ya da alım türünü değiştirin)."); return; }
+        if (fis != null && app.Bul("alim_fisi", fis.Id)?.Metin("durum") is not ("tartimda" or "onay_bekliyor"))
+        { app.Bildir("uyari", fis.Metin("fis_no") + " bu arada değişti; yeniden açılıyor."); p.Remove("yuklu"); b.Yenile(); return; }
         long id;
         try { id = fis == null ? Sg.AlimOlustur(app, g) : FisTamamla(app, fis.Id, g); }
         catch (Hata e)
