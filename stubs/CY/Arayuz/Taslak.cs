@@ -18,23 +18,12 @@ public abstract class ArayuzSektoru : Sektor
 
 public sealed record EkranSenaryosu(string Ad, string Hedef, object? Parametre = null);
 
-public static class Baslat
-{
-    public static int Calistir(ArayuzSektoru sektor, string[] args) => throw new NotImplementedException();
-}
-
 public static class CyYonetici { }
 
 public static partial class Gezgin
 {
     /// <summary>Açık firma veritabanı (Baslat atar).</summary>
     public static Uygulama? Uygulama { get; internal set; }
-    public static void Sayfa(string ad, object? parametre = null) => throw new NotImplementedException();
-    public static void Rapor(string ad, object? parametre = null) => throw new NotImplementedException();
-    public static void Liste(string varlik, object? filtre = null) => throw new NotImplementedException();
-    public static void Ac(string varlik, long id) => throw new NotImplementedException();
-    public static bool Duzenle(string varlik, long id) => throw new NotImplementedException();
-    public static long? YeniKayit(string varlik, Kayit? onDeger = null) => throw new NotImplementedException();
     public static void Yazdir(string varlik, long id, string belge) => throw new NotImplementedException();
 }
 
