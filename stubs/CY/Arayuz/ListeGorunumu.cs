@@ -131,7 +131,7 @@ internal sealed class ListeGorunumu : DockPanel
         var bulunan = satirlar.FirstOrDefault(x => x.Kayit.Id == secili);
         if (bulunan == null) return;
         tablo.SelectedItem = bulunan;
-        tablo.ScrollIntoView(bulunan);
+        Dispatcher.InvokeAsync(() => tablo.ScrollIntoView(bulunan), DispatcherPriority.Loaded);
     }
 
     /// <summary>Sektörün liste koşulu (satır düzeyi izin) ile açılıştaki süzgecin birleşimi; aynı sütun ikisinde de varsa ikisi de uygulanır.</summary>
