@@ -65,9 +65,9 @@ public class Uygulama : IDisposable
             var sutunlar = v.Alanlar.Values.Select(a => Db.Q(a.Ad) + " " + a.SqlTuru
                 + (a.Varsayilan == null ? "" : " DEFAULT " + (a.Varsayilan is string s ? "'" + s.Replace("'", "''") + "'" : Cevir.Metin(a.Varsayilan))));
             Db.Sorgu($"CREATE TABLE IF NOT EXISTS {Db.Q(v.Ad)} (`id` INTEGER PRIMARY KEY, {string.Join(", ", sutunlar)}, `olusturma` TEXT, `guncelleme` TEXT, `olusturan_id` INTEGER)");
-            if (v.KalemBag != null)
-                Db.Sorgu($"CREATE INDEX IF NOT EXISTS {Db.Q("ix_" + v.KalemVarlik)} ON {Db.Q(v.KalemVarlik!)} ({Db.Q(v.KalemBag)})");
         }
+        foreach (var v in Sema.Varliklar.Values.Where(v => v.KalemBag != null))
+            Db.Sorgu($"CREATE INDEX IF NOT EXISTS {Db.Q("ix_" + v.KalemVarlik)} ON {Db.Q(v.KalemVarlik!)} ({Db.Q(v.KalemBag!)})");
     }
 
     // ====================================================================== şema ve gösterim
