@@ -236,7 +236,7 @@ namespace SergiPro
             {
                 bakiye += h.Ondalik("alacak") - h.Ondalik("borc");
                 string aciklama = (Sg.Hareketler.TryGetValue(h.Metin("tur"), out var t) ? t.Baslik : h.Metin("tur")) + (h.Metin("aciklama").Length > 0 ? " · " + h.Metin("aciklama") : "") + (h.Metin("girdi_aciklama").Length > 0 ? " · " + h.Metin("girdi_aciklama") : "");
-                liste.Add(new EkstreSatiri(h.Metin("tarih"), h.Metin("hareket_no"), aciklama, h.Ondalik("borc"), h.Ondalik("alacak"), Sg.Yuvarla(bakiye), h.Bool("kapandi")));
+                liste.Add(new EkstreSatiri(h.Metin("tarih"), h.Metin("hareket_no"), aciklama, h.Ondalik("borc"), h.Ondalik("alacak"), Sg.Yuvarla(bakiye, 2), h.Bool("kapandi")));
             }
             return liste;
         }

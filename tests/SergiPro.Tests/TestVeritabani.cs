@@ -1,5 +1,8 @@
 using CY.Veri;
 
+// SgDemo ve SgTestler durumlarını statik alanlarda tutar (program bir seferde tek veritabanı açar): testler sırayla koşar.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SergiPro.Tests;
 
 /// <summary>SergiPro'nun kendi açılış çağrısıyla bellek içi veritabanı; istenirse örnek veriyle.</summary>
