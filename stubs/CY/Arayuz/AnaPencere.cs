@@ -54,6 +54,7 @@ internal sealed class AnaPencere : Window
         izgara.Children.Add(sol);
         izgara.Children.Add(sag);
         Content = izgara;
+        sag.SetResourceReference(Panel.BackgroundProperty, "ZeminBrush");
         Pano();
     }
 
@@ -72,8 +73,7 @@ internal sealed class AnaPencere : Window
     {
         if (tur == "hata")
         {
-            var sahip = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive) ?? this;
-            MessageBox.Show(sahip, mesaj, sektor.Marka.Ad, MessageBoxButton.OK, MessageBoxImage.Error);
+            Ileti.Bildir(mesaj, sektor.Marka.Ad, true);
             return;
         }
         bildirim.Background = new SolidColorBrush(tur switch
@@ -140,12 +140,7 @@ internal sealed class AnaPencere : Window
             UIElement kart;
             try { kart = (UIElement)ciz(app); }
             catch (Exception e) { kart = Parca.Yazi("Kart " + sira + " çizilemedi: " + e.Message); }
-            kartlar.Children.Add(new Border
-            {
-                Width = 420, Margin = new Thickness(6), Padding = new Thickness(14), Background = Brushes.White,
-                BorderBrush = new SolidColorBrush(Color.FromRgb(0xE5, 0xE7, 0xEB)), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6),
-                Child = kart,
-            });
+            kartlar.Children.Add(new Border { Width = 420, Margin = new Thickness(6), Child = Ui.Kart(kart) });
         }
         Goster("Pano", new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = kartlar });
     }

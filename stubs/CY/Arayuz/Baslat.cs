@@ -21,7 +21,7 @@ public static class Baslat
         FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement),
             new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(Tr.Kultur.IetfLanguageTag)));
         var wpf = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-        // TEMA BAĞLANACAK: Tema (CY.Arayuz, arayuz dalı) main'e gelince tema kaynakları burada wpf.Resources'a uygulanacak.
+        wpf.Resources.MergedDictionaries.Add(Tema.Kaynaklar());
         wpf.DispatcherUnhandledException += (_, e) =>
         {
             MessageBox.Show(e.Exception.Message, sektor.Marka.Ad, MessageBoxButton.OK, MessageBoxImage.Error);

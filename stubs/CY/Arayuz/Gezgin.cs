@@ -90,5 +90,5 @@ public static partial class Gezgin
         return false;
     }
 
-    static Window EtkinPencere() => Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive) ?? Ana;
+    static Window EtkinPencere() => Ileti.EtkinPencere() ?? Ana;
 }

@@ -9,7 +9,7 @@ using CY.Veri;
 namespace CY.Arayuz;
 
 /// <summary>Bir varlığın listesi: şemanın liste sütunları ve sanal alanlar, satır renkleri, liste koşulu ve süzgeç,
-/// şemanın sıralaması; çift tıklama kaydı açar. Kayıt değişince (app.Degisti) yenilenir.</summary>
+/// şemanın sıralaması; çift tıklama kaydı açar. Kayıt değişince (app.Degisti, KayitIslemleri.Duyuruldu) yenilenir.</summary>
 internal sealed class ListeGorunumu : DockPanel
 {
     /// <summary>Bir satır: kayıt, gösterilen hücre metinleri ve satır fırçası.</summary>
@@ -99,12 +99,8 @@ internal sealed class ListeGorunumu : DockPanel
         Children.Add(ust);
         Children.Add(tablo);
 
-        Loaded += (_, _) =>
-        {
-            app.Degisti += Degisti;
-            // DUYUR BAĞLANACAK: KayitIslemleri'ye duyuru olayı (ör. Duyuruldu) main'e gelince burada += Degisti, Unloaded'da -= Degisti.
-        };
-        Unloaded += (_, _) => app.Degisti -= Degisti;
+        Loaded += (_, _) => { app.Degisti += Degisti; KayitIslemleri.Duyuruldu += Degisti; };
+        Unloaded += (_, _) => { app.Degisti -= Degisti; KayitIslemleri.Duyuruldu -= Degisti; };
         Yenile();
     }
 
