@@ -307,9 +307,6 @@ public static class KantarSayfasi
                 Ui.Istatistik("Ödenecek", Sg.Kg(f.Ondalik("odenecek_kg")), "kutu", "yesil", "Nem düz. " + Sg.Kg(f.Ondalik("nem_duzeltilmis_kg"))),
                 Ui.Istatistik("Fiyatlı tutar", para ? Tr.ParaBicim(f["brut_tutar"]) : "—", "para", "turuncu", "Kalite " + Sg.Isaret(f.Ondalik("kalite_duzeltme_yuzde"), 2) + "%"),
                 Ui.Istatistik("Emanet", Sg.Kg(f.Ondalik("emanet_kg")), "saat", "mor", para && d.EmanetDeger > 0 ? "Tahmini " + Tr.ParaBicim(d.EmanetDeger) : null)], 2, 10, 160));
-        if (g.AlimTuru == "karma" && KalibreFiyatli(urun) && g.Kalibre.Count > 0 && g.KalibreEmanet.Count == 0)
-            kutu.Children.Add(Ui.Uyari("Karma alım: emanete kalan kalibreleri işaretleyin.", "uyari"));
-        if (KalibreFiyatli(urun) && g.Kalibre.Count == 0) kutu.Children.Add(Ui.Uyari("Kalibre dağılımı girilmedi: ürün kalibre dağılımıyla fiyatlanır.", "uyari"));
         foreach (var h in d.Hatalar.Distinct()) kutu.Children.Add(Ui.Uyari(h, "hata"));
         foreach (var u in d.Uyarilar.Distinct()) kutu.Children.Add(Ui.Uyari(u, "uyari"));
         if (d.Eks is { Satirlar.Count: > 0 } eks)
@@ -351,11 +348,6 @@ public static class KantarSayfasi
     {
         var g = Girdi(app, b);
         var p = b.Parametreler;
-        if (g.CariId == 0 || g.UrunId == 0 || g.DoluKg is null or <= 0) { app.Bildir("uyari", "Üretici, ürün ve dolu tartımı girin."); return; }
-        if (g.AlimTuru == "karma" && KalibreFiyatli(app.Bul("urun", g.UrunId)) && g.Kalibre.Count > 0 && g.KalibreEmanet.Count == 0)
-        { app.Bildir("uyari", "Karma alımda emanete kalan kalibreleri işaretleyin (ya da alım türünü değiştirin)."); return; }
-        if (fis != null && app.Bul("alim_fisi", fis.Id)?.Metin("durum") is not ("tartimda" or "onay_bekliyor"))
-        { app.Bildir("uyari", fis.Metin("fis_no") + " bu arada değişti; yeniden açılıyor."); p.Remove("yuklu"); b.Yenile(); return; }
         long id;
         try { id = fis == null ? Sg.AlimOlustur(app, g) : FisTamamla(app, fis.Id, g); }
         catch (Hata e)
