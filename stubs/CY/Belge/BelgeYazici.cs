@@ -209,7 +209,7 @@ public class BelgeYazici
         body{max-width:74mm;font-size:8.5pt;padding:3mm 0}
         header{display:block;text-align:center} header .belge{text-align:center;margin-top:4pt} header h1{font-size:11pt}
         .kutular{display:block} .kutular .kutu{margin:4pt 0}
-        .tablo th,.tablo td{padding:2pt 2pt} .toplamlar{width:100%}
+        .tablo th,.tablo td{padding:2pt 2pt} .toplamlar{width:100%} .toplamlar th{text-align:left}
         """;
 
     /// <summary>Belgenin kendi başına açılabilen HTML metni.</summary>
