@@ -136,12 +136,11 @@ public class BelgeYazici
 
     public void Toplamlar(params (string Etiket, string Deger)[] satirlar) => Toplamlar((IEnumerable<(string, string)>)satirlar);
 
-    /// <summary>Sağa yaslı toplamlar; birden çok satırda sonuncusu (genel toplam) kalındır.</summary>
+    /// <summary>Sağa yaslı toplamlar (etiket, değer).</summary>
     public void Toplamlar(IEnumerable<(string Etiket, string Deger)> satirlar)
     {
-        var l = satirlar.ToList();
-        g.Append(l.Count > 1 ? "<table class=\"toplamlar son\">" : "<table class=\"toplamlar\">");
-        foreach (var (etiket, deger) in l) g.Append("<tr><th>").Append(Isaretle(etiket)).Append("</th><td>").Append(Isaretle(deger)).Append("</td></tr>");
+        g.Append("<table class=\"toplamlar\">");
+        foreach (var (etiket, deger) in satirlar) g.Append("<tr><th>").Append(Isaretle(etiket)).Append("</th><td>").Append(Isaretle(deger)).Append("</td></tr>");
         g.Append("</table>\n");
     }
 
@@ -193,8 +192,7 @@ public class BelgeYazici
         .tablo td{border-bottom:1px solid #ddd;padding:3pt 4pt;vertical-align:top;white-space:pre-wrap}
         .tablo .sag{text-align:right} .tablo tr.alt td{font-weight:bold;border-top:1.5px solid #555;border-bottom:none} .tablo .bos{color:#777;text-align:center}
         .tanim th{font-weight:normal;color:#555;text-align:left;padding:2pt 8pt 2pt 0;white-space:nowrap;vertical-align:top} .tanim td{padding:2pt 14pt 2pt 0;vertical-align:top}
-        .toplamlar{width:auto;margin:6pt 0 6pt auto} .toplamlar th{font-weight:normal;text-align:right;padding:2pt 0} .toplamlar td{text-align:right;padding:2pt 0 2pt 18pt;white-space:nowrap}
-        .toplamlar.son tr:last-child th,.toplamlar.son tr:last-child td{font-weight:bold;border-top:1px solid #555;padding-top:4pt}
+        .toplamlar{width:auto;margin:6pt 0 6pt auto;border-top:1px solid #555} .toplamlar th{font-weight:normal;text-align:right;padding:2pt 0} .toplamlar td{text-align:right;padding:2pt 0 2pt 18pt;white-space:nowrap}
         .imzalar{display:flex;gap:16pt;margin-top:24pt;break-inside:avoid} .imza{flex:1;text-align:center} .imza .cizgi{border-top:1px solid #333;margin-top:34pt;padding-top:3pt;min-height:14pt}
         .iki{display:flex;gap:10pt;align-items:center;break-inside:avoid} .iki .sol{flex:1}
         .karekod svg{display:block;width:100%;height:100%}
