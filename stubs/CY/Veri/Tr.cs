@@ -106,12 +106,12 @@ public static class Tr
         return string.Concat(parca);
     }
 
-    /// <summary>Tutarı yazıyla: "yalnız bin iki yüz ... Türk lirası ... kuruş".</summary>
+    /// <summary>Tutarı yazıyla: "bin iki yüz ... Türk lirası ... kuruş" (çağıran "yalnız" ile başlatır).</summary>
     public static string Yaziyla(decimal tutar)
     {
         tutar = Math.Round(Math.Abs(tutar), 2, MidpointRounding.AwayFromZero);
         long lira = (long)Math.Truncate(tutar);
         int kurus = (int)((tutar - lira) * 100);
-        return "yalnız " + Sayiyla(lira) + " Türk lirası" + (kurus > 0 ? " " + Sayiyla(kurus) + " kuruş" : "");
+        return Sayiyla(lira) + " Türk lirası" + (kurus > 0 ? " " + Sayiyla(kurus) + " kuruş" : "");
     }
 }
