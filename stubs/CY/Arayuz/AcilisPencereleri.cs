@@ -57,12 +57,7 @@ internal sealed class KurulumPenceresi : Window
         form.Children.Add(new Border { Height = 8 });
         form.Children.Add(Parca.Yazi("Örnek veriler \"" + sektor.DemoFirmaAdi + "\" adıyla yüklenir; yönetici yine yukarıdaki bilgilerle giriş yapar.", 11, soluk: true));
 
-        var izgara = new Grid { ColumnDefinitions = { new() { Width = new GridLength(1, GridUnitType.Star) }, new() { Width = new GridLength(1, GridUnitType.Star) } } };
-        var marka = Parca.MarkaPaneli(sektor);
-        Grid.SetColumn(form, 1);
-        izgara.Children.Add(marka);
-        izgara.Children.Add(form);
-        Content = izgara;
+        Content = Parca.MarkaPaneli(sektor, form);
         Loaded += (_, _) => firma.Focus();
     }
 
@@ -138,12 +133,7 @@ internal sealed class GirisPenceresi : Window
         form.Children.Add(hata);
         form.Children.Add(gir);
 
-        var izgara = new Grid { ColumnDefinitions = { new() { Width = new GridLength(1, GridUnitType.Star) }, new() { Width = new GridLength(1, GridUnitType.Star) } } };
-        var marka = Parca.MarkaPaneli(sektor);
-        Grid.SetColumn(form, 1);
-        izgara.Children.Add(marka);
-        izgara.Children.Add(form);
-        Content = izgara;
+        Content = Parca.MarkaPaneli(sektor, form);
         Loaded += (_, _) => eposta.Focus();
     }
 }

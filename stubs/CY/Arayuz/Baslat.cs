@@ -84,8 +84,8 @@ internal static class Parca
         return (new Grid { Children = { metin, ipucu } }, metin);
     }
 
-    /// <summary>Giriş ve kurulum pencerelerinin sol yanı: marka, slogan, sektör satırı ve giriş maddeleri ("ikon|metin").</summary>
-    public static UIElement MarkaPaneli(ArayuzSektoru sektor)
+    /// <summary>Giriş ve kurulum pencereleri: solda marka, slogan, sektör satırı ve giriş maddeleri ("ikon|metin"), sağda form.</summary>
+    public static UIElement MarkaPaneli(ArayuzSektoru sektor, UIElement form)
     {
         var m = sektor.Marka;
         var panel = new StackPanel { Margin = new Thickness(28) };
@@ -104,6 +104,10 @@ internal static class Parca
         }
         var kutu = new Border { Background = string.IsNullOrEmpty(m.Renk) ? Brushes.DarkSlateGray : Firca(m.Renk), Child = panel };
         TextElement.SetForeground(kutu, Brushes.White);
-        return kutu;
+        var izgara = new Grid { ColumnDefinitions = { new() { Width = new GridLength(1, GridUnitType.Star) }, new() { Width = new GridLength(1, GridUnitType.Star) } } };
+        Grid.SetColumn(form, 1);
+        izgara.Children.Add(kutu);
+        izgara.Children.Add(form);
+        return izgara;
     }
 }

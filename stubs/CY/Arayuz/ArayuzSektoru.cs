@@ -1,9 +1,9 @@
 // Stand-in for the missing CY framework (CY.Arayuz), written from SergiPro's callers.
-// Compile-only declarations; the working bodies are filled in by the start-up work (the building blocks live in Ui.cs and beside it).
 using CY.Veri;
 
 namespace CY.Arayuz;
 
+/// <summary>Ekranlı sektör modülü: giriş ve kurulum metinleri, ekran senaryoları.</summary>
 public abstract class ArayuzSektoru : Sektor
 {
     public virtual string GirisBasligi => "";
@@ -15,6 +15,7 @@ public abstract class ArayuzSektoru : Sektor
 
 public sealed record EkranSenaryosu(string Ad, string Hedef, object? Parametre = null);
 
+/// <summary>Yönetici yardımcıları (SergiPro yalnız içe aktarır).</summary>
 public static class CyYonetici { }
 
 public static partial class Gezgin
