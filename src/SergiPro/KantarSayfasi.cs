@@ -121,9 +121,8 @@ public static class KantarSayfasi
         return l;
     }
 
-    static IEnumerable<SecimOgesi> Secenekler(Uygulama app, string alan, params (string Kod, string Ad)[] yedek) =>
-        app.Varlik("alim_fisi").Alanlar.TryGetValue(alan, out var a) && a.Secenekler is { Count: > 0 } s
-            ? s.Select(x => new SecimOgesi(x.Key, x.Value)) : yedek.Select(x => new SecimOgesi(x.Kod, x.Ad));
+    static IEnumerable<SecimOgesi> Secenekler(Uygulama app, string alan) =>
+        app.Varlik("alim_fisi").Alanlar[alan].Secenekler!.Select(x => new SecimOgesi(x.Key, x.Value));
 
     static void Koy(Dictionary<string, string?> p, string a, string? d) { if (string.IsNullOrWhiteSpace(d)) p.Remove(a); else p[a] = d.Trim(); }
 
@@ -192,7 +191,7 @@ public static class KantarSayfasi
             p.Remove("sinif"); p.Remove("ambalaj_dara"); p.Remove("hata");
             b.Yenile();
         };
-        var turSec = Secim("alim_turu", "Alım türü", Secenekler(app, "alim_turu", ("fiyatli", "Fiyatlı"), ("emanet", "Emanet"), ("karma", "Karma (fiyatlı + emanet)")), null, "fiyatli");
+        var turSec = Secim("alim_turu", "Alım türü", Secenekler(app, "alim_turu"), null, "fiyatli");
         turSec.Degisti += (_, _) => Yenile();
         var depolar = app.Listele("depo", new Kosul { ["aktif !="] = 0 }, "ad ASC");
 
@@ -204,7 +203,7 @@ public static class KantarSayfasi
         kimlik.Add((Metin("alim_noktasi", "Alım noktası", "ör. Merkez kantar"), AlanGenisligi.Ucte));
 
         var tartim = Ui.Form((Sayi("brut_kg", "Dolu tartım", 0, "kg"), AlanGenisligi.Ceyrek), (Sayi("dara_kg", "Boş tartım (dara)", 0, "kg"), AlanGenisligi.Ceyrek),
-            (Secim("ambalaj", "Ambalaj", Secenekler(app, "ambalaj", ("cuval", "Çuval"), ("bigbag", "Big bag"), ("kasa", "Kasa"), ("dokme", "Dökme")), null, "cuval"), AlanGenisligi.Ceyrek),
+            (Secim("ambalaj", "Ambalaj", Secenekler(app, "ambalaj"), null, "cuval"), AlanGenisligi.Ceyrek),
             (Sayi("ambalaj_adet", "Ambalaj adedi", 0, "adet"), AlanGenisligi.Ceyrek), (Sayi("ambalaj_dara", "Ambalaj darası (boşsa ürününki)", 2, "kg/adet"), AlanGenisligi.Yarim));
 
         var ekspertiz = OlcumGirdileri(app, urun).Select(x => ((UIElement)Sayi(x.Anahtar, x.Etiket, 2, x.Birim), AlanGenisligi.Ceyrek)).ToList();
@@ -222,7 +221,7 @@ public static class KantarSayfasi
             sinif.Add((Secim("sinif", "Sınıf", siniflar.Select(s => new SecimOgesi(s, s)), "Sınıf seçin"), AlanGenisligi.Ucte));
 
         var masraf = Ui.Form((Sayi("nakliye", "Nakliye", 2, "₺"), AlanGenisligi.Ceyrek), (Sayi("hamaliye", "Hamaliye", 2, "₺"), AlanGenisligi.Ceyrek),
-            (Secim("masraf_kimde", "Masraf kimde", Secenekler(app, "masraf_kimde", ("firma", "Firma"), ("uretici", "Üretici")), null, "firma"), AlanGenisligi.Ceyrek),
+            (Secim("masraf_kimde", "Masraf kimde", Secenekler(app, "masraf_kimde"), null, "firma"), AlanGenisligi.Ceyrek),
             (Onay("borsa_tescil", "Borsada tescil edilecek"), AlanGenisligi.Ceyrek), (Metin("borsa_tescil_no", "Borsa tescil no"), AlanGenisligi.Ucte), (Metin("not", "Not"), AlanGenisligi.Tam));
 
         var bosVar = Sg.Sayi(Al(b, "dara_kg")) is > 0;
