@@ -316,11 +316,11 @@ public sealed class SergiProSektoru : ArayuzSektoru
         // İhracat ayırma/birleştirme (izleme).
         var ihracatParti = app.Listele("parti", new Kosul { ["tur"] = "ihracat" }, "id DESC", 1).FirstOrDefault();
         if (ihracatParti != null)
-            yield return new("sayfa-ihracat-izleme", "s:ihracat", new { mod = "izle", parti = ihracatParti.Id });
+            yield return new("sayfa-ihracat-izleme", "s:ihracat", new { sekme = "izle", parti = ihracatParti.Id });
         // İhracat birleştirme: kalibreli ürün.
         var kalibreli = app.Listele("urun", new Kosul { ["kod"] = "KK-M" }, null, 1).FirstOrDefault();
         if (kalibreli != null)
-            yield return new("sayfa-ihracat-kalibreli", "s:ihracat", new { mod = "birlestir", ambalaj = "ab", urun = kalibreli.Id });
+            yield return new("sayfa-ihracat-kalibreli", "s:ihracat", new { sekme = "birlestir", pazar = "ab", urun = kalibreli.Id });
         // Rapor: en hareketli cari ekstresi + ihracat parti izlenebilirlik.
         var cari = app.Db.DegerTam("SELECT `cari_id` FROM `cari_hareket` GROUP BY `cari_id` ORDER BY COUNT(*) DESC LIMIT 1");
         if (cari != 0)

@@ -138,7 +138,7 @@ public static class IhracatSayfasi
         kalemler.Add(new CY.Veri.Kayit { ["yon"] = "cikti", ["urun_id"] = ilk.Tam("urun_id"), ["sinif_kodu"] = ilk["sinif_kodu"],
             ["kg"] = partiler.Sum(p => p.Ondalik("kalan_kg")) });
         long emir = 0;
-        app.Db.Islem(() => emir = app.Kaydet("isleme_emri", new CY.Veri.Kayit
+        app.Db.Islem(() => emir = Sg.IcKaydet(app, "isleme_emri", new CY.Veri.Kayit
         {
             ["tarih"] = CY.Veri.Tr.Bugun(), ["islem_turu"] = "birlestirme", ["hedef_pazar"] = pazar,
             ["durum"] = "tamamlandi", ["dagitim_yontemi"] = "kg",

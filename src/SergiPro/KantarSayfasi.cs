@@ -112,6 +112,7 @@ public static class KantarSayfasi
                 default: Ekle(kod, Sg.KodAdi(app, kod), kod == "so2" ? "mg/kg" : "%"); break;
             }
         }
+        if (urun.Metin("form") == "gun_kurusu") Ekle("so2", Sg.KodAdi(app, "so2"), "mg/kg");   // Sg.Ekspertiz'in kükürtsüz eşiği
         switch (urun.Metin("ekspertiz_sablonu"))
         {
             case "fistik_randiman": Numune(); Ekle("ic_gram", "İç", "g"); break;   // randıman (iç oranı) fiyatı
@@ -129,7 +130,6 @@ public static class KantarSayfasi
     public static object Ciz(Uygulama app, SayfaBaglami b)
     {
         var p = b.Parametreler;
-        if (Tam(b, "fis") == 0 && b.Varlik == "alim_fisi" && b.Id is long acilan) p["fis"] = acilan.ToString(Sg.Inv);
         var fis = Tam(b, "fis") is var fid and > 0 ? app.Bul("alim_fisi", fid) : null;
         if (fis != null && Al(b, "yuklu") != fis.Id.ToString(Sg.Inv)) FisYukle(app, fis, p);
         var sayfa = Ui.Dikey(16, Ui.Kart(UstSatir(app, b, fis)));

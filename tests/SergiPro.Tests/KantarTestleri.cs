@@ -42,4 +42,16 @@ public class KantarTestleri
         Assert.Equal([733m, 1588m, 2015m, 1161m, 428m, 183m], kalemler.Select(k => k.Ondalik("odenecek_kg")));
         Assert.Equal([1L, 1L, 0L, 0L, 0L, 0L], kalemler.Select(k => k.Tam("emanet")));
     }
+
+    [Fact]
+    public void Gun_kurusunda_sayfanin_so2_girdisi_kukurtsuz_esigi_uyarisini_verir()
+    {
+        using var app = TestVeritabani.Yeni();
+        var urun = app.Db.DegerTam("SELECT `id` FROM `urun` WHERE `kod` = 'KK-G'");
+        var b = new SayfaBaglami(new { urun, brut_kg = "10000", dara_kg = "8000", ambalaj = "dokme", sinif = "Standart", so2 = "40" });
+
+        var (fis, kalemler) = Sg.AlimHazirla(app, KantarSayfasi.Girdi(app, b));
+
+        Assert.Contains(Sg.AlimDegerle(app, fis, kalemler).Uyarilar, u => u.Contains("SO₂ 40 mg/kg") && u.Contains("kükürtsüz değil"));
+    }
 }

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace SergiPro.Tests;
 
-/// <summary>Tesis takibi, satış sözleşmesi, depo ve ekran senaryoları, örnek veritabanında.</summary>
+/// <summary>Tesis takibi, satış sözleşmesi, depo, ihracat birleştirmesi ve ekran senaryoları.</summary>
 public class KuralTestleri
 {
     [Fact]
@@ -86,5 +86,29 @@ public class KuralTestleri
                 _ => false,
             }, s.Ad + " → " + s.Hedef);
         }
+    }
+
+    [Fact]
+    public void Ihracat_birlestirmesi_satis_ihracat_kullanicisiyla_analizli_partileri_tek_partide_toplar()
+    {
+        using var app = TestVeritabani.Yeni();
+        var urun = app.Db.DegerTam("SELECT `id` FROM `urun` WHERE `kod` = 'KK-S'");
+        var partiler = new[] { 1200m, 800m }.Select(kg =>
+        {
+            var p = app.Kaydet("parti", new Kayit
+            {
+                ["tur"] = "ham", ["kaynak"] = "devir", ["urun_id"] = urun, ["sinif_kodu"] = "2", ["depo_id"] = app.Db.DegerTam("SELECT `id` FROM `depo` WHERE `kod` = 'MRK'"),
+                ["giris_tarihi"] = Tr.Bugun(), ["giris_kg"] = kg, ["birim_maliyet"] = 150m, ["maliyet_durumu"] = "kesin",
+            });
+            app.Kaydet("analiz", new Kayit { ["parti_id"] = p, ["hedef_pazar"] = "ab", ["numune_tarihi"] = Tr.Bugun(), ["afla_b1"] = 1m, ["afla_toplam"] = 2m, ["ota"] = 1m });
+            return app.Bul("parti", p)!;
+        }).ToList();
+        app.Kimlik.OturumAc(app.KullaniciOlustur("Deniz Ak", "ihracat@test.local", "Demo1234", "satis_ihracat"));
+
+        var yeni = app.Bul("parti", IhracatSayfasi.BirlestirmeYap(app, partiler, "ab"))!;
+
+        Assert.Equal("ihracat", yeni.Metin("tur"));
+        Assert.Equal(2000m, yeni.Ondalik("kalan_kg"));
+        Assert.All(partiler, p => Assert.Equal(0m, app.Bul("parti", p.Id)!.Ondalik("kalan_kg")));
     }
 }
