@@ -9,12 +9,12 @@ using Microsoft.Data.Sqlite;
 
 namespace CY.Arayuz;
 
-/// <summary>İlk açılış (veritabanı dosyası yokken): firma ve yönetici bilgileriyle ya da örnek verilerle kurulum.</summary>
+/// <summary>İlk açılış (veritabanı dosyası yokken): firma (ad, vergi no, adres) ve yönetici bilgileriyle ya da örnek verilerle kurulum.</summary>
 internal sealed class KurulumPenceresi : Window
 {
     readonly ArayuzSektoru sektor;
     readonly string yol;
-    readonly TextBox firma, ad, eposta;
+    readonly TextBox firma, vergiNo, adres, ad, eposta;
     readonly PasswordBox parola = new() { Padding = new Thickness(4) };
     readonly TextBlock hata = new() { Foreground = Brushes.Firebrick, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
     Uygulama? sonuc;
@@ -31,11 +31,13 @@ internal sealed class KurulumPenceresi : Window
         this.sektor = sektor;
         this.yol = yol;
         Title = sektor.Marka.Ad + " — İlk kurulum";
-        Width = 920; Height = 600;
+        Width = 920; Height = 720;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         ResizeMode = ResizeMode.CanMinimize;
 
         (var firmaKutu, firma) = Parca.OrnekliKutu(sektor.FirmaOrnegi);
+        vergiNo = new TextBox { Padding = new Thickness(4) };
+        adres = new TextBox { Padding = new Thickness(4) };
         ad = new TextBox { Padding = new Thickness(4) };
         eposta = new TextBox { Padding = new Thickness(4) };
         var basla = new Button { Content = "Başla", IsDefault = true, Padding = new Thickness(18, 6, 18, 6), Margin = new Thickness(0, 0, 10, 0) };
@@ -48,6 +50,8 @@ internal sealed class KurulumPenceresi : Window
         form.Children.Add(Parca.Yazi("Firmanızın veritabanı bu bilgisayarda oluşturulacak.", 12, soluk: true));
         form.Children.Add(new Border { Height = 14 });
         form.Children.Add(Parca.Etiketli(sektor.FirmaEtiketi, firmaKutu));
+        form.Children.Add(Parca.Etiketli("Vergi no", vergiNo));
+        form.Children.Add(Parca.Etiketli("Adres", adres));
         form.Children.Add(Parca.Yazi("Yönetici", 14, true));
         form.Children.Add(Parca.Etiketli("Ad soyad", ad));
         form.Children.Add(Parca.Etiketli("E-posta", eposta));
@@ -83,7 +87,12 @@ internal sealed class KurulumPenceresi : Window
                 app.DemoYukle();
                 app.Kimlik.OturumAc(kullanici);
             }
-            else app.AyarYaz("firma_adi", firmaAdi);
+            else
+            {
+                app.AyarYaz("firma_adi", firmaAdi);
+                app.AyarYaz("firma_vergi_no", vergiNo.Text.Trim());
+                app.AyarYaz("firma_adres", adres.Text.Trim());
+            }
             sonuc = app;
             DialogResult = true;
         }
