@@ -178,7 +178,7 @@ namespace SergiPro
             ], satirlar, toplam, bos: "Stokta parti yok.");
             var disa = Ui.Buton("Excel'e aktar", "hayalet", "excel", () => DisaAktar.Tablo(app, "stok-degerleme-" + Tr.Bugun(), "Stok değerleme",
                 ["Ürün", "Sınıf", "Depo", "Parti", "Kalan kg", "Ort. maliyet", "Tahmini", "Güncel fiyat", "Değer"],
-                liste.Select(x => (IReadOnlyList<object>)new object[] { x.Urun.Metin("ad"), x.Sinif, app.GorunumAdi("depo", x.DepoId), x.PartiSayisi, x.Kg, Sg.Yuvarla(x.OrtMaliyet), x.Tahmini ? "Evet" : "Hayır", x.Fiyat, x.Deger == null ? null : Sg.Yuvarla(x.Deger.Value) })));
+                liste.Select(x => (IReadOnlyList<object>)new object[] { x.Urun.Metin("ad"), x.Sinif, app.GorunumAdi("depo", x.DepoId), x.PartiSayisi, x.Kg, maliyetGorur ? Sg.Yuvarla(x.OrtMaliyet) : null, x.Tahmini ? "Evet" : "Hayır", x.Fiyat, !maliyetGorur || x.Deger == null ? null : Sg.Yuvarla(x.Deger.Value) })));
             return Ui.Dikey(16, Ui.Kart(Ui.GenisTablo(tablo, 1100), "Ürün, sınıf ve depo bazında stok değeri", disa),
                 Ui.Ipucu("Ortalama maliyet: Σ(kalan × parti birim maliyeti) / Σ kalan. Tahmini: fiyatlanmamış emanet içeren partiler (fiyatlama onaylanınca maliyet kendiliğinden düzelir). Güncel fiyat: geçerli listedeki satış referans fiyatı, yoksa baz fiyat."));
         }

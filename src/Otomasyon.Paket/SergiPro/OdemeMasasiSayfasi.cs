@@ -67,7 +67,7 @@ public static class OdemeMasasiSayfasi
                 new[] { "Alıcı", "TCKN / VKN", "IBAN", "Tutar", "Açıklama" },
                 bakiyeler.Select(r => app.Bul("cari", r.Tam("cari_id"))).Where(c => c is not null && c.Metin("iban").Length > 0)
                 .Select(c => (System.Collections.Generic.IReadOnlyList<object?>)new object?[] {
-                    c!.Metin("unvan"), c.Metin("tckn_vkn"), c.Metin("iban"), Sg.Bakiye(app, c.Id),
+                    c!.Metin("unvan"), c.Metin("tckn_vkn"), app.KvkkMetin("cari", "iban", c.Metin("iban")), Sg.Bakiye(app, c.Id),
                     "Ürün bedeli " + Tr.TarihBicim(Tr.Bugun()) })));
         kok.Children.Add(Ui.Kart(Ui.GenisTablo(tablo, 1000), "Ödenecek üretici bakiyeleri", excelBtn,
             "Ödeme tutarı bakiyeyi aşarsa fark avans sayılır ve avans limitine tabidir."));
