@@ -96,7 +96,7 @@ public static class DigerBelgeler
                 "Fiyatlanmamış emanet: " + Sg.Kg(Sg.EmanetKg(app, c.Id), 0),
                 "Hareket: " + satirlar.Count,
             }));
-        BelgeServisi.TabloYaz(b,
+        b.Tablo(
             ["Tarih", "Belge", "Açıklama", "Borç", "Alacak", "Bakiye"],
             satirlar.Select(x => new[]
             {
@@ -107,7 +107,7 @@ public static class DigerBelgeler
                 CY.Veri.Tr.ParaBicim(x.Bakiye, "₺"),
             }),
             new[] { 3, 4, 5 },
-            toplamlar: ["Toplam", "", "",
+            altToplam: ["Toplam", "", "",
                 CY.Veri.Tr.ParaBicim(satirlar.Sum(x => x.Borc), "₺"),
                 CY.Veri.Tr.ParaBicim(satirlar.Sum(x => x.Alacak), "₺"),
                 CY.Veri.Tr.ParaBicim(bakiye, "₺")]);
@@ -321,7 +321,7 @@ public static class DigerBelgeler
         b.Tablo(
             ["#", "Parti", "Ürün", "Ambalaj", "Kg", "Birim (" + kur + "/kg)", "Tutar (" + kur + ")"],
             sats, new[] { 0, 3, 4, 5, 6 },
-            toplamlar: ["", "", "Toplam", "", CY.Veri.Tr.SayiBicim(s["toplam_kg"], 0), "", CY.Veri.Tr.SayiBicim(toplam, 2)]);
+            altToplam: ["", "", "Toplam", "", CY.Veri.Tr.SayiBicim(s["toplam_kg"], 0), "", CY.Veri.Tr.SayiBicim(toplam, 2)]);
         b.Toplamlar(new[]
         {
             ("Toplam (" + kur + ")", CY.Veri.Tr.SayiBicim(toplam, 2) + " " + kur),
@@ -338,7 +338,7 @@ public static class DigerBelgeler
         b.Tablo(
             ["#", "Parti", "Ürün", "Ambalaj", "Net kg"],
             sats, new[] { 0, 3, 4 },
-            toplamlar: ["", "", "Toplam", app.Kalemler("sevkiyat", s.Id).Sum(k => k.Tam("ambalaj_adedi")).ToString(Sg.Inv), CY.Veri.Tr.SayiBicim(s["toplam_kg"], 0)]);
+            altToplam: ["", "", "Toplam", app.Kalemler("sevkiyat", s.Id).Sum(k => k.Tam("ambalaj_adedi")).ToString(Sg.Inv), CY.Veri.Tr.SayiBicim(s["toplam_kg"], 0)]);
         b.Paragraf("Partilerin analiz sonuçları ve izlenebilirlik bilgisi parti numaralarıyla izlenir.", default, true);
         b.Imzalar("Yükleyen", "Teslim alan");
     }

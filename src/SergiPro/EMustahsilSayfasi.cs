@@ -57,7 +57,7 @@ public static class EMustahsilSayfasi
                 Tr.TarihBicim(m["tarih"]), Ui.IkiSatir(cari?.Metin("unvan") ?? "—", cari?.Metin("tckn_vkn")),
                 Tr.SayiBicim(m["toplam_kg"], 0), Tr.ParaBicim(m["brut_tutar"]), Tr.ParaBicim(m["stopaj"]),
                 Tr.ParaBicim(m["net_tutar"]), geciken ? Ui.Rozet(Tr.TarihBicim(m["aktarim_son_tarih"]), "kirmizi", false) : Tr.TarihBicim(m["aktarim_son_tarih"]) };
-        }).ToList(), bosMesaji: "Aktarılacak makbuz verisi yok.");
+        }).ToList(), bos: "Aktarılacak makbuz verisi yok.");
         var aktarimDugmeleri = Ui.Yatay(8,
             Ui.Buton("Excel'e aktar", "ikincil", "excel", () => ExcelAktar(app, secilenler())),
             Ui.Buton("XML dosyası", "ikincil", "indir", () => XmlAktar(app, secilenler())),
@@ -98,12 +98,12 @@ public static class EMustahsilSayfasi
                     }
                 })) : null };
         }).ToList();
-        kok.Children.Add(Ui.Kart(Ui.GenisTablo(Ui.Tablo(new[] { new TabloSutunu("Makbuz"), new TabloSutunu("Tarih"), new TabloSutunu("Üretici", false, "2*", 170), new TabloSutunu("Net", true), new TabloSutunu("Aktarım"), new TabloSutunu("GİB makbuz no") }, geri, bosMesaji: "GİB numarası bekleyen makbuz yok."), 950),
+        kok.Children.Add(Ui.Kart(Ui.GenisTablo(Ui.Tablo(new[] { new TabloSutunu("Makbuz"), new TabloSutunu("Tarih"), new TabloSutunu("Üretici", false, "2*", 170), new TabloSutunu("Net", true), new TabloSutunu("Aktarım"), new TabloSutunu("GİB makbuz no") }, geri, bos: "GİB numarası bekleyen makbuz yok."), 950),
             "GİB makbuz numarasının geri işlenmesi"));
 
         // Stopaj icmali.
         var icmal = Icmal(app, bas, bit);
-        var icmalTablo = Ui.Tablo(new[] { new TabloSutunu("Stopaj oranı"), new TabloSutunu("Makbuz", true), new TabloSutunu("Brüt bedel", true, "*"), new TabloSutunu("Stopaj", true, "*"), new TabloSutunu("SGK", true, "*"), new TabloSutunu("Borsa", true, "*"), new TabloSutunu("Net", true, "*") }, icmal.Select(r => new object[] { "%" + Tr.SayiBicim(r.Oran, 2), r.Adet.ToString(Sg.Inv), Tr.ParaBicim(r.Brut), Tr.ParaBicim(r.Stopaj), Tr.ParaBicim(r.Sgk), Tr.ParaBicim(r.Borsa), Tr.ParaBicim(r.Net) }).ToList(), new object[] { "Toplam", icmal.Sum(r => r.Adet).ToString(Sg.Inv), Tr.ParaBicim(icmal.Sum(r => r.Brut)), Tr.ParaBicim(icmal.Sum(r => r.Stopaj)), Tr.ParaBicim(icmal.Sum(r => r.Sgk)), Tr.ParaBicim(icmal.Sum(r => r.Borsa)), Tr.ParaBicim(icmal.Sum(r => r.Net)) }, bosMesaji: "Dönemde makbuz yok.");
+        var icmalTablo = Ui.Tablo(new[] { new TabloSutunu("Stopaj oranı"), new TabloSutunu("Makbuz", true), new TabloSutunu("Brüt bedel", true, "*"), new TabloSutunu("Stopaj", true, "*"), new TabloSutunu("SGK", true, "*"), new TabloSutunu("Borsa", true, "*"), new TabloSutunu("Net", true, "*") }, icmal.Select(r => new object[] { "%" + Tr.SayiBicim(r.Oran, 2), r.Adet.ToString(Sg.Inv), Tr.ParaBicim(r.Brut), Tr.ParaBicim(r.Stopaj), Tr.ParaBicim(r.Sgk), Tr.ParaBicim(r.Borsa), Tr.ParaBicim(r.Net) }).ToList(), new object[] { "Toplam", icmal.Sum(r => r.Adet).ToString(Sg.Inv), Tr.ParaBicim(icmal.Sum(r => r.Brut)), Tr.ParaBicim(icmal.Sum(r => r.Stopaj)), Tr.ParaBicim(icmal.Sum(r => r.Sgk)), Tr.ParaBicim(icmal.Sum(r => r.Borsa)), Tr.ParaBicim(icmal.Sum(r => r.Net)) }, bos: "Dönemde makbuz yok.");
         kok.Children.Add(Ui.Kart(icmalTablo, "Stopaj icmali " + Tr.TarihBicim(bas) + " – " + Tr.TarihBicim(bit),
             Ui.Yatay(6, Ui.Buton("PDF", "hayalet", "pdf", () => IcmalPdf(app, bas, bit)), Ui.Buton("Excel", "hayalet", "excel", () => DisaAktar.Tablo(app, "stopaj-icmali-" + bas + "-" + bit, "Stopaj icmali",
                 new[] { "Stopaj oranı", "Makbuz", "Brüt", "Stopaj", "SGK", "Borsa", "Net" }, icmal.Select(r => (IReadOnlyList<object>)new object[] { r.Oran, r.Adet, r.Brut, r.Stopaj, r.Sgk, r.Borsa, r.Net })))),
@@ -177,12 +177,12 @@ public static class EMustahsilSayfasi
         var icmal = Icmal(app, bas, bit);
         var b = BelgeServisi.Yazici(app, "Stopaj İcmali", Tr.TarihBicim(bas) + " – " + Tr.TarihBicim(bit), null, DateTime.Today);
         b.TanimTablosu(new[] { ("Dönem", Tr.TarihBicim(bas) + " – " + Tr.TarihBicim(bit)), ("Makbuz sayısı", icmal.Sum(r => r.Adet).ToString(Sg.Inv)) }, 2);
-        BelgeServisi.TabloYaz(b, new[] { "Stopaj oranı", "Makbuz", "Brüt bedel", "Stopaj", "SGK", "Borsa", "Net" }, icmal.Select(r => (IReadOnlyList<string>)new[] { "%" + Tr.SayiBicim(r.Oran, 2), r.Adet.ToString(Sg.Inv), Tr.ParaBicim(r.Brut), Tr.ParaBicim(r.Stopaj), Tr.ParaBicim(r.Sgk), Tr.ParaBicim(r.Borsa), Tr.ParaBicim(r.Net) }),
+        b.Tablo(new[] { "Stopaj oranı", "Makbuz", "Brüt bedel", "Stopaj", "SGK", "Borsa", "Net" }, icmal.Select(r => (IReadOnlyList<string>)new[] { "%" + Tr.SayiBicim(r.Oran, 2), r.Adet.ToString(Sg.Inv), Tr.ParaBicim(r.Brut), Tr.ParaBicim(r.Stopaj), Tr.ParaBicim(r.Sgk), Tr.ParaBicim(r.Borsa), Tr.ParaBicim(r.Net) }),
             new[] { 1, 2, 3, 4, 5, 6 },
             new[] { "Toplam", icmal.Sum(r => r.Adet).ToString(Sg.Inv), Tr.ParaBicim(icmal.Sum(r => r.Brut)), Tr.ParaBicim(icmal.Sum(r => r.Stopaj)), Tr.ParaBicim(icmal.Sum(r => r.Sgk)), Tr.ParaBicim(icmal.Sum(r => r.Borsa)), Tr.ParaBicim(icmal.Sum(r => r.Net)) });
         b.Bolum("Makbuz dökümü");
         var detay = app.Listele("makbuz", new() { ["durum !="] = "iptal", ["tarih >="] = bas, ["tarih <="] = bit }, "tarih ASC, id ASC");
-        BelgeServisi.TabloYaz(b, new[] { "Makbuz", "Tarih", "Üretici", "TCKN", "Brüt", "Stopaj", "SGK", "Borsa", "Net", "GİB no" },
+        b.Tablo(new[] { "Makbuz", "Tarih", "Üretici", "TCKN", "Brüt", "Stopaj", "SGK", "Borsa", "Net", "GİB no" },
             detay.Select(m => (IReadOnlyList<string>)new[] { m.Metin("makbuz_no"), Tr.TarihBicim(m["tarih"]), app.GorunumAdi("cari", m.Tam("cari_id")), app.Bul("cari", m.Tam("cari_id"))?.Metin("tckn_vkn"), Tr.ParaBicim(m["brut_tutar"]), Tr.ParaBicim(m["stopaj"]), Tr.ParaBicim(m["sgk_kesinti"]), Tr.ParaBicim(m["borsa_kesinti"]), Tr.ParaBicim(m["net_tutar"]), m.Metin("emustahsil_no") }),
             new[] { 4, 5, 6, 7, 8 });
         b.Not("Oranlar program ayarlarındandır; beyan öncesinde mali müşavirinizle teyit edin.");

@@ -63,7 +63,7 @@ public static class FiyatlamaMasasiSayfasi
 			b.Parametreler["urun"] = urunSec.SeciliDeger; b.Parametreler["kg"] = Cevir.Metin(kg.Deger);
 			b.Parametreler["kaynak"] = kaynak.SeciliDeger; b.Parametreler["fark"] = Cevir.Metin(fark.Deger); b.Parametreler["borsa"] = borsa.Deger ? "1" : "0";
 		}
-		var form = Dikey(12, Form((urunSec, 4), (kg, 4), (kaynak, 4), (fark, 4), (borsa, 4), (hesapla, 4)));
+		var form = Dikey(12, Form((urunSec, AlanGenisligi.Ucte), (kg, AlanGenisligi.Ucte), (kaynak, AlanGenisligi.Ucte), (fark, AlanGenisligi.Ucte), (borsa, AlanGenisligi.Ucte), (hesapla, AlanGenisligi.Ucte)));
 		var hes = Sg.FiyatlamaHesapla(app, cariId, urunId, kg.Deger ?? 0, tarih, kaynak.SeciliDeger ?? "gunun_listesi", fark.Deger ?? 0);
 		foreach (var h in hes.Hatalar) form.Children.Add(Uyari(h));
 		if (hes.Kalemler.Count > 0)

@@ -121,7 +121,7 @@ public static class IhracatSayfasi
                 b.Yenile();
             }
         });
-        var yetkili = app.Kimlik.Izin("isleme_emri", "yaz") && (Sg.Yetkili(app) || app.Kimlik.RolIzinli(new[] { "muhasebe", "satis_ihracat", "depo_isleme" }));
+        var yetkili = app.Kimlik.Izin("isleme_emri", "yaz") && (Sg.Yetkili(app) || app.Kimlik.RolIzinli("muhasebe", "satis_ihracat", "depo_isleme"));
         kap.Children.Add(CY.Arayuz.Ui.Kart(CY.Arayuz.Ui.Dikey(12,
             CY.Arayuz.Ui.GenisTablo(tablo, 1050),
             yetkili ? CY.Arayuz.Ui.Yatay(8, birlestir) : CY.Arayuz.Ui.Ipucu("Birleştirme yetkiniz yok.")),

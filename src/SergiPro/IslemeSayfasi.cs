@@ -103,7 +103,7 @@ public static class IslemeSayfasi
         if (taslak && yaz)
         {
             eylemler.Children.Add(Ui.Buton("Emri düzenle", "ikincil", "duzenle", () => { if (Gezgin.Duzenle("isleme_emri", eid)) b.Yenile(); }));
-            bool yet = Sg.Yetkili(app) || app.Kimlik.RolIzinli(new[] { "muhasebe" });
+            bool yet = Sg.Yetkili(app) || app.Kimlik.RolIzinli("muhasebe");
             if (yet) eylemler.Children.Add(Ui.Buton("Tamamla (stok düş, partileri aç)", "basari", "tik", () =>
             {
                 if (!Ileti.Sor($"Girdi partilerinden {Sg.Kg(h.GirdiKg)} düşülecek ve çıktı partileri açılacak. Devam edilsin mi?", "İşleme emrini tamamla", "Tamamla", "Vazgeç")) return;

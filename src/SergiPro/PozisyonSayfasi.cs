@@ -60,10 +60,10 @@ public static class PozisyonSayfasi {
                 u.Tahmini ? Ui.Rozet("Tahmini", "turuncu", true) as object : null};
         }).ToList();
         govde.Children.Add(Ui.Kart(Ui.GenisTablo(Ui.Tablo(new[] {
-            new TabloSutunu("Ürün", false, "2*", 180), new TabloSutunu("Stok kg") {HizalaSag = true}, new TabloSutunu("Emanet kg") {HizalaSag = true}, new TabloSutunu("Açık satış kg") {HizalaSag = true},
-            new TabloSutunu("Gerçek ort. maliyet") {HizalaSag = true}, new TabloSutunu("Değerlenmiş ort.") {HizalaSag = true},
-            new TabloSutunu("Günün baz fiyatı") {HizalaSag = true}, new TabloSutunu("Satış ref.") {HizalaSag = true},
-            new TabloSutunu("Potansiyel K/Z") {HizalaSag = true}, new TabloSutunu("")}, urunSatir, bos: "Stok yok."), 1100),
+            new TabloSutunu("Ürün", false, "2*", 180), new TabloSutunu("Stok kg", true), new TabloSutunu("Emanet kg", true), new TabloSutunu("Açık satış kg", true),
+            new TabloSutunu("Gerçek ort. maliyet", true), new TabloSutunu("Değerlenmiş ort.", true),
+            new TabloSutunu("Günün baz fiyatı", true), new TabloSutunu("Satış ref.", true),
+            new TabloSutunu("Potansiyel K/Z", true), new TabloSutunu("")}, urunSatir, bos: "Stok yok."), 1100),
             "Ürün bazında maliyet ve fiyat", null, "Ürüne tıklayınca partileri açılır."));
 
         // Fiyat senaryosu: girilen yüzde fiyat değişiminin emanet borç yüküne ve net pozisyonun kar/zararına etkisi.
@@ -91,7 +91,7 @@ public static class PozisyonSayfasi {
     }
 
     /// <summary>Yönetici ya da muhasebe rolüne günlük pozisyon kapanışını kaydeden düğme; diğer kullanıcılara null.</summary>
-    static System.Windows.UIElement? MaliyetKapanisDugmesi(Uygulama app, SayfaBaglami b) => app.Kimlik.Yonetici || app.Kimlik.RolIzinli(new[] {"muhasebe"}) ? Ui.Buton("Günlük kapanışı kaydet", "ikincil", "kaydet",
+    static System.Windows.UIElement? MaliyetKapanisDugmesi(Uygulama app, SayfaBaglami b) => app.Kimlik.Yonetici || app.Kimlik.RolIzinli("muhasebe") ? Ui.Buton("Günlük kapanışı kaydet", "ikincil", "kaydet",
         () => {
             if (KayitIslemleri.Dene(app, () => { app.Bildir("basari", "Pozisyon kapanışı kaydedildi (" + Sg.KapanisKaydet(app) + " ürün grubu)."); })) {
                 KayitIslemleri.Duyur("pozisyon_kapanis", 0);

@@ -20,7 +20,7 @@ public static partial class Sg
             throw new Hata("Alım fişinden doğan parti silinemez; gerekiyorsa alım fişini iptal edin.");
         }
 
-        if (!p["isleme_emri_id"].Bos())
+        if (!Cevir.Bos(p["isleme_emri_id"]))
         {
             throw new Hata("İşleme emrinden doğan parti silinemez; gerekiyorsa işleme emrini iptal edin.");
         }
@@ -99,7 +99,7 @@ public static partial class Sg
             };
         }
 
-        if (p["analiz_gecerlilik"].NullVeyaBos() || string.CompareOrdinal(Ilk10(p.Metin("analiz_gecerlilik")), Tr.Bugun()) < 0)
+        if (Cevir.NullVeyaBos(p["analiz_gecerlilik"]) || string.CompareOrdinal(Ilk10(p.Metin("analiz_gecerlilik")), Tr.Bugun()) < 0)
         {
             return "analiz geçerlilik süresi dolmuş (" + TarihMetni(p.MetinVeyaNull("analiz_gecerlilik")) + ")";
         }
@@ -119,7 +119,7 @@ public static partial class Sg
     /// <summary>Stok hareketini kaydetmeden önce doğrular (transfer, açıklama, eksiye düşen düzeltme engeli).</summary>
     public static Kayit StokHareketOnce(Kayit h, Kayit? eski, Uygulama app)
     {
-        var p = h["parti_id"].Bos() ? null : app.Bul("parti", h.Tam("parti_id"));
+        var p = Cevir.Bos(h["parti_id"]) ? null : app.Bul("parti", h.Tam("parti_id"));
         if (p is null)
         {
             throw new Hata("Parti seçin.");
@@ -130,7 +130,7 @@ public static partial class Sg
 
         if (tur == "transfer")
         {
-            if (h["hedef_depo_id"].Bos())
+            if (Cevir.Bos(h["hedef_depo_id"]))
             {
                 throw new Hata("Transfer için hedef depoyu seçin.");
             }
@@ -181,7 +181,7 @@ public static partial class Sg
     public static void StokHareketSonra(Uygulama app, Kayit h, Kayit? eski)
     {
         var pid = h.Tam("parti_id");
-        if (h.Metin("tur") == "transfer" && !h["hedef_depo_id"].Bos())
+        if (h.Metin("tur") == "transfer" && !Cevir.Bos(h["hedef_depo_id"]))
         {
             app.Db.Guncelle("parti", new Kayit { ["depo_id"] = h.Tam("hedef_depo_id") }, pid);
         }
@@ -190,7 +190,7 @@ public static partial class Sg
 
         if (eski is not null && eski.Tam("parti_id") != pid)
         {
-            if (eski.Metin("tur") == "transfer" && !eski["kaynak_depo_id"].Bos())
+            if (eski.Metin("tur") == "transfer" && !Cevir.Bos(eski["kaynak_depo_id"]))
             {
                 app.Db.Guncelle("parti", new Kayit { ["depo_id"] = eski.Tam("kaynak_depo_id") }, eski.Tam("parti_id"));
             }
@@ -202,7 +202,7 @@ public static partial class Sg
     public static void StokHareketSilSonra(Uygulama app, Kayit h)
     {
         var pid = h.Tam("parti_id");
-        if (h.Metin("tur") == "transfer" && !h["kaynak_depo_id"].Bos()
+        if (h.Metin("tur") == "transfer" && !Cevir.Bos(h["kaynak_depo_id"])
             && app.Db.DegerTam("SELECT `depo_id` FROM `parti` WHERE `id` = ?", pid) == h.Tam("hedef_depo_id"))
         {
             app.Db.Guncelle("parti", new Kayit { ["depo_id"] = h.Tam("kaynak_depo_id") }, pid);
@@ -231,14 +231,14 @@ public static partial class Sg
     /// </summary>
     public static Kayit AnalizOnce(Kayit a, Kayit? eski, Uygulama app)
     {
-        var p = a["parti_id"].Bos() ? null : app.Bul("parti", a.Tam("parti_id"));
+        var p = Cevir.Bos(a["parti_id"]) ? null : app.Bul("parti", a.Tam("parti_id"));
         var olculen = 0;
         var asim = new List<string>();
         var ozet = new List<string>();
 
         foreach (var (alan, etiket) in AnalizParametreleri)
         {
-            if (a[alan].NullVeyaBos())
+            if (Cevir.NullVeyaBos(a[alan]))
             {
                 continue;
             }
@@ -273,18 +273,18 @@ public static partial class Sg
 
         a["sonuc"] = olculen == 0 ? "bekleniyor" : asim.Count > 0 ? "uygun_degil" : "uygun";
         a["limit_ozeti"] = ozet.Count > 0 ? string.Join("\n", ozet) : null;
-        if (a.Metin("sonuc") != "bekleniyor" && a["sonuc_tarihi"].NullVeyaBos())
+        if (a.Metin("sonuc") != "bekleniyor" && Cevir.NullVeyaBos(a["sonuc_tarihi"]))
         {
             a["sonuc_tarihi"] = Tr.Bugun();
         }
 
-        if (a.Metin("sonuc") == "uygun" && a["gecerlilik_tarihi"].NullVeyaBos())
+        if (a.Metin("sonuc") == "uygun" && Cevir.NullVeyaBos(a["gecerlilik_tarihi"]))
         {
-            var baz = a["sonuc_tarihi"].NullVeyaBos() ? a.MetinVeyaNull("numune_tarihi") ?? Tr.Bugun() : a.Metin("sonuc_tarihi");
+            var baz = Cevir.NullVeyaBos(a["sonuc_tarihi"]) ? a.MetinVeyaNull("numune_tarihi") ?? Tr.Bugun() : a.Metin("sonuc_tarihi");
             a["gecerlilik_tarihi"] = Tr.TarihEkle(baz, (int)AyarTam(app, "analiz_gecerlilik_gun", 90), "day");
         }
 
-        if (a.Metin("sonuc") == "bekleniyor" && a["beklenen_sonuc_tarihi"].NullVeyaBos() && !a["numune_tarihi"].NullVeyaBos())
+        if (a.Metin("sonuc") == "bekleniyor" && Cevir.NullVeyaBos(a["beklenen_sonuc_tarihi"]) && !Cevir.NullVeyaBos(a["numune_tarihi"]))
         {
             a["beklenen_sonuc_tarihi"] = Tr.TarihEkle(a.Metin("numune_tarihi"), 5, "day");
         }

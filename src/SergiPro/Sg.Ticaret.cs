@@ -230,7 +230,7 @@ public static partial class Sg
         var h = IslemeHesapla(app, e, kal);
         if (durum == "tamamlandi")
         {
-            if (!Ic(0) && !Yetkili(app) && !app.Kimlik.RolIzinli(new[] { "muhasebe" }))
+            if (!Ic(0) && !Yetkili(app) && !app.Kimlik.RolIzinli("muhasebe"))
                 throw new Hata("İşleme emrini tamamlama (stok düşümü ve maliyet dağıtımı) yönetici ya da muhasebe onayıyla yapılır; taslak olarak kaydedin.");
             if (h.Hatalar.Count > 0) throw new Hata(string.Join(" ", h.Hatalar.Distinct()));
             if (h.GirdiSayisi == 0 || h.CiktiSayisi == 0) throw new Hata("Tamamlamak için en az bir girdi partisi ve bir ana çıktı satırı girin.");

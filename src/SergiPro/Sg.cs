@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using CY.Veri;
-using static CY.Arayuz.CyYonetici;
 
 namespace SergiPro;
 
@@ -493,7 +492,7 @@ public static partial class Sg
     /// <summary>Maliyet/kâr sütunu görür mü? Oturum yoksa, yöneticiyse veya muhasebe ya da satış/ihracat rolündeyse.</summary>
     public static bool MaliyetGorur(Uygulama app)
     {
-        return app.Kimlik.Kullanici == null || app.Kimlik.Yonetici || app.Kimlik.RolIzinli(["muhasebe", "satis_ihracat"]);
+        return app.Kimlik.Kullanici == null || app.Kimlik.Yonetici || app.Kimlik.RolIzinli("muhasebe", "satis_ihracat");
     }
 
     /// <summary>Sektör ayarını ondalık okur; ayar yoksa varsayılan.</summary>

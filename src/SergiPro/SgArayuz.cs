@@ -37,7 +37,7 @@ public static class SgArayuz
     // Komut çubuğu.
     var dugmeler = new WrapPanel();
     void ir(UIElement b) { if (b is FrameworkElement f) f.Margin = new Thickness(0, 0, 8, 8); dugmeler.Children.Add(b); }
-    if (emanet > 0 && app.Kimlik.RolIzinli(new[] { "muhasebe" })) ir(Ui.Buton("Emanet fiyatla", "ana", "etiket", () => Gezgin.Sayfa("fiyatlama-masasi", new { cari = id })));
+    if (emanet > 0 && app.Kimlik.RolIzinli("muhasebe")) ir(Ui.Buton("Emanet fiyatla", "ana", "etiket", () => Gezgin.Sayfa("fiyatlama-masasi", new { cari = id })));
     if (para)
     {
       ir(Ui.Buton("Ekstre yazdır", "ikincil", "yazdir", () => Gezgin.Yazdir("cari", id, "ekstre")));
@@ -150,7 +150,7 @@ public static class SgArayuz
       ileriSatir.Add(new object?[] { Ui.Baglanti(s.Metin("sevk_no"), () => Gezgin.Ac("sevkiyat", sid)), Tr.TarihBicim(s["tarih"]), app.GorunumAdi("cari", s.Tam("musteri_id")), Ui.SecimRozeti(app, "sevkiyat", "durum", s["durum"]), Sayi(s["kg"]) });
     }
     icerik.Children.Add(Ui.UstBaslik("İleri izleme (bir sonraki halka)"));
-    icerik.Children.Add(Ui.Tablo(new[] { new TabloSutunu("Belge"), new TabloSutunu("Tarih"), "Müşteri / işlem", new TabloSutunu("Durum"), new TabloSutunu("Kg", sag: true) }, ileriSatir, bos: "Bu partiden işleme ya da sevkiyat yok."));
+    icerik.Children.Add(Ui.Tablo(new[] { new TabloSutunu("Belge"), new TabloSutunu("Tarih"), "Müşteri / işlem", new TabloSutunu("Durum"), new TabloSutunu("Kg", Sayi: true) }, ileriSatir, bos: "Bu partiden işleme ya da sevkiyat yok."));
     icerik.Children.Add(Ui.Yatay(8, Ui.Buton("Etiket", "ikincil", "etiket", () => Gezgin.Yazdir("parti", pid, "parti-etiketi")), Ui.Buton("İzlenebilirlik", "hayalet", "harita", () => Gezgin.Sayfa("ihracat", new { parti = pid }))));
     return Ui.Bolum("Parti özeti ve izlenebilirlik", icerik);
   }
@@ -177,7 +177,7 @@ public static class SgArayuz
         Ui.Istatistik("Tutar (₺)", Tr.ParaBicim(s.Ondalik("ara_toplam")), "para", "mavi", s.Metin("doviz") != "TRY" ? s.Metin("doviz") + " × " + Tr.SayiBicim(s.Ondalik("kur"), 4) : null),
         Ui.Istatistik("Brüt kâr", Tr.ParaBicim(s.Ondalik("brut_kar")), "artis", s.Ondalik("brut_kar") >= 0 ? "yesil" : "kirmizi", s.Ondalik("ara_toplam") > 0 ? "Marj %" + Tr.SayiBicim(s.Ondalik("brut_kar") / s.Ondalik("ara_toplam") * 100, 1) : null),
       }, 2, 10));
-    icerik.Children.Add(Ui.Tablo(new[] { new TabloSutunu("Parti"), new TabloSutunu("Kg", sag: true), new TabloSutunu("Alım"), "Üretici / köy", new TabloSutunu("Analiz") },
+    icerik.Children.Add(Ui.Tablo(new[] { new TabloSutunu("Parti"), new TabloSutunu("Kg", Sayi: true), new TabloSutunu("Alım"), "Üretici / köy", new TabloSutunu("Analiz") },
       geriRef, bos: "Kalem yok."));
     return Ui.Bolum("İzlenebilirlik: sevkiyat → parti → alım → üretici", icerik);
   }
@@ -202,7 +202,7 @@ public static class SgArayuz
         p != null ? app.GorunumAdi("urun", p.Tam("urun_id")) : app.GorunumAdi("urun", k.Tam("urun_id")) + (k.Metin("sinif_kodu").Length > 0 ? " · " + k.Metin("sinif_kodu") : ""),
         Sayi(k["kg"]), Sg.MaliyetGorur(app) ? Tr.ParaBicim(k["birim_maliyet"]) : "—" });
     }
-    icerik.Children.Add(Ui.Tablo(new[] { new TabloSutunu("Satır"), new TabloSutunu("Parti"), "Ürün", new TabloSutunu("Kg", sag: true), new TabloSutunu("₺/kg", sag: true) },
+    icerik.Children.Add(Ui.Tablo(new[] { new TabloSutunu("Satır"), new TabloSutunu("Parti"), "Ürün", new TabloSutunu("Kg", Sayi: true), new TabloSutunu("₺/kg", Sayi: true) },
       satirlar, bos: "Satır yok."));
     long id = e.Id;
     icerik.Children.Add(Ui.Yatay(8, Ui.Buton("Randıman ekranı", "ikincil", "fabrika", () => Gezgin.Sayfa("isleme", new { emir = id })),

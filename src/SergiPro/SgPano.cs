@@ -38,9 +38,9 @@ public static class SgPano
         kutu.Children.Add(Ui.Ipucu($"{liste.Metin("liste_no")} · {Tr.TarihBicim(liste["tarih"])}"));
         kutu.Children.Add(Ui.Tablo([
             "Ürün",
-            new TabloSutunu("Sınıf", Sigma: false),
-            new TabloSutunu("Baz (₺/kg)", Sigma: true),
-            new TabloSutunu("Değişim", Sigma: true),
+            new TabloSutunu("Sınıf"),
+            new TabloSutunu("Baz (₺/kg)", Sayi: true),
+            new TabloSutunu("Değişim", Sayi: true),
         ], satirlar));
         return kutu;
     }
@@ -83,10 +83,10 @@ public static class SgPano
         }
         return Ui.Tablo(
             kisa
-                ? ["Grup", new TabloSutunu("Fiziksel (kg)", Sigma: true), new TabloSutunu("Emanet (kg)", Sigma: true), new TabloSutunu("Kendi mal", Sigma: true), new TabloSutunu("Net", Sigma: true)]
-                : ["Ürün grubu", new TabloSutunu("Fiziksel stok (ham eşd. kg)", Sigma: true), new TabloSutunu("Emanet yükümlülüğü (kg)", Sigma: true),
-                    new TabloSutunu("Kendi mal (kg)", Sigma: true), new TabloSutunu("Açık satış (kg)", Sigma: true),
-                    new TabloSutunu("Net pozisyon (kg)", Sigma: true), new TabloSutunu("Emanetin güncel değeri", Sigma: true)],
+                ? ["Grup", new TabloSutunu("Fiziksel (kg)", Sayi: true), new TabloSutunu("Emanet (kg)", Sayi: true), new TabloSutunu("Kendi mal", Sayi: true), new TabloSutunu("Net", Sayi: true)]
+                : ["Ürün grubu", new TabloSutunu("Fiziksel stok (ham eşd. kg)", Sayi: true), new TabloSutunu("Emanet yükümlülüğü (kg)", Sayi: true),
+                    new TabloSutunu("Kendi mal (kg)", Sayi: true), new TabloSutunu("Açık satış (kg)", Sayi: true),
+                    new TabloSutunu("Net pozisyon (kg)", Sayi: true), new TabloSutunu("Emanetin güncel değeri", Sayi: true)],
             satirlar, bos: "Stok ya da emanet yok.", satirRengi: i => renkler[i], sigma: !kisa);
     }
 
@@ -111,8 +111,8 @@ public static class SgPano
                 para && net > 0 ? Tr.ParaBicim(r.Ondalik("tutar") / net) : "—",
             };
         }).ToList();
-        return Ui.Tablo(["Ürün", new TabloSutunu("Araç", Sigma: true), new TabloSutunu("Net kg", Sigma: true),
-            new TabloSutunu("Emanet kg", Sigma: true), new TabloSutunu("Fiyatlı tutar", Sigma: true), new TabloSutunu("Ort. ₺/kg", Sigma: true)], tablo);
+        return Ui.Tablo(["Ürün", new TabloSutunu("Araç", Sayi: true), new TabloSutunu("Net kg", Sayi: true),
+            new TabloSutunu("Emanet kg", Sayi: true), new TabloSutunu("Fiyatlı tutar", Sayi: true), new TabloSutunu("Ort. ₺/kg", Sayi: true)], tablo);
     }
 
     public static object EmanetMaliyet(Uygulama app)
@@ -133,7 +133,7 @@ public static class SgPano
                 "Güncel fiyat − ortalama maliyet"),
         ]);
         var tablo = Ui.Tablo(
-            ["Ürün grubu", new TabloSutunu("Ort. maliyet", Sigma: true), new TabloSutunu("Güncel fiyat", Sigma: true), new TabloSutunu("Fark", Sigma: true)],
+            ["Ürün grubu", new TabloSutunu("Ort. maliyet", Sayi: true), new TabloSutunu("Güncel fiyat", Sayi: true), new TabloSutunu("Fark", Sayi: true)],
             poz.Gruplar.Where(g => g.StokKg > 0).Select(g => new object[]
             {
                 GrupAdi(g.Grup), Tr.ParaBicim(g.OrtMaliyet), g.OrtFiyat > 0 ? Tr.ParaBicim(g.OrtFiyat) : "—",
@@ -223,7 +223,7 @@ public static class SgPano
             kutu.Children.Add(Ui.Ipucu("Bloke, uygunsuz ya da süresi dolmak üzere olan parti yok."));
             return kutu;
         }
-        kutu.Children.Add(Ui.Tablo([new TabloSutunu("Parti"), "Ürün", new TabloSutunu("Kalan kg", Sigma: true), new TabloSutunu("Durum"), "Geçerlilik / neden"],
+        kutu.Children.Add(Ui.Tablo([new TabloSutunu("Parti"), "Ürün", new TabloSutunu("Kalan kg", Sayi: true), new TabloSutunu("Durum"), "Geçerlilik / neden"],
             bekleyen.Select(p => new object[]
             {
                 Ui.Baglanti(p.Metin("parti_no"), () => Gezgin.Ac("parti", p.Id)),
@@ -282,7 +282,7 @@ public static class SgPano
                     kalanGun < 0 ? "kirmizi" : kalanGun <= 15 ? "turuncu" : "mavi", true),
             });
         }
-        return Ui.Tablo([new TabloSutunu("Belge"), new TabloSutunu("Tarih"), "Müşteri", new TabloSutunu("Miktar", Sigma: true), new TabloSutunu("Durum")],
+        return Ui.Tablo([new TabloSutunu("Belge"), new TabloSutunu("Tarih"), "Müşteri", new TabloSutunu("Miktar", Sayi: true), new TabloSutunu("Durum")],
             satirlar, bos: "Planlı sevkiyat ya da açık sözleşme yok.");
     }
 
@@ -303,7 +303,7 @@ public static class SgPano
             Cevir.NullVeyaBos(x["ran"]) ? "—" : "%" + Tr.SayiBicim(x.Ondalik("ran"), 1),
             x.Tam("red") > 0 ? Ui.Rozet("%" + Tr.SayiBicim(x.Ondalik("red") / x.Ondalik("n") * 100, 0), "kirmizi", false) : "%0",
         }).ToList();
-        return Ui.Tablo([new TabloSutunu("Gün"), new TabloSutunu("Fiş", Sigma: true), new TabloSutunu("Ort. nem", Sigma: true),
-            new TabloSutunu("Kalite düz.", Sigma: true), new TabloSutunu("Ort. randıman", Sigma: true), new TabloSutunu("Red oranı", Sigma: true)], satirlar);
+        return Ui.Tablo([new TabloSutunu("Gün"), new TabloSutunu("Fiş", Sayi: true), new TabloSutunu("Ort. nem", Sayi: true),
+            new TabloSutunu("Kalite düz.", Sayi: true), new TabloSutunu("Ort. randıman", Sayi: true), new TabloSutunu("Red oranı", Sayi: true)], satirlar);
     }
 }

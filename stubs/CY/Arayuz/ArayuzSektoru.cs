@@ -15,9 +15,6 @@ public abstract class ArayuzSektoru : Sektor
 
 public sealed record EkranSenaryosu(string Ad, string Hedef, object? Parametre = null);
 
-/// <summary>Yönetici yardımcıları (SergiPro yalnız içe aktarır).</summary>
-public static class CyYonetici { }
-
 public static partial class Gezgin
 {
     /// <summary>Açık firma veritabanı (Baslat atar).</summary>

@@ -8,16 +8,11 @@ using CY.Veri;
 
 namespace CY.Arayuz;
 
-/// <summary>Ui.Tablo sütunu: başlık, sayısal (sağa yaslı) bayrağı, genişlik ("Auto", "*", "2*", "34"; boşsa metin sütunu
-/// "*", sayısal ya da başlıksız sütun "Auto"), en az genişlik, satır kırma. Sayısal bayrağın dört yazımı vardır:
-/// <c>Sayi:</c>, <c>sag:</c>, <c>Sigma:</c> ve <c>HizalaSag</c>; hangisi verilirse sütun sağa yaslanır ve Σ toplamına girer.</summary>
-public sealed record TabloSutunu(string Baslik, bool Sayi = false, string? Genislik = null, double Enlek = 0, bool Sar = false, bool Sigma = false)
+/// <summary>Ui.Tablo sütunu: başlık, sayısal bayrağı (sütun sağa yaslanır ve Σ toplamına girer), genişlik ("Auto", "*", "2*",
+/// "34"; boşsa metin sütunu "*", sayısal ya da başlıksız sütun "Auto"), en az genişlik, satır kırma.</summary>
+public sealed record TabloSutunu(string Baslik, bool Sayi = false, string? Genislik = null, double Enlek = 0, bool Sar = false)
 {
-    public TabloSutunu(string baslik, bool sag) : this(baslik, sag, null) { }
-    public bool HizalaSag { get; init; }
-    public static implicit operator TabloSutunu(string baslik) => new(baslik, false, null);
-
-    internal bool Sag => Sayi || Sigma || HizalaSag;
+    public static implicit operator TabloSutunu(string baslik) => new(baslik);
 }
 
 public static partial class Ui
@@ -25,13 +20,12 @@ public static partial class Ui
     /// <summary>Veri tablosu. Hücre metinse yazı, öğeyse (onay kutusu, rozet, bağlantı, düğme) olduğu gibi konur.
     /// <paramref name="alt"/> alt satırı verir; yoksa ve <paramref name="sigma"/> açıksa sayısal sütunların toplamı yazılır.
     /// Satır tıklanırsa <paramref name="satirTikla"/>(sıra); <paramref name="satirRengi"/> satıra adlı renk tonu verir;
-    /// <paramref name="cizgili"/> tek satırları hafif boyar. Satır yoksa boş metni (<paramref name="bos"/> ya da
-    /// <paramref name="bosMesaji"/>) gösterilir.</summary>
+    /// <paramref name="cizgili"/> tek satırları hafif boyar. Satır yoksa boş metni (<paramref name="bos"/>) gösterilir.</summary>
     public static UIElement Tablo(IReadOnlyList<TabloSutunu> sutunlar, IEnumerable<IEnumerable<object?>> satirlar, IReadOnlyList<object?>? alt = null,
-        Action<int>? satirTikla = null, string? bos = null, bool cizgili = true, Func<int, string?>? satirRengi = null, bool sigma = false, string? bosMesaji = null)
+        Action<int>? satirTikla = null, string? bos = null, bool cizgili = true, Func<int, string?>? satirRengi = null, bool sigma = false)
     {
         var veri = satirlar.Select(s => s.ToList()).ToList();
-        if (veri.Count == 0 || sutunlar.Count == 0) return Bos(bos ?? bosMesaji ?? "Kayıt yok.");
+        if (veri.Count == 0 || sutunlar.Count == 0) return Bos(bos ?? "Kayıt yok.");
 
         var g = new Grid { SnapsToDevicePixels = true };
         foreach (var s in sutunlar)
@@ -41,7 +35,7 @@ public static partial class Ui
         for (int c = 0; c < sutunlar.Count; c++)
         {
             var baslik = Yazi(sutunlar[c].Baslik, true, 12, true);
-            baslik.TextAlignment = sutunlar[c].Sag ? TextAlignment.Right : TextAlignment.Left;
+            baslik.TextAlignment = sutunlar[c].Sayi ? TextAlignment.Right : TextAlignment.Left;
             var hucre = Hucre(g, 0, c, baslik);
             hucre.SetResourceReference(Border.BackgroundProperty, "BaslikBrush");
         }
@@ -98,7 +92,7 @@ public static partial class Ui
     static GridLength SutunGenisligi(TabloSutunu s)
     {
         var g = s.Genislik?.Trim();
-        if (string.IsNullOrEmpty(g)) return s.Sag || s.Baslik.Length == 0 ? GridLength.Auto : new GridLength(1, GridUnitType.Star);
+        if (string.IsNullOrEmpty(g)) return s.Sayi || s.Baslik.Length == 0 ? GridLength.Auto : new GridLength(1, GridUnitType.Star);
         if (g.Equals("Auto", StringComparison.OrdinalIgnoreCase)) return GridLength.Auto;
         if (g.EndsWith('*'))
             return new GridLength(g.Length == 1 ? 1 : double.TryParse(g[..^1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y) ? y : 1, GridUnitType.Star);
@@ -121,15 +115,15 @@ public static partial class Ui
         {
             if (oge is FrameworkElement f)
             {
-                if (s.Sag && f.HorizontalAlignment == HorizontalAlignment.Stretch) f.HorizontalAlignment = HorizontalAlignment.Right;
-                if (s.Sag && f.HorizontalAlignment == HorizontalAlignment.Left) f.HorizontalAlignment = HorizontalAlignment.Right;
+                if (s.Sayi && f.HorizontalAlignment == HorizontalAlignment.Stretch) f.HorizontalAlignment = HorizontalAlignment.Right;
+                if (s.Sayi && f.HorizontalAlignment == HorizontalAlignment.Left) f.HorizontalAlignment = HorizontalAlignment.Right;
                 if (f.VerticalAlignment == VerticalAlignment.Stretch) f.VerticalAlignment = VerticalAlignment.Center;
             }
             return oge;
         }
         var metin = Gosterim(deger);
         var t = Yazi(metin, false, 13, altSatir, s.Sar);
-        t.TextAlignment = s.Sag ? TextAlignment.Right : TextAlignment.Left;
+        t.TextAlignment = s.Sayi ? TextAlignment.Right : TextAlignment.Left;
         if (!s.Sar)
         {
             t.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -145,7 +139,7 @@ public static partial class Ui
         var sonuc = new object?[sutunlar.Count];
         for (int c = 0; c < sutunlar.Count; c++)
         {
-            if (!sutunlar[c].Sag) continue;
+            if (!sutunlar[c].Sayi) continue;
             decimal toplam = 0;
             int basamak = 0, adet = 0;
             string? on = null, son = null;
@@ -160,7 +154,7 @@ public static partial class Ui
             }
             if (adet > 0) sonuc[c] = (ortakEk ? on : "") + toplam.ToString("N" + basamak, Tr.Kultur) + (ortakEk ? son : "");
         }
-        if (!sutunlar[0].Sag) sonuc[0] = "Σ Toplam";
+        if (!sutunlar[0].Sayi) sonuc[0] = "Σ Toplam";
         return sonuc;
     }
 

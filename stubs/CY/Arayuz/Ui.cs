@@ -93,16 +93,12 @@ public static partial class Ui
         tablo is Grid ? new GenisKutu(tablo, minGenislik) : tablo;  // boş tablonun yer tutucusu genişletilmez
 
     /// <summary>12 sütunluk form ızgarası; AlanGenisligi Tam = 12, Yarim = 6, Ucte = 4, Ceyrek = 3 sütun.</summary>
-    public static UIElement Form(params (UIElement Alan, AlanGenisligi Genislik)[] alanlar) =>
-        Form(alanlar.Select(a => (a.Alan, (int)a.Genislik)).ToArray());
-
-    /// <summary>12 sütunluk form ızgarası; her alan verilen sayıda sütun kaplar.</summary>
-    public static UIElement Form(params (UIElement Alan, int Sutun)[] alanlar)
+    public static UIElement Form(params (UIElement Alan, AlanGenisligi Genislik)[] alanlar)
     {
         var panel = new FormPanel();
-        foreach (var (alan, sutun) in alanlar)
+        foreach (var (alan, genislik) in alanlar)
         {
-            alan.SetValue(FormPanel.SutunProperty, Math.Clamp(sutun, 1, 12));
+            alan.SetValue(FormPanel.SutunProperty, (int)genislik);
             panel.Children.Add(alan);
         }
         return panel;

@@ -30,9 +30,6 @@ public static class BelgeServisi
     /// <summary>Kayıt için koşulu tutan belgeler (kod, başlık).</summary>
     public static List<(string Kod, string Baslik)> Belgeler(Uygulama app, string varlik, Kayit kayit) =>
         app.Varlik(varlik).Belgeler.Where(x => Sunulur(app, x.Key, kayit)).Select(x => (x.Key, x.Value)).ToList();
-
-    public static void TabloYaz(BelgeYazici b, IReadOnlyList<string> basliklar, IEnumerable<IReadOnlyList<string?>> satirlar, IReadOnlyList<int>? kolonHiza = null, IReadOnlyList<string>? toplamlar = null) =>
-        b.Tablo(basliklar, satirlar, kolonHiza, toplamlar: toplamlar);
 }
 
 public static class BelgeDavranisi

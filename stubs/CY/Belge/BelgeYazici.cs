@@ -118,8 +118,8 @@ public class BelgeYazici
         g.Append("</table>\n");
     }
 
-    /// <summary>Veri tablosu; kolonHiza sağa yaslanan sütunların sırası, altToplam / toplamlar kalın alt satır.</summary>
-    public void Tablo(IReadOnlyList<string> basliklar, IEnumerable<IReadOnlyList<string?>> satirlar, IReadOnlyList<int>? kolonHiza = null, IReadOnlyList<string>? altToplam = null, IReadOnlyList<string>? toplamlar = null)
+    /// <summary>Veri tablosu; kolonHiza sağa yaslanan sütunların sırası, altToplam kalın alt satır.</summary>
+    public void Tablo(IReadOnlyList<string> basliklar, IEnumerable<IReadOnlyList<string?>> satirlar, IReadOnlyList<int>? kolonHiza = null, IReadOnlyList<string>? altToplam = null)
     {
         string Hucre(string etiket, int i, string? metin) =>
             "<" + etiket + (kolonHiza?.Contains(i) == true ? " class=\"sag\">" : ">") + Isaretle(metin) + "</" + etiket + ">";
@@ -130,7 +130,7 @@ public class BelgeYazici
         var bos = true;
         foreach (var s in satirlar) { g.Append(Satir(s)); bos = false; }
         if (bos) g.Append("<tr><td class=\"bos\" colspan=\"").Append(basliklar.Count).Append("\">Kayıt yok.</td></tr>");
-        if ((altToplam ?? toplamlar) is { } alt) g.Append(Satir(alt, "alt"));
+        if (altToplam is { } alt) g.Append(Satir(alt, "alt"));
         g.Append("</tbody></table>\n");
     }
 

@@ -87,10 +87,3 @@ public static class Cevir
         return null;
     }
 }
-
-/// <summary>Cevir.Bos / NullVeyaBos için uzantı biçimleri (<c>x.Bos()</c>).</summary>
-public static class CevirUzantilari
-{
-    public static bool Bos(this object? deger) => Cevir.Bos(deger);
-    public static bool NullVeyaBos(this object? deger) => Cevir.NullVeyaBos(deger);
-}
