@@ -66,10 +66,10 @@ public static class SgDemo
                      ("Malatya", "Hekimhan", "Kurşunlu", (string?)null, false), ("Malatya", "Battalgazi", "Konak", (string?)null, false), ("Elazığ", "Baskil", "Kuşsarayı", (string?)null, false) })
             {
                 var unvan = Demo.AdSoyad();
-                kayisiUretici.Add(oa(new Kayit { ["unvan"] = unvan, ["tur"] = "uretici", ["tckn_vkn"] = Demo.Tckn(), ["telefon"] = Demo.Telefon(), ["il"] = il, ["ilce"] = ilce, ["koy_mahalle"] = koy, ["iban"] = Demo.Iban(), ["cks_no"] = "44" + Demo.Sayi(100000, 999999), ["cks_belge_tarihi"] = Demo.Tarih(-400, -60), ["stopaj_uygula"] = 1, ["sgk_kesinti_uygula"] = Demo.Olasilik(85) ? 1 : 0, ["avans_limiti"] = Demo.Sayi(5, 25) * 10000m, ["avans_vade_farki_aylik"] = Demo.Olasilik(40) ? 2m : 0m, ["komisyoncu_id"] = arac is null ? null : (object)araci[arac], ["saha_alici"] = saha ? (object)uSaha : null, ["kvkk_onay"] = 1, ["acik_riza_tarihi"] = Demo.Tarih(-300, -62), ["whatsapp_izin"] = Demo.Olasilik(70) ? 1 : 0 }));
+                kayisiUretici.Add(oa(new Kayit { ["unvan"] = unvan, ["tur"] = "uretici", ["tckn_vkn"] = Demo.Tckn(), ["telefon"] = Demo.Telefon(), ["il"] = il, ["ilce"] = ilce, ["koy_mahalle"] = koy, ["iban"] = Demo.Iban(), ["cks_no"] = "44" + Demo.Sayi(100000, 999999), ["cks_belge_tarihi"] = Demo.Tarih(-400, -60), ["stopaj_uygula"] = 1, ["sgk_kesinti_uygula"] = Demo.Olasilik(85) ? 1 : 0, ["avans_limiti"] = Demo.Sayi(5, 25) * 10000m, ["avans_vade_farki_aylik"] = Demo.Olasilik(40) ? 2m : 0m, ["komisyoncu_id"] = arac is null ? null : araci[arac], ["saha_alici"] = saha ? uSaha : null, ["kvkk_onay"] = 1, ["acik_riza_tarihi"] = Demo.Tarih(-300, -62), ["whatsapp_izin"] = Demo.Olasilik(70) ? 1 : 0 }));
             }
             foreach (var (il, ilce, koy) in new[] { ("Gaziantep", "Nizip", "Kayalar"), ("Gaziantep", "Nizip", "Gazi"), ("Şanlıurfa", "Birecik", "Akarçay"), ("Gaziantep", "Oğuzeli", "Dutluca"), ("Siirt", "Merkez", "Doluharman") })
-                fistikUretici.Add(oa(new Kayit { ["unvan"] = Demo.AdSoyad(), ["tur"] = "uretici", ["tckn_vkn"] = Demo.Tckn(), ["telefon"] = Demo.Telefon(), ["il"] = il, ["ilce"] = ilce, ["koy_mahalle"] = koy, ["iban"] = Demo.Iban(), ["cks_no"] = (il == "Siirt" ? "56" : il == "Şanlıurfa" ? "63" : "27") + Demo.Sayi(100000, 999999), ["stopaj_uygula"] = 1, ["sgk_kesinti_uygula"] = 1, ["avans_limiti"] = Demo.Sayi(10, 30) * 10000m, ["komisyoncu_id"] = ilce == "Nizip" ? (object)araci["nizip"] : null, ["kvkk_onay"] = 1, ["whatsapp_izin"] = 1 }));
+                fistikUretici.Add(oa(new Kayit { ["unvan"] = Demo.AdSoyad(), ["tur"] = "uretici", ["tckn_vkn"] = Demo.Tckn(), ["telefon"] = Demo.Telefon(), ["il"] = il, ["ilce"] = ilce, ["koy_mahalle"] = koy, ["iban"] = Demo.Iban(), ["cks_no"] = (il == "Siirt" ? "56" : il == "Şanlıurfa" ? "63" : "27") + Demo.Sayi(100000, 999999), ["stopaj_uygula"] = 1, ["sgk_kesinti_uygula"] = 1, ["avans_limiti"] = Demo.Sayi(10, 30) * 10000m, ["komisyoncu_id"] = ilce == "Nizip" ? araci["nizip"] : null, ["kvkk_onay"] = 1, ["whatsapp_izin"] = 1 }));
             foreach (var (ilce, koy) in new[] { ("Alaşehir", "Badınca"), ("Alaşehir", "Yeşilyurt"), ("Salihli", "Mersinli"), ("Sarıgöl", "Bağlıca") })
                 uzumUretici.Add(oa(new Kayit { ["unvan"] = Demo.AdSoyad(), ["tur"] = "uretici", ["tckn_vkn"] = Demo.Tckn(), ["telefon"] = Demo.Telefon(), ["il"] = "Manisa", ["ilce"] = ilce, ["koy_mahalle"] = koy, ["iban"] = Demo.Iban(), ["cks_no"] = "45" + Demo.Sayi(100000, 999999), ["stopaj_uygula"] = 1, ["sgk_kesinti_uygula"] = Demo.Olasilik(70) ? 1 : 0, ["avans_limiti"] = Demo.Sayi(5, 15) * 10000m, ["avans_vade_farki_aylik"] = 2m, ["kvkk_onay"] = 1, ["whatsapp_izin"] = Demo.Olasilik(50) ? 1 : 0 }));
             tuccarKayisi = oa(new Kayit { ["unvan"] = "Yeşilyurt Kayısı Ticaret – Kemal Arslan", ["tur"] = "tuccar", ["tckn_vkn"] = Demo.Vkn(), ["vergi_dairesi"] = "Fırat", ["telefon"] = Demo.SabitTelefon("422"), ["il"] = "Malatya", ["ilce"] = "Yeşilyurt", ["iban"] = Demo.Iban() });
@@ -309,14 +309,14 @@ public static class SgDemo
     }
     private static long Fiyatla(Uygulama app, int gun, bool pazarlik, string durum)
     {
-        var emanetler = Sg.EmanetSatirlari(app).GroupBy(s => (s.Tam("cari_id"), s.Tam("urun_id"))).Select(x => (x.Key, Kalan: x.Sum(s => s.Ondalik("emanet_kalan_kg")))).OrderByDescending(x => x.Kalan).ToList();
+        var emanetler = Sg.EmanetSatirlari(app).GroupBy(s => (CariId: s.Tam("cari_id"), UrunId: s.Tam("urun_id"))).Select(x => (x.Key, Kalan: x.Sum(s => s.Ondalik("emanet_kalan_kg")))).OrderByDescending(x => x.Kalan).ToList();
         if (emanetler.Count == 0) return 0;
         var hedef = emanetler[(int)Demo.Sayi(0, Math.Min(2, emanetler.Count - 1))];
         decimal satilacak = Math.Max(10m, Math.Floor(hedef.Kalan * Demo.Ondalik(0.35m, 1.0m, 2) / 10m) * 10m);
         if (satilacak > hedef.Kalan) satilacak = Math.Floor(hedef.Kalan);
         return app.Kaydet("emanet_fiyatlama", new Kayit
         {
-            ["tarih"] = Tr.Bugun(), ["cari_id"] = hedef.Key.Item1, ["urun_id"] = hedef.Key.Item2, ["istenen_kg"] = satilacak,
+            ["tarih"] = Tr.Bugun(), ["cari_id"] = hedef.Key.CariId, ["urun_id"] = hedef.Key.UrunId, ["istenen_kg"] = satilacak,
             ["fiyat_kaynagi"] = pazarlik ? "pazarlik" : "gunun_listesi", ["pazarlik_fark_yuzde"] = pazarlik ? 2m : 0m,
             ["borsa_tescil"] = Demo.Olasilik(40) ? 1 : 0, ["durum"] = durum, ["aciklama"] = pazarlik ? "Üreticinin talebiyle +%2 pazarlık; yönetici onaylı." : null
         });

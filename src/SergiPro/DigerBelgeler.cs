@@ -19,7 +19,7 @@ public static class DigerBelgeler
                   Sg.KoyMetni(c).Length > 0 ? K(Sg.KoyMetni(c)) : null,
                   c.Metin("adres").Length > 0 ? K(c.Metin("adres")) : null,
                   c.Metin("ulke").Length > 0 && c.Metin("ulke") != "Türkiye" ? K(c.Metin("ulke")) : null,
-                  c.Metin("telefon").Length > 0 ? "Tel: " + CY.Veri.Tr.TelefonBicim(c.Metin("telefon")) : null,
+                  c.Metin("telefon").Length > 0 ? "Tel: " + Tr.TelefonBicim(c.Metin("telefon")) : null,
               }.Where(x => !string.IsNullOrEmpty(x)).Select(x => x!).ToArray();
 
     // ── 3. Ödeme makbuzu ─────────────────────────────────────
@@ -32,16 +32,16 @@ public static class DigerBelgeler
 
         b.Kutu("Sayın " + K(c?.Metin("unvan")), new[]
         {
-            CY.Veri.Tr.TarihBicim(h["tarih"]) + " tarihinde **" + CY.Veri.Tr.ParaBicim(tut, "₺")
-                + "** (yalnız " + CY.Veri.Tr.Yaziyla(tut) + ") " + Tr.TrKucuk(sek) + " olarak " + yon,
+            Tr.TarihBicim(h["tarih"]) + " tarihinde **" + Tr.ParaBicim(tut, "₺")
+                + "** (yalnız " + Tr.Yaziyla(tut) + ") " + Tr.TrKucuk(sek) + " olarak " + yon,
             h.Metin("aciklama").Length > 0 ? "Açıklama: " + K(h.Metin("aciklama")) : null,
         });
         b.TanimTablosu(new[]
         {
             ("Belge no", h.Metin("hareket_no")),
             ("Hareket", app.Goster("cari_hareket", "tur", h["tur"])),
-            ("IBAN", (c?.Metin("iban") is { Length: > 0 } i ? CY.Veri.Alan.IbanBicim(i) : "—")),
-            ("Güncel cari bakiye", CY.Veri.Tr.ParaBicim(Sg.Bakiye(app, h.Tam("cari_id")), "₺")),
+            ("IBAN", (c?.Metin("iban") is { Length: > 0 } i ? Alan.IbanBicim(i) : "—")),
+            ("Güncel cari bakiye", Tr.ParaBicim(Sg.Bakiye(app, h.Tam("cari_id")), "₺")),
         }, sutun: 2);
         b.Imzalar(
             new Imza(h.Metin("tur") == "odeme" ? "Teslim alan" : "Ödeyen", c?.Metin("unvan")),
@@ -60,16 +60,16 @@ public static class DigerBelgeler
             new KutuIcerigi(girdi ? "Girdi teslimi" : "Nakit avans", new[]
             {
                 "Belge no: **" + h.Metin("hareket_no") + "**",
-                "Tarih: " + CY.Veri.Tr.TarihBicim(h["tarih"]),
+                "Tarih: " + Tr.TarihBicim(h["tarih"]),
                 "Vade: **" + Sg.TarihMetni(h.MetinVeyaNull("vade_tarihi")) + "**",
             }));
         b.TanimTablosu(new[]
         {
-            ("Tutar", "**" + CY.Veri.Tr.ParaBicim(tut, "₺") + "**"),
-            ("Yazıyla", CY.Veri.Tr.Yaziyla(tut)),
+            ("Tutar", "**" + Tr.ParaBicim(tut, "₺") + "**"),
+            ("Yazıyla", Tr.Yaziyla(tut)),
             ("Teslim edilen", girdi ? K(h.Metin("girdi_aciklama")) : app.Goster("cari_hareket", "odeme_sekli", h["odeme_sekli"])),
             ("Aylık vade farkı", c != null && c.Ondalik("avans_vade_farki_aylik") > 0
-                ? "%" + CY.Veri.Tr.SayiBicim(c.Ondalik("avans_vade_farki_aylik"), 2) + " (vadeden sonra)" : "Uygulanmaz"),
+                ? "%" + Tr.SayiBicim(c.Ondalik("avans_vade_farki_aylik"), 2) + " (vadeden sonra)" : "Uygulanmaz"),
         });
         b.Paragraf("Yukarıda yazılı " + (girdi ? "girdiyi (gübre / ilaç / çuval vb.)" : "nakit avansı")
             + " teslim aldım. Bu borcun, teslim edeceğim ürün bedelinden (müstahsil makbuzu net tutarından) en eski"
@@ -90,9 +90,9 @@ public static class DigerBelgeler
             new KutuIcerigi("Cari", CariSatirlari(c)),
             new KutuIcerigi("Özet", new[]
             {
-                "Bakiye: **" + CY.Veri.Tr.ParaBicim(System.Math.Abs(bakiye), "₺") + "** "
+                "Bakiye: **" + Tr.ParaBicim(Math.Abs(bakiye), "₺") + "** "
                     + (bakiye >= 0 ? "(firmanın borcu)" : "(carinin borcu)"),
-                "Açık avans / girdi: " + CY.Veri.Tr.ParaBicim(Sg.AcikAvans(app, c.Id), "₺"),
+                "Açık avans / girdi: " + Tr.ParaBicim(Sg.AcikAvans(app, c.Id), "₺"),
                 "Fiyatlanmamış emanet: " + Sg.Kg(Sg.EmanetKg(app, c.Id), 0),
                 "Hareket: " + satirlar.Count,
             }));
@@ -100,17 +100,17 @@ public static class DigerBelgeler
             ["Tarih", "Belge", "Açıklama", "Borç", "Alacak", "Bakiye"],
             satirlar.Select(x => new[]
             {
-                CY.Veri.Tr.TarihBicim(x.Tarih), x.Belge,
+                Tr.TarihBicim(x.Tarih), x.Belge,
                 K(x.Aciklama) + (x.Kapandi ? " (mahsup edildi)" : ""),
-                x.Borc > 0 ? CY.Veri.Tr.ParaBicim(x.Borc, "₺") : "",
-                x.Alacak > 0 ? CY.Veri.Tr.ParaBicim(x.Alacak, "₺") : "",
-                CY.Veri.Tr.ParaBicim(x.Bakiye, "₺"),
+                x.Borc > 0 ? Tr.ParaBicim(x.Borc, "₺") : "",
+                x.Alacak > 0 ? Tr.ParaBicim(x.Alacak, "₺") : "",
+                Tr.ParaBicim(x.Bakiye, "₺"),
             }),
             new[] { 3, 4, 5 },
             altToplam: ["Toplam", "", "",
-                CY.Veri.Tr.ParaBicim(satirlar.Sum(x => x.Borc), "₺"),
-                CY.Veri.Tr.ParaBicim(satirlar.Sum(x => x.Alacak), "₺"),
-                CY.Veri.Tr.ParaBicim(bakiye, "₺")]);
+                Tr.ParaBicim(satirlar.Sum(x => x.Borc), "₺"),
+                Tr.ParaBicim(satirlar.Sum(x => x.Alacak), "₺"),
+                Tr.ParaBicim(bakiye, "₺")]);
         var emanet = Sg.EmanetSatirlari(app, cariId: c.Id);
         if (emanet.Count > 0)
         {
@@ -118,9 +118,9 @@ public static class DigerBelgeler
             b.Tablo(["Alım fişi", "Tarih", "Ürün", "Sınıf", "Kalan kg", "Son tarih"],
                 emanet.Select(s => new[]
                 {
-                    s.Metin("fis_no"), CY.Veri.Tr.TarihBicim(s["tarih_saat"]),
+                    s.Metin("fis_no"), Tr.TarihBicim(s["tarih_saat"]),
                     K(app.GorunumAdi("urun", s.Tam("urun_id"))), s.Metin("sinif_kodu"),
-                    CY.Veri.Tr.SayiBicim(s["emanet_kalan_kg"], 0),
+                    Tr.SayiBicim(s["emanet_kalan_kg"], 0),
                     Sg.TarihMetni(s.MetinVeyaNull("fiyatlama_son_tarih")),
                 }).ToList(), new[] { 4 });
         }
@@ -135,7 +135,7 @@ public static class DigerBelgeler
             + "|" + p.Metin("sinif_kodu") + "|" + Sg.Yuvarla(p.Ondalik("giris_kg"), 0).ToString(Sg.Inv)
             + "|" + p.Metin("giris_tarihi");
         var cari = Cevir.Bos(p["cari_id"]) ? null : app.Bul("cari", p.Tam("cari_id"));
-        var adet = System.Math.Max(1L, p.Tam("ambalaj_adedi"));
+        var adet = Math.Max(1L, p.Tam("ambalaj_adedi"));
         for (var i = 0; i < 3; i++)
         {
             b.IkiSutun(sol: s =>
@@ -147,9 +147,9 @@ public static class DigerBelgeler
                     ("Sınıf / kalibre", p.Metin("sinif_kodu").Length > 0 ? p.Metin("sinif_kodu") : "—"),
                     ("Giriş", Sg.Kg(p.Ondalik("giris_kg"), 0) + " · " + adet.ToString() + " ambalaj"),
                     ("Depo", K(app.GorunumAdi("depo", p.Tam("depo_id")))),
-                    ("Giriş tarihi", CY.Veri.Tr.TarihBicim(p["giris_tarihi"])),
+                    ("Giriş tarihi", Tr.TarihBicim(p["giris_tarihi"])),
                     ("Köy / üretici", cari == null ? app.Goster("parti", "kaynak", p["kaynak"]) : K(Sg.KoyMetni(cari))),
-                    ("Nem", p.Ondalik("nem") > 0 ? "%" + CY.Veri.Tr.SayiBicim(p.Ondalik("nem"), 1) : "—"),
+                    ("Nem", p.Ondalik("nem") > 0 ? "%" + Tr.SayiBicim(p.Ondalik("nem"), 1) : "—"),
                     ("Analiz", app.Goster("parti", "analiz_durumu", p["analiz_durumu"])
                         + (p.Bool("bloke") ? " · BLOKE" : "")),
                 });
@@ -175,16 +175,16 @@ public static class DigerBelgeler
                 "Geçerlilik: " + Sg.TarihMetni(p.MetinVeyaNull("analiz_gecerlilik")),
                 Sg.IhracatEngel(app, p) is { } k ? "İhracat: uygun değil (" + K(k) + ")" : "İhracat: uygun",
             }));
-        void IzBolumu(string baslik, System.Collections.Generic.List<Sg.IzDugum> l)
+        void IzBolumu(string baslik, List<Sg.IzDugum> l)
         {
             b.Bolum(baslik);
             b.Tablo(["Halka", "Kayıt", "Ayrıntı"],
                 l.Select(x => new[] { x.Tur, new string(' ', x.Duzey * 2) + (x.Duzey > 0 ? "└ " : "") + K(x.Baslik), K(x.Ayrinti) }).ToList(), Array.Empty<int>());
         }
-        System.Collections.Generic.IReadOnlyList<string> AnalizSatiri(Kayit a)
+        IReadOnlyList<string> AnalizSatiri(Kayit a)
             => new[]
                 {
-                    a.Metin("analiz_no"), CY.Veri.Tr.TarihBicim(a["numune_tarihi"]), app.Goster("analiz", "hedef_pazar", a["hedef_pazar"]),
+                    a.Metin("analiz_no"), Tr.TarihBicim(a["numune_tarihi"]), app.Goster("analiz", "hedef_pazar", a["hedef_pazar"]),
                     SgRaporlar.Deger(a, "afla_b1", 2), SgRaporlar.Deger(a, "afla_toplam", 2), SgRaporlar.Deger(a, "ota", 2), SgRaporlar.Deger(a, "so2", 0),
                     app.Goster("analiz", "sonuc", a["sonuc"]), a.Metin("rapor_no"),
                 };
@@ -202,12 +202,12 @@ public static class DigerBelgeler
     {
         b.TanimTablosu(new[]
         {
-            ("Emir no", e.Metin("emir_no")), ("Tarih", CY.Veri.Tr.TarihBicim(e["tarih"])),
+            ("Emir no", e.Metin("emir_no")), ("Tarih", Tr.TarihBicim(e["tarih"])),
             ("İşlem", app.Goster("isleme_emri", "islem_turu", e["islem_turu"])), ("Hat", K(e.Metin("hat"))),
             ("Girdi", Sg.Kg(e.Ondalik("toplam_girdi_kg"), 0)), ("Ana çıktı", Sg.Kg(e.Ondalik("toplam_cikti_kg"), 0)),
-            ("Yan ürün", Sg.Kg(e.Ondalik("yan_urun_kg"), 0)), ("Fire", Sg.Kg(e.Ondalik("fire_kg"), 0) + " · %" + CY.Veri.Tr.SayiBicim(e.Ondalik("fire_yuzde"), 2)),
-            ("Randıman", "**%" + CY.Veri.Tr.SayiBicim(e.Ondalik("randiman"), 2) + "**"),
-            ("Beklenen fire", "%" + CY.Veri.Tr.SayiBicim(e.Ondalik("beklenen_fire"), 2)
+            ("Yan ürün", Sg.Kg(e.Ondalik("yan_urun_kg"), 0)), ("Fire", Sg.Kg(e.Ondalik("fire_kg"), 0) + " · %" + Tr.SayiBicim(e.Ondalik("fire_yuzde"), 2)),
+            ("Randıman", "**%" + Tr.SayiBicim(e.Ondalik("randiman"), 2) + "**"),
+            ("Beklenen fire", "%" + Tr.SayiBicim(e.Ondalik("beklenen_fire"), 2)
                 + (e.Bool("fire_sapma") ? " — TOLERANS AŞILDI" : "")),
         }, sutun: 2);
         var kalemler = app.Kalemler("isleme_emri", e.Id);
@@ -221,16 +221,16 @@ public static class DigerBelgeler
                     app.Goster("isleme_kalem", "yon", k["yon"]),
                     p?.Metin("parti_no") ?? (o != null ? "→ " + o.Metin("parti_no") : "—"),
                     K(app.GorunumAdi("urun", p?.Tam("urun_id") ?? k.Tam("urun_id"))) + (k.Metin("sinif_kodu").Length > 0 ? " " + k.Metin("sinif_kodu") : ""),
-                    CY.Veri.Tr.SayiBicim(k["kg"], 0),
-                    Cevir.NullVeyaBos(k["satis_degeri"]) ? "—" : CY.Veri.Tr.ParaBicim(k["satis_degeri"], "₺"),
-                    CY.Veri.Tr.ParaBicim(k["birim_maliyet"], "₺"),
+                    Tr.SayiBicim(k["kg"], 0),
+                    Cevir.NullVeyaBos(k["satis_degeri"]) ? "—" : Tr.ParaBicim(k["satis_degeri"], "₺"),
+                    Tr.ParaBicim(k["birim_maliyet"], "₺"),
                 };
             }).ToList(), new[] { 3, 4, 5 });
         b.Toplamlar(new[]
         {
-            ("Girdi maliyeti", CY.Veri.Tr.ParaBicim(e["girdi_maliyet"], "₺")),
-            ("İşçilik + enerji + ambalaj + diğer", CY.Veri.Tr.ParaBicim(e.Ondalik("iscilik") + e.Ondalik("enerji") + e.Ondalik("ambalaj_gider") + e.Ondalik("diger_gider"), "₺")),
-            ("Dağıtılan maliyet (yan ürün değeri düşülmüş)", CY.Veri.Tr.ParaBicim(e["toplam_maliyet"], "₺")),
+            ("Girdi maliyeti", Tr.ParaBicim(e["girdi_maliyet"], "₺")),
+            ("İşçilik + enerji + ambalaj + diğer", Tr.ParaBicim(e.Ondalik("iscilik") + e.Ondalik("enerji") + e.Ondalik("ambalaj_gider") + e.Ondalik("diger_gider"), "₺")),
+            ("Dağıtılan maliyet (yan ürün değeri düşülmüş)", Tr.ParaBicim(e["toplam_maliyet"], "₺")),
         });
         b.Not("Maliyet dağıtımı: " + app.Goster("isleme_emri", "dagitim_yontemi", e["dagitim_yontemi"])
             + (e.Bool("tahmini_maliyet") ? ". Girdilerden biri fiyatlanmamış emanet içerdiği için çıktı maliyeti tahminidir." : "."));
@@ -252,11 +252,11 @@ public static class DigerBelgeler
             new KutuIcerigi("Alıcı", CariSatirlari(c)));
         b.TanimTablosu(new[]
         {
-            ("Sözleşme no", s.Metin("sozlesme_no")), ("Tarih", CY.Veri.Tr.TarihBicim(s["tarih"])),
+            ("Sözleşme no", s.Metin("sozlesme_no")), ("Tarih", Tr.TarihBicim(s["tarih"])),
             ("Ürün", K(app.GorunumAdi("urun", s.Tam("urun_id"))) + (s.Metin("sinif_kodu").Length > 0 ? " · " + s.Metin("sinif_kodu") : "")),
-            ("Miktar", Sg.Kg(s.Ondalik("miktar_kg"), 0) + " (±%" + CY.Veri.Tr.SayiBicim(s.Ondalik("tolerans_yuzde"), 1) + ")"),
-            ("Birim fiyat", CY.Veri.Tr.SayiBicim(s.Ondalik("birim_fiyat"), 4) + " " + kur + "/kg"),
-            ("Toplam", CY.Veri.Tr.SayiBicim(s.Ondalik("miktar_kg") * s.Ondalik("birim_fiyat"), 2) + " " + kur),
+            ("Miktar", Sg.Kg(s.Ondalik("miktar_kg"), 0) + " (±%" + Tr.SayiBicim(s.Ondalik("tolerans_yuzde"), 1) + ")"),
+            ("Birim fiyat", Tr.SayiBicim(s.Ondalik("birim_fiyat"), 4) + " " + kur + "/kg"),
+            ("Toplam", Tr.SayiBicim(s.Ondalik("miktar_kg") * s.Ondalik("birim_fiyat"), 2) + " " + kur),
             ("Teslim şekli", app.Goster("satis_sozlesme", "teslim_sekli", s["teslim_sekli"])),
             ("Teslim", Sg.TarihMetni(s.MetinVeyaNull("teslim_baslangic")) + " – " + Sg.TarihMetni(s.MetinVeyaNull("teslim_bitis"))),
             ("Hedef pazar", app.Goster("satis_sozlesme", "hedef_pazar", s["hedef_pazar"])),
@@ -264,34 +264,34 @@ public static class DigerBelgeler
         }, sutun: 2);
         b.UzunMetin("Analiz şartı", s.MetinVeyaNull("analiz_sarti"));
         b.Paragraf("1. Ürün, sözleşmedeki analiz şartını sağlayan, bloke olmayan partilerden sevk edilir; her sevkiyatla parti numaraları ve analiz raporları verilir.");
-        b.Paragraf("2. Teslim edilen miktar sözleşme miktarının ±%" + CY.Veri.Tr.SayiBicim(s.Ondalik("tolerans_yuzde"), 1) + " toleransı içinde olduğunda sözleşme tamamlanmış sayılır.");
+        b.Paragraf("2. Teslim edilen miktar sözleşme miktarının ±%" + Tr.SayiBicim(s.Ondalik("tolerans_yuzde"), 1) + " toleransı içinde olduğunda sözleşme tamamlanmış sayılır.");
         b.Paragraf("3. Ödeme, teslim şekli ve belgeler taraflarca ayrıca belirlenen koşullara göre yapılır.");
         b.UzunMetin("Not", s.MetinVeyaNull("not"));
         b.Imzalar(new Imza("Satıcı", app.Ayar("firma_adi")), new Imza("Alıcı", c?.Metin("unvan")));
     }
 
     // ── 33. Proforma · 34. Çeki listesi · 35. İrsaliye ───────
-    private static System.Collections.Generic.List<System.Collections.Generic.IReadOnlyList<string>> SevkSatirlari(Uygulama app, Kayit s, bool fiyatli)
+    private static List<IReadOnlyList<string>> SevkSatirlari(Uygulama app, Kayit s, bool fiyatli)
     {
-        var r = new System.Collections.Generic.List<System.Collections.Generic.IReadOnlyList<string>>();
+        var r = new List<IReadOnlyList<string>>();
         var sira = 1;
         foreach (var sv in app.Kalemler("sevkiyat", s.Id))
         {
             var p = app.Bul("parti", sv.Tam("parti_id"));
-            System.Collections.Generic.List<string> l;
+            List<string> l;
             var kolon = new[]
             {
                 (sira++).ToString(Sg.Inv),
                 p?.Metin("parti_no"),
                 K(app.GorunumAdi("urun", p?.Tam("urun_id") ?? 0)) + (p != null && p.Metin("sinif_kodu").Length > 0 ? " · " + p.Metin("sinif_kodu") : ""),
                 sv.Tam("ambalaj_adedi") > 0 ? sv.Tam("ambalaj_adedi").ToString(Sg.Inv) : "—",
-                CY.Veri.Tr.SayiBicim(sv["kg"], 0),
+                Tr.SayiBicim(sv["kg"], 0),
             };
             l = kolon.ToList();
             if (fiyatli)
             {
-                l.Add(CY.Veri.Tr.SayiBicim(sv.Ondalik("birim_fiyat"), 4));
-                l.Add(CY.Veri.Tr.SayiBicim(sv.Ondalik("tutar"), 2));
+                l.Add(Tr.SayiBicim(sv.Ondalik("birim_fiyat"), 4));
+                l.Add(Tr.SayiBicim(sv.Ondalik("tutar"), 2));
             }
             r.Add(l);
         }
@@ -304,7 +304,7 @@ public static class DigerBelgeler
         b.Kutular(new KutuIcerigi("Alıcı", CariSatirlari(c)),
             new KutuIcerigi("Sevkiyat", new[]
             {
-                "No: **" + s.Metin("sevk_no") + "**", "Tarih: " + CY.Veri.Tr.TarihBicim(s["tarih"]),
+                "No: **" + s.Metin("sevk_no") + "**", "Tarih: " + Tr.TarihBicim(s["tarih"]),
                 "Teslim: " + app.Goster("sevkiyat", "teslim_sekli", s["teslim_sekli"])
                     + (s.Metin("varis_yeri").Length > 0 ? " · " + K(s.Metin("varis_yeri")) : ""),
                 "GTİP: " + s.Metin("gtip") + (s.Metin("konteyner_no").Length > 0 ? " · Konteyner " + K(s.Metin("konteyner_no")) : "")
@@ -321,12 +321,12 @@ public static class DigerBelgeler
         b.Tablo(
             ["#", "Parti", "Ürün", "Ambalaj", "Kg", "Birim (" + kur + "/kg)", "Tutar (" + kur + ")"],
             sats, new[] { 0, 3, 4, 5, 6 },
-            altToplam: ["", "", "Toplam", "", CY.Veri.Tr.SayiBicim(s["toplam_kg"], 0), "", CY.Veri.Tr.SayiBicim(toplam, 2)]);
+            altToplam: ["", "", "Toplam", "", Tr.SayiBicim(s["toplam_kg"], 0), "", Tr.SayiBicim(toplam, 2)]);
         b.Toplamlar(new[]
         {
-            ("Toplam (" + kur + ")", CY.Veri.Tr.SayiBicim(toplam, 2) + " " + kur),
-            ("Kur", CY.Veri.Tr.SayiBicim(s.Ondalik("kur"), 4)),
-            ("TL karşılığı", CY.Veri.Tr.ParaBicim(s["ara_toplam"], "₺")),
+            ("Toplam (" + kur + ")", Tr.SayiBicim(toplam, 2) + " " + kur),
+            ("Kur", Tr.SayiBicim(s.Ondalik("kur"), 4)),
+            ("TL karşılığı", Tr.ParaBicim(s["ara_toplam"], "₺")),
         });
         b.Not("Proforma faturadır; resmi fatura e-Fatura / e-Arşiv olarak entegratör üzerinden düzenlenir." + (s.Metin("tur") == "ihracat" ? " İhracat: KDV uygulanmaz." : ""));
     }
@@ -338,7 +338,7 @@ public static class DigerBelgeler
         b.Tablo(
             ["#", "Parti", "Ürün", "Ambalaj", "Net kg"],
             sats, new[] { 0, 3, 4 },
-            altToplam: ["", "", "Toplam", app.Kalemler("sevkiyat", s.Id).Sum(k => k.Tam("ambalaj_adedi")).ToString(Sg.Inv), CY.Veri.Tr.SayiBicim(s["toplam_kg"], 0)]);
+            altToplam: ["", "", "Toplam", app.Kalemler("sevkiyat", s.Id).Sum(k => k.Tam("ambalaj_adedi")).ToString(Sg.Inv), Tr.SayiBicim(s["toplam_kg"], 0)]);
         b.Paragraf("Partilerin analiz sonuçları ve izlenebilirlik bilgisi parti numaralarıyla izlenir.", default, true);
         b.Imzalar("Yükleyen", "Teslim alan");
     }
@@ -353,9 +353,9 @@ public static class DigerBelgeler
             sats, new[] { 0, 3, 4, 5, 6 });
         b.Toplamlar(new[]
         {
-            ("Tutar (₺)", CY.Veri.Tr.ParaBicim(s["ara_toplam"], "₺")),
-            ("KDV", CY.Veri.Tr.ParaBicim(s["kdv"], "₺")),
-            ("Genel toplam", CY.Veri.Tr.ParaBicim(s["genel_toplam"], "₺")),
+            ("Tutar (₺)", Tr.ParaBicim(s["ara_toplam"], "₺")),
+            ("KDV", Tr.ParaBicim(s["kdv"], "₺")),
+            ("Genel toplam", Tr.ParaBicim(s["genel_toplam"], "₺")),
         });
         b.TanimTablosu(new[]
         {

@@ -1,6 +1,8 @@
 using System.IO;
 using System.Security;
 using System.Text;
+using System.Windows;
+using System.Windows.Controls;
 using CY.Arayuz;
 using CY.Belge;
 using CY.Veri;
@@ -26,9 +28,9 @@ public static class EMustahsilSayfasi
         var bitT = Ui.Tarih("Dönem sonu", Cevir.Tarih(bit));
 
         var goster = Ui.Buton("Göster", "ikincil", "filtre", () => { b.Parametreler["bas"] = basT.Deger?.ToString("yyyy-MM-dd", Sg.Inv); b.Parametreler["bit"] = bitT.Deger?.ToString("yyyy-MM-dd", Sg.Inv); b.Yenile(); });
-        goster.VerticalAlignment = System.Windows.VerticalAlignment.Bottom;
+        goster.VerticalAlignment = VerticalAlignment.Bottom;
         var tescil = Ui.Buton("Borsa tescil listesi", "hayalet", "liste", () => Gezgin.Rapor("borsa-tescil", new { bas, bit }));
-        tescil.VerticalAlignment = System.Windows.VerticalAlignment.Bottom;
+        tescil.VerticalAlignment = VerticalAlignment.Bottom;
 
         // Dönem + istatistikler.
         var kok = Ui.Dikey(16, Ui.Kart(Ui.Yatay(10, basT, bitT, goster, tescil)));
@@ -44,11 +46,11 @@ public static class EMustahsilSayfasi
         }));
 
         // Aktarılacak makbuzlar — dosya üretimi ve aktarıldı işaretleme.
-        var secim = new List<(System.Windows.Controls.CheckBox, Kayit)>();
-        List<Kayit> secilenler() => secim.Where(x => x.Item1.IsChecked == true).Select(x => x.Item2).ToList();
+        var secim = new List<(CheckBox Onay, Kayit Makbuz)>();
+        List<Kayit> secilenler() => secim.Where(x => x.Onay.IsChecked == true).Select(x => x.Makbuz).ToList();
         var tablo = Ui.Tablo(new[] { new TabloSutunu(string.Empty, false, "34"), new TabloSutunu("Makbuz"), new TabloSutunu("Tarih"), new TabloSutunu("Üretici / TCKN", false, "2*", 180), new TabloSutunu("Kg", true), new TabloSutunu("Brüt", true), new TabloSutunu("Stopaj", true), new TabloSutunu("Net", true), new TabloSutunu("Son gün") }, bekleyen.Select(m =>
         {
-            var onay = new System.Windows.Controls.CheckBox { IsChecked = true };
+            var onay = new CheckBox { IsChecked = true };
             secim.Add((onay, m));
             long mid = m.Id;
             var cari = app.Bul("cari", m.Tam("cari_id"));

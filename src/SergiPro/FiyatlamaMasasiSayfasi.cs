@@ -83,7 +83,7 @@ public static class FiyatlamaMasasiSayfasi
 
 	/// <summary>Cari faturalı (VKN'li) ise stopaj/SGK/borsa kesintisiz fiyatlama
 	/// tutarı gösterilir.</summary>
-	private static System.Windows.UIElement MakbuzOnizleme(Uygulama app, Kayit cari, Sg.FiyatlamaHesabi hes, bool borsa)
+	private static UIElement MakbuzOnizleme(Uygulama app, Kayit cari, Sg.FiyatlamaHesabi hes, bool borsa)
 	{
 		if (Sg.FaturaliMi(cari))
 			return Dikey(10, Uyari("Tüccar / VKN'li cari: müstahsil makbuzu ve stopaj yok; fiyatlama tutarı faturalı alım alacağı olarak yazılır.", "bilgi"),
@@ -121,7 +121,7 @@ public static class FiyatlamaMasasiSayfasi
 		if (durum == "onaylandi" && Ileti.Sor("Fiyatlama dekontu yazdırılsın mı?", "Fiyatlama onaylandı", "Dekontu aç", "Sonra")) Gezgin.Yazdir("emanet_fiyatlama", id, "fiyatlama-dekontu");
 	}
 
-	private static System.Windows.UIElement SonFiyatlamalar(Uygulama app, long cariId)
+	private static UIElement SonFiyatlamalar(Uygulama app, long cariId)
 	{
 		var son = app.Listele("emanet_fiyatlama", new Kosul { ["cari_id"] = cariId }, "tarih DESC, id DESC", 8);
 		return Kart(Tablo([new("Fiyatlama"), new("Tarih"), "Ürün", new("Kg", true), new("Tutar", true), new("Durum"), new("")],
@@ -134,7 +134,7 @@ public static class FiyatlamaMasasiSayfasi
 
 	/// <summary>Fiyatlanmamış emaneti olan tüm üreticiler; emanet yaşı (en eski satırdan)
 	/// sütunu ve ≤ 15 gün kalmışa kırmızı fiyatlama son tarihi.</summary>
-	private static System.Windows.UIElement TopluGorunum(Uygulama app, SayfaBaglami b, List<SgRaporlar.EmanetYasi> yaslar)
+	private static UIElement TopluGorunum(Uygulama app, SayfaBaglami b, List<SgRaporlar.EmanetYasi> yaslar)
 	{
 		var bugun = Tr.Bugun();
 		var satirlar = yaslar.Select(x =>

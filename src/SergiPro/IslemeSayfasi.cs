@@ -87,7 +87,7 @@ public static class IslemeSayfasi
             satirlar.Add(new object?[]
             {
                 Ui.SecimRozeti(app, "isleme_kalem", "yon", k["yon"]),
-                parti != null ? (object)Ui.IkiSatir(parti.Metin("parti_no"), "kalan " + Sg.Kg(parti.Ondalik("kalan_kg"))) : (yeni != null ? (object)Ui.IkiSatir("→ " + yeni.Metin("parti_no"), "oluşan parti") : "—"),
+                parti != null ? Ui.IkiSatir(parti.Metin("parti_no"), "kalan " + Sg.Kg(parti.Ondalik("kalan_kg"))) : (yeni != null ? (object)Ui.IkiSatir("→ " + yeni.Metin("parti_no"), "oluşan parti") : "—"),
                 parti != null
                     ? app.GorunumAdi("urun", parti.Tam("urun_id")) + (parti.Metin("sinif_kodu").Length > 0 ? " · " + parti.Metin("sinif_kodu") : "")
                     : app.GorunumAdi("urun", k.Tam("urun_id")) + (k.Metin("sinif_kodu").Length > 0 ? " · " + k.Metin("sinif_kodu") : ""),

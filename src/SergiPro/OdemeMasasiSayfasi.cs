@@ -4,10 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using Button = System.Windows.Controls.Button;
-using ComboBox = System.Windows.Controls.ComboBox;
-using DataGrid = System.Windows.Controls.DataGrid;
-using TextBox = System.Windows.Controls.TextBox;
 
 namespace SergiPro;
 /// <summary>Ödeme masası: üretici avans/ödeme defteri ve vade farkı taslağı.</summary>
@@ -51,7 +47,7 @@ public static class OdemeMasasiSayfasi
                 enEski is null ? "—" : Ui.IkiSatir(enEski.Metin("makbuz_no"), "vade " + Tr.TarihBicim(enEski["odeme_vadesi"]), false,
                     string.CompareOrdinal(enEski.Metin("odeme_vadesi"), Tr.Bugun()) < 0 ? "DangerBrush" : null),
                 yazabilir
-                ? (object)Ui.Yatay(gap: 6, tutarAlani, sekil, Ui.Buton("Ödeme kaydet", "basari", "tik",
+                ? Ui.Yatay(gap: 6, tutarAlani, sekil, Ui.Buton("Ödeme kaydet", "basari", "tik",
                     () => OdemeKaydet(app, b, cid, tutarAlani.Deger, sekil.SeciliDeger)))
                 : null
             });
@@ -66,7 +62,7 @@ public static class OdemeMasasiSayfasi
             () => DisaAktar.Tablo(app, "eft-listesi-" + Tr.Bugun(), "EFT listesi",
                 new[] { "Alıcı", "TCKN / VKN", "IBAN", "Tutar", "Açıklama" },
                 bakiyeler.Select(r => app.Bul("cari", r.Tam("cari_id"))).Where(c => c is not null && c.Metin("iban").Length > 0)
-                .Select(c => (System.Collections.Generic.IReadOnlyList<object?>)new object?[] {
+                .Select(c => (IReadOnlyList<object?>)new object?[] {
                     c!.Metin("unvan"), c.Metin("tckn_vkn"), app.KvkkMetin("cari", "iban", c.Metin("iban")), Sg.Bakiye(app, c.Id),
                     "Ürün bedeli " + Tr.TarihBicim(Tr.Bugun()) })));
         kok.Children.Add(Ui.Kart(Ui.GenisTablo(tablo, 1000), "Ödenecek üretici bakiyeleri", excelBtn,
@@ -146,13 +142,13 @@ public static class OdemeMasasiSayfasi
             Ui.Ipucu("Açık avans ve girdi borcu cari kartındaki limiti aşarsa kaydı yalnız yönetici girebilir. Teslim belgesi kayıttan sonra hareketin Yazdır menüsünden basılır."));
     }
     /// <summary>Açık avans/borç dökümü + vade farkı taslağı ve seçili satırları onaylama.</summary>
-    static UIElement VadeFarki(Uygulama app, SayfaBaglami b, System.Collections.Generic.List<Sg.VadeFarkiSatiri> vade, bool yazabilir)
+    static UIElement VadeFarki(Uygulama app, SayfaBaglami b, List<Sg.VadeFarkiSatiri> vade, bool yazabilir)
     {
-        var secili = new System.Collections.Generic.List<(CheckBox Secim, Sg.VadeFarkiSatiri Satir)>();
+        var secili = new List<(CheckBox Secim, Sg.VadeFarkiSatiri Satir)>();
         var satirlar = vade.Select(v => new object[] {
             new CheckBox { IsChecked = true },
             app.GorunumAdi("cari", v.CariId), v.HareketNo,
-            Sg.Hareketler.TryGetValue(v.Tur, out var tn) ? tn.Item1 : v.Tur,
+            Sg.Hareketler.TryGetValue(v.Tur, out var tn) ? tn.Baslik : v.Tur,
             Tr.TarihBicim(v.Vade), Tr.ParaBicim(v.KalanBorc), "%" + Tr.SayiBicim(v.Oran, 2),
             Tr.TarihBicim(v.Baslangic) + " · " + v.GecikmeGun + " gün", Tr.ParaBicim(v.Tutar) }).ToList();
         foreach (var satir in satirlar) secili.Add(((CheckBox)satir[0], vade[satirlar.IndexOf(satir)]));

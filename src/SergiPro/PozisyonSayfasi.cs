@@ -39,7 +39,7 @@ public static class PozisyonSayfasi {
         var poz = Sg.Pozisyon(app);
         var govde = Ui.Dikey(16);
         foreach (var g in poz.Gruplar.Where(x => x.KendiMalEksi))
-            govde.Children.Add(Ui.Uyari(Sg.GrupAdi(g.Grup) + ": kendi mal " + Tr.SayiBicim(g.KendiMal, 0) + " kg — emanet mal işlenmiş ya da satılmış; fiyat yükselirse emanet borç yükü stoktan fazla artar.", "hata", null) as UIElement);
+            govde.Children.Add(Ui.Uyari(Sg.GrupAdi(g.Grup) + ": kendi mal " + Tr.SayiBicim(g.KendiMal, 0) + " kg — emanet mal işlenmiş ya da satılmış; fiyat yükselirse emanet borç yükü stoktan fazla artar.", "hata", null));
         govde.Children.Add(Ui.DengeliIzgara(new UIElement[] {Ui.Istatistik("Fiziksel stok (ham eşd.)", Sg.Kg(poz.Gruplar.Sum(g => g.Fiziksel), 0), "depo", "mavi"),
             Ui.Istatistik("Emanet yükümlülüğü", Sg.Kg(poz.Gruplar.Sum(g => g.Emanet), 0), "saat", "mor", "Borç yükü " + Tr.ParaBicim(poz.Gruplar.Sum(g => g.BorcYuku), "₺")),
             Ui.Istatistik("Açık satış", Sg.Kg(poz.Gruplar.Sum(g => g.AcikSatis), 0), "gemi", "turuncu", "Açık sözleşme + planlı sevkiyat"),
@@ -91,7 +91,7 @@ public static class PozisyonSayfasi {
     }
 
     /// <summary>Yönetici ya da muhasebe rolüne günlük pozisyon kapanışını kaydeden düğme; diğer kullanıcılara null.</summary>
-    static System.Windows.UIElement? MaliyetKapanisDugmesi(Uygulama app, SayfaBaglami b) => app.Kimlik.Yonetici || app.Kimlik.RolIzinli("muhasebe") ? Ui.Buton("Günlük kapanışı kaydet", "ikincil", "kaydet",
+    static UIElement? MaliyetKapanisDugmesi(Uygulama app, SayfaBaglami b) => app.Kimlik.Yonetici || app.Kimlik.RolIzinli("muhasebe") ? Ui.Buton("Günlük kapanışı kaydet", "ikincil", "kaydet",
         () => {
             if (KayitIslemleri.Dene(app, () => { app.Bildir("basari", "Pozisyon kapanışı kaydedildi (" + Sg.KapanisKaydet(app) + " ürün grubu)."); })) {
                 KayitIslemleri.Duyur("pozisyon_kapanis", 0);
@@ -100,7 +100,7 @@ public static class PozisyonSayfasi {
         }) : null;
 
     /// <summary>Son 56 günün günlük pozisyon kapanışlarından net pozisyon eğrisi ve son kapanışın kendi mal/emanet özeti.</summary>
-    public static System.Windows.UIElement Trend(Uygulama app) {
+    public static UIElement Trend(Uygulama app) {
         var baslangic = Tr.TarihEkle(Tr.Bugun(), -56, "day");
         var veriler = app.Db.Satirlar("SELECT `tarih`, SUM(`net_kg`) AS `net`, SUM(`emanet_kg`) AS `em`, SUM(`kendi_mal_kg`) AS `km` FROM `pozisyon_kapanis` WHERE `tarih` >= ? GROUP BY `tarih` ORDER BY `tarih`", baslangic);
         if (veriler.Count == 0) return Ui.Bos("Henüz pozisyon kapanışı alınmadı. Gün sonunda \"Günlük kapanışı kaydet\" düğmesiyle özet kayda geçer.", "grafik");

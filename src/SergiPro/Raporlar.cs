@@ -54,7 +54,7 @@ namespace SergiPro
                 {
                     Ui.Baglanti(app.GorunumAdi("cari", cid), () => Gezgin.Sayfa("fiyatlama-masasi", new { cari = cid })),
                 };
-                satir.AddRange(y.Kova.Select(v => (object)Tr.SayiBicim(v, 0)));
+                satir.AddRange(y.Kova.Select(v => Tr.SayiBicim(v, 0)));
                 satir.Add(Tr.SayiBicim(y.Kg, 0));
                 satir.Add(Tr.ParaBicim(y.Deger));
                 satir.Add(y.EnEski + " gün");
@@ -64,7 +64,7 @@ namespace SergiPro
                 toplamKg += y.Kg; toplamDeger += y.Deger;
             }
             var alt = new List<object> { "Toplam" };
-            alt.AddRange(toplamKova.Select(v => (object)Tr.SayiBicim(v, 0)));
+            alt.AddRange(toplamKova.Select(v => Tr.SayiBicim(v, 0)));
             alt.AddRange(new object[] { Tr.SayiBicim(toplamKg, 0), Tr.ParaBicim(toplamDeger), "", "" });
             var tablo = Ui.Tablo(
             [
@@ -118,7 +118,7 @@ namespace SergiPro
                 ], satirlar, bos: "Kapanmamış avans ya da girdi borcu yok."), 900), "Kapanmamış avans ve girdi satırları (en eski vadeden mahsup edilir)"));
             if (vade.Count > 0)
             {
-                ((Panel)kutu).Children.Add(Ui.Uyari(vade.Count + " satır için vade farkı taslağı var (toplam " + Tr.ParaBicim(vade.Sum(v => v.Tutar)) + "). Onay için Ödeme, avans ve mahsup ekranını kullanın.", "bilgi"));
+                kutu.Children.Add(Ui.Uyari(vade.Count + " satır için vade farkı taslağı var (toplam " + Tr.ParaBicim(vade.Sum(v => v.Tutar)) + "). Onay için Ödeme, avans ve mahsup ekranını kullanın.", "bilgi"));
             }
             return kutu;
         }
@@ -130,10 +130,10 @@ namespace SergiPro
             var kutu = Ui.Dikey(16);
             foreach (var g in sonuc.Gruplar.Where(x => x.KendiMalEksi))
             {
-                ((Panel)kutu).Children.Add(Ui.Uyari(Sg.GrupAdi(g.Grup) + ": kendi mal " + Tr.SayiBicim(g.KendiMal, 0) + " kg — emanet mal işlenmiş ya da satılmış.", "hata"));
+                kutu.Children.Add(Ui.Uyari(Sg.GrupAdi(g.Grup) + ": kendi mal " + Tr.SayiBicim(g.KendiMal, 0) + " kg — emanet mal işlenmiş ya da satılmış.", "hata"));
             }
-            ((Panel)kutu).Children.Add(Ui.Kart(SgPano.PozisyonTablosu(sonuc, false), "Ürün grubu bazında açık pozisyon (ham eşdeğer kg)"));
-            ((Panel)kutu).Children.Add(Ui.Kart(PozisyonSayfasi.Trend(app), "Kapanış trendi (net pozisyon, kg)"));
+            kutu.Children.Add(Ui.Kart(SgPano.PozisyonTablosu(sonuc, false), "Ürün grubu bazında açık pozisyon (ham eşdeğer kg)"));
+            kutu.Children.Add(Ui.Kart(PozisyonSayfasi.Trend(app), "Kapanış trendi (net pozisyon, kg)"));
             // Fiyat duyarlılığı: emanet borç yükü ve pozisyonun fiyat hareketine göre net etkisi
             var satirlar = new List<object[]>();
             foreach (decimal yuz in new[] { -10m, -5m, 5m, 10m })
@@ -143,7 +143,7 @@ namespace SergiPro
                 decimal pozEfek = sonuc.Gruplar.Sum(g => g.Net * g.OrtFiyat / (g.Fiziksel > 0 && g.StokKg > 0 ? g.Fiziksel / g.StokKg : 1m)) * yuz / 100m;
                 satirlar.Add(new object[] { Sg.Isaret(yuz) + "%", Tr.ParaBicim(borcEfek), Ui.Rozet(Tr.ParaBicim(pozEfek), pozEfek >= 0 ? "yesil" : "kirmizi") });
             }
-            ((Panel)kutu).Children.Add(Ui.Kart(Ui.Tablo(
+            kutu.Children.Add(Ui.Kart(Ui.Tablo(
             [
                 new TabloSutunu("Fiyat değişimi"), new TabloSutunu("Emanet borç yükü değişimi", true, "*"), new TabloSutunu("Net pozisyonun kâr/zarar etkisi", true, "*"),
             ], satirlar, bos: "Kayıt bulunamadı."),
@@ -210,7 +210,7 @@ namespace SergiPro
             var satirlar = liste.Select(x => new object[]
             {
                 x.Tur, Ui.Baglanti(x.Belge, () => Gezgin.Ac(x.Varlik, x.Id)), Tr.TarihBicim(x.Tarih), app.GorunumAdi("cari", x.CariId), app.GorunumAdi("urun", x.UrunId),
-                Tr.SayiBicim(x.Kg, 0), Tr.ParaBicim(x.Tutar), string.IsNullOrEmpty(x.TescilNo) ? (object)Ui.Rozet("Tescil bekliyor", "turuncu", true) : Ui.Rozet(x.TescilNo, "yesil"), Tr.ParaBicim(x.Ucret),
+                Tr.SayiBicim(x.Kg, 0), Tr.ParaBicim(x.Tutar), string.IsNullOrEmpty(x.TescilNo) ? Ui.Rozet("Tescil bekliyor", "turuncu", true) : Ui.Rozet(x.TescilNo, "yesil"), Tr.ParaBicim(x.Ucret),
             }).ToList();
             var tablo = Ui.Tablo(
             [
@@ -252,12 +252,12 @@ namespace SergiPro
             var cari = cariId == 0 ? null : app.Bul("cari", cariId);
             if (cari == null)
             {
-                ((Panel)kutu).Children.Add(Ui.Kart(Ui.Bos("Ekstresi görüntülenecek cariyi seçin.", "belge")));
+                kutu.Children.Add(Ui.Kart(Ui.Bos("Ekstresi görüntülenecek cariyi seçin.", "belge")));
                 return kutu;
             }
             var hareketler = Ekstre(app, cari.Id);
             decimal fkg = Sg.EmanetKg(app, cari.Id), bakiye = Sg.Bakiye(app, cari.Id);
-            ((Panel)kutu).Children.Add(Ui.DengeliIzgara(
+            kutu.Children.Add(Ui.DengeliIzgara(
             [
                 Ui.Istatistik(bakiye >= 0 ? "Cariye borcumuz" : "Carinin borcu", Tr.ParaBicim(Math.Abs(bakiye)), "cuzdan", bakiye >= 0 ? "yesil" : "kirmizi"),
                 Ui.Istatistik("Açık avans / girdi", Tr.ParaBicim(Sg.AcikAvans(app, cari.Id)), "kart", "turuncu"),
@@ -271,12 +271,12 @@ namespace SergiPro
             var eylem = Ui.Yatay(8, Ui.Buton("A4 ekstre", "ikincil", "yazdir", () => Gezgin.Yazdir("cari", cari.Id, "ekstre")));
             if (cari.Bool("whatsapp_izin") && (Sg.WaLink(cari.MetinVeyaNull("telefon"), "Sayın " + cari.Metin("unvan") + ", " + Tr.TarihBicim(Tr.Bugun()) + " itibarıyla cari bakiyeniz " + Tr.ParaBicim(bakiye) + (fkg > 0 ? ", fiyatlanmamış emanetiniz " + Sg.Kg(fkg, 0) : "") + ". " + app.Ayar("firma_adi", "")) is string wa))
             {
-                ((Panel)eylem).Children.Add(Ui.Buton("WhatsApp ile gönder", "hayalet", "whatsapp", () => Ileti.Baglanti(wa)));
+                eylem.Children.Add(Ui.Buton("WhatsApp ile gönder", "hayalet", "whatsapp", () => Ileti.Baglanti(wa)));
             }
-            ((Panel)kutu).Children.Add(Ui.Kart(Ui.GenisTablo(tablo, 900), cari.Metin("unvan") + " — hesap ekstresi", eylem));
+            kutu.Children.Add(Ui.Kart(Ui.GenisTablo(tablo, 900), cari.Metin("unvan") + " — hesap ekstresi", eylem));
             if (!cari.Bool("whatsapp_izin"))
             {
-                ((Panel)kutu).Children.Add(Ui.Ipucu("WhatsApp bağlantısı için cari kartında bilgilendirme izni (açık rıza) işaretlenmelidir."));
+                kutu.Children.Add(Ui.Ipucu("WhatsApp bağlantısı için cari kartında bilgilendirme izni (açık rıza) işaretlenmelidir."));
             }
             return kutu;
         }
@@ -293,16 +293,16 @@ namespace SergiPro
             var parti = secili == 0 ? null : app.Bul("parti", secili);
             if (parti == null)
             {
-                ((Panel)kutu).Children.Add(Ui.Kart(Ui.Bos("Geri ve ileri izleme için bir parti seçin (etiketteki parti no).", "harita")));
+                kutu.Children.Add(Ui.Kart(Ui.Bos("Geri ve ileri izleme için bir parti seçin (etiketteki parti no).", "harita")));
                 return kutu;
             }
-            ((Panel)kutu).Children.Add(Ui.Kolonlar(
+            kutu.Children.Add(Ui.Kolonlar(
             [
                 (Ui.Kart(IzlemeTablosu(app, Sg.GeriIzle(app, parti.Id)), "Geri izleme: üretici, köy, alım fişi"), 1),
                 (Ui.Kart(IzlemeTablosu(app, Sg.IleriIzle(app, parti.Id)), "İleri izleme: işleme, sevkiyat, müşteri"), 1),
             ]));
-            ((Panel)kutu).Children.Add(Ui.Kart(AnalizTablosu(app, parti.Id), "Analiz sonuçları"));
-            ((Panel)kutu).Children.Add(Ui.Yatay(8, Ui.Buton("A4 izlenebilirlik raporu", "ikincil", "yazdir", () => Gezgin.Yazdir("parti", parti.Id, "izlenebilirlik-raporu")), Ui.Buton("Partiyi aç", "hayalet", "goz", () => Gezgin.Ac("parti", parti.Id))));
+            kutu.Children.Add(Ui.Kart(AnalizTablosu(app, parti.Id), "Analiz sonuçları"));
+            kutu.Children.Add(Ui.Yatay(8, Ui.Buton("A4 izlenebilirlik raporu", "ikincil", "yazdir", () => Gezgin.Yazdir("parti", parti.Id, "izlenebilirlik-raporu")), Ui.Buton("Partiyi aç", "hayalet", "goz", () => Gezgin.Ac("parti", parti.Id))));
             return kutu;
         }
 

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using CY.Arayuz;
 using CY.Veri;
@@ -8,20 +9,20 @@ public static partial class Sg
 {
     #region Fiş
 
-    public static CY.Veri.Kayit AlimOnce(CY.Veri.Kayit fis, CY.Veri.Kayit eski, CY.Veri.Uygulama app, System.Collections.Generic.List<CY.Veri.Kayit> kalemler)
+    public static Kayit AlimOnce(Kayit fis, Kayit eski, Uygulama app, List<Kayit> kalemler)
     {
         if (eski is not null)
         {
             // İptal fişi yeniden açılamaz (yeni fiş kesilir).
             if (eski.Metin("durum") == "iptal" && fis.Metin("durum") != "iptal")
-                throw new CY.Veri.Hata("İptal edilmiş fiş yeniden açılamaz; yeni fiş kesin.");
+                throw new Hata("İptal edilmiş fiş yeniden açılamaz; yeni fiş kesin.");
             // Fiyatlanmış emanet (satılmışı) ve makbuzu aktarılmış fiş kritik bilgisi korunur.
             if (AlimKritikDegisti(fis, eski, kalemler, app))
             {
                 if (app.Db.DegerOndalik("SELECT COALESCE(SUM(`fiyatlanan_kg`), 0) FROM `alim_kalem` WHERE `alim_fisi_id` = ?", [eski.Id]) > 0.0001m)
-                    throw new CY.Veri.Hata("Bu fişin emanetinden fiyatlama yapılmış; tartım, ürün, durum ve kalem bilgileri değiştirilemez. Önce fiyatlamaları iptal edin.");
+                    throw new Hata("Bu fişin emanetinden fiyatlama yapılmış; tartım, ürün, durum ve kalem bilgileri değiştirilemez. Önce fiyatlamaları iptal edin.");
                 if (MakbuzAktarilmis(KaynakMakbuz(app, "alim_fisi", eski.Id)))
-                    throw new CY.Veri.Hata("Makbuzu e-Müstahsil'e aktarılmış fiş değiştirilemez ya da iptal edilemez; önce makbuzun iptal sürecini tamamlayıp makbuzu iptal durumuna alın.");
+                    throw new Hata("Makbuzu e-Müstahsil'e aktarılmış fiş değiştirilemez ya da iptal edilemez; önce makbuzun iptal sürecini tamamlayıp makbuzu iptal durumuna alın.");
             }
         }
         if (!Ic(0) && eski is null)
@@ -35,17 +36,17 @@ public static partial class Sg
         if (durum == "tamamlandi" || durum == "onay_bekliyor")
         {
             decimal dolu = fis.Ondalik("dolu_tarti_kg"), bos = fis.Ondalik("bos_tarti_kg");
-            if (bos <= 0) throw new CY.Veri.Hata("Boş tartım yapılmadan fiş tamamlanamaz.");
-            if (dolu <= bos) throw new CY.Veri.Hata("Dolu tartım boş tartımdan büyük olmalı.");
+            if (bos <= 0) throw new Hata("Boş tartım yapılmadan fiş tamamlanamaz.");
+            if (dolu <= bos) throw new Hata("Dolu tartım boş tartımdan büyük olmalı.");
         }
-        var cari = CY.Veri.Cevir.Bos(fis["cari_id"]) ? null : app.Bul("cari", fis.Tam("cari_id"));
+        var cari = Cevir.Bos(fis["cari_id"]) ? null : app.Bul("cari", fis.Tam("cari_id"));
         if (cari is not null)
         {
             string koy = cari.Metin("koy_mahalle").Trim(), ilce = cari.Metin("ilce").Trim();
             string birlesen = (koy + (koy.Length > 0 && ilce.Length > 0 ? " / " : string.Empty) + ilce).Trim();
             fis["koy"] = birlesen.Length > 0 ? birlesen : null;
         }
-        var kalemler0 = kalemler ?? (eski is null ? new System.Collections.Generic.List<CY.Veri.Kayit>() : app.Kalemler("alim_fisi", eski.Id));
+        var kalemler0 = kalemler ?? (eski is null ? new List<Kayit>() : app.Kalemler("alim_fisi", eski.Id));
         AlimDegeri dg = AlimDegerle(app, fis, kalemler0);
         foreach (var (ad, deger) in dg.Fis)
             fis[ad] = deger;
@@ -53,9 +54,9 @@ public static partial class Sg
         if (durum == "tamamlandi")
         {
             if (dg.Hatalar.Count > 0)
-                throw new CY.Veri.Hata(string.Join(" ", dg.Hatalar));
+                throw new Hata(string.Join(" ", dg.Hatalar));
             if (fis.Ondalik("odenecek_kg") <= 0)
-                throw new CY.Veri.Hata("Ödenecek kg sıfır çıktı; tartım, dara ve ekspertiz değerlerini kontrol edin.");
+                throw new Hata("Ödenecek kg sıfır çıktı; tartım, dara ve ekspertiz değerlerini kontrol edin.");
             if (fis.Tam("red_onerisi") == 1 && fis.Metin("alim_turu") != "emanet")
             {
                 if (Yetkili(app))
@@ -64,24 +65,24 @@ public static partial class Sg
                     fis["durum"] = "onay_bekliyor";
             }
         }
-        if (fis.Metin("alim_turu") is "emanet" or "karma" && CY.Veri.Cevir.NullVeyaBos(fis["fiyatlama_son_tarih"]) && !CY.Veri.Cevir.NullVeyaBos(fis["tarih_saat"]))
-            fis["fiyatlama_son_tarih"] = CY.Veri.Tr.TarihEkle(Ilk10(fis.Metin("tarih_saat")), (int)AyarTam(app, "emanet_son_gun", 120), "day");
-        if (fis.Tam("borsa_tescil") == 1 && CY.Veri.Cevir.NullVeyaBos(fis["borsa_tescil_son"]) && !CY.Veri.Cevir.NullVeyaBos(fis["tarih_saat"]))
-            fis["borsa_tescil_son"] = CY.Veri.Tr.TarihEkle(Ilk10(fis.Metin("tarih_saat")), (int)AyarTam(app, "borsa_tescil_gun", 15), "day");
-        if (CY.Veri.Cevir.Bos(fis["eksper"]) && eski is null)
+        if (fis.Metin("alim_turu") is "emanet" or "karma" && Cevir.NullVeyaBos(fis["fiyatlama_son_tarih"]) && !Cevir.NullVeyaBos(fis["tarih_saat"]))
+            fis["fiyatlama_son_tarih"] = Tr.TarihEkle(Ilk10(fis.Metin("tarih_saat")), (int)AyarTam(app, "emanet_son_gun", 120), "day");
+        if (fis.Tam("borsa_tescil") == 1 && Cevir.NullVeyaBos(fis["borsa_tescil_son"]) && !Cevir.NullVeyaBos(fis["tarih_saat"]))
+            fis["borsa_tescil_son"] = Tr.TarihEkle(Ilk10(fis.Metin("tarih_saat")), (int)AyarTam(app, "borsa_tescil_gun", 15), "day");
+        if (Cevir.Bos(fis["eksper"]) && eski is null)
             fis["eksper"] = app.Kimlik.Kullanici?.Id;
         return fis;
     }
 
     /// <summary>Stok, makbuz, cari hareket, emanet ve ekspertiz ölçüm yazımı.</summary>
-    public static void AlimSonra(CY.Veri.Uygulama app, CY.Veri.Kayit fis, CY.Veri.Kayit eski)
+    public static void AlimSonra(Uygulama app, Kayit fis, Kayit eski)
     {
         long fisId = fis.Id;
         var kalemler = app.Kalemler("alim_fisi", fisId);
         AlimDegeri dg = AlimDegerle(app, fis, kalemler);
         bool tamam = fis.Metin("durum") == "tamamlandi";
 
-        var partiIdleri = new System.Collections.Generic.List<long>();
+        var partiIdleri = new List<long>();
         for (int i = 0; i < kalemler.Count; i++)
         {
             var kalem = kalemler[i];
@@ -89,16 +90,16 @@ public static partial class Sg
             var su = i < dg.Kalemler.Count ? dg.Kalemler[i] : null;
             if (su is not null)
                 app.Db.Guncelle("alim_kalem", su, kalemId);
-            var parti = CY.Veri.Cevir.Bos(kalem["parti_id"]) ? null : app.Db.Satir("SELECT * FROM `parti` WHERE `id` = ?", [kalem.Tam("parti_id")]);
+            var parti = Cevir.Bos(kalem["parti_id"]) ? null : app.Db.Satir("SELECT * FROM `parti` WHERE `id` = ?", [kalem.Tam("parti_id")]);
             if (parti is not null && parti.Tam("alim_fisi_id") != fisId)
             {
                 parti = null;                               // bayat parti_id
-                app.Db.Guncelle("alim_kalem", new CY.Veri.Kayit { ["parti_id"] = null }, kalemId);
+                app.Db.Guncelle("alim_kalem", new Kayit { ["parti_id"] = null }, kalemId);
             }
             if (tamam && su is not null && su.Ondalik("odenecek_kg") > 0)
             {
-                long ambTutar = (long)Yuvarla((decimal)fis.Tam("ambalaj_adedi") * su.Ondalik("pay_yuzde") / 100m, 0);
-                var aRow = new CY.Veri.Kayit
+                long ambTutar = (long)Yuvarla(fis.Tam("ambalaj_adedi") * su.Ondalik("pay_yuzde") / 100m, 0);
+                var aRow = new Kayit
                 {
                     ["tur"] = "ham", ["kaynak"] = "alim", ["alim_fisi_id"] = fisId,
                     ["urun_id"] = fis["urun_id"], ["sinif_kodu"] = su["sinif_kodu"], ["cari_id"] = fis["cari_id"],
@@ -108,13 +109,13 @@ public static partial class Sg
                 };
                 long pId = IcKaydet(app, "parti", aRow, parti?.Id);
                 if (parti is null)
-                    app.Db.Guncelle("alim_kalem", new CY.Veri.Kayit { ["parti_id"] = pId }, kalemId);
+                    app.Db.Guncelle("alim_kalem", new Kayit { ["parti_id"] = pId }, kalemId);
                 partiIdleri.Add(pId);
             }
             else if (parti is not null)
             {
                 PartiKaldir(app, parti);
-                app.Db.Guncelle("alim_kalem", new CY.Veri.Kayit { ["parti_id"] = null }, kalemId);
+                app.Db.Guncelle("alim_kalem", new Kayit { ["parti_id"] = null }, kalemId);
             }
             EmanetYenile(app, kalemId);
         }
@@ -131,14 +132,14 @@ public static partial class Sg
         long? makbuzId = null;
         if (tamam && br > 0 && cari is not null && !faturali)
         {
-            var mkKalemler = new System.Collections.Generic.List<CY.Veri.Kayit>();
+            var mkKalemler = new List<Kayit>();
             for (int i = 0; i < dg.Kalemler.Count; i++)
             {
                 var su = dg.Kalemler[i];
                 bool emanet = su.Tam("emanet") == 1;
                 if (emanet || su.Ondalik("odenecek_kg") <= 0)
                     continue;
-                mkKalemler.Add(new CY.Veri.Kayit
+                mkKalemler.Add(new Kayit
                 {
                     ["urun_id"] = fis["urun_id"],
                     ["sinif_kodu"] = su["sinif_kodu"],
@@ -146,7 +147,7 @@ public static partial class Sg
                     ["birim_fiyat"] = su["birim_fiyat"],
                 });
             }
-            var mkRow = new CY.Veri.Kayit
+            var mkRow = new Kayit
             {
                 ["tarih"] = Ilk10(fis.Metin("tarih_saat")), ["cari_id"] = fis["cari_id"],
                 ["kaynak_turu"] = "alim_fisi", ["alim_fisi_id"] = fisId,
@@ -156,16 +157,16 @@ public static partial class Sg
             };
             if (mevcutMakbuz is not null && mevcutMakbuz.Metin("durum") == "veri_hazir")
                 mkRow["durum"] = "veri_hazir";
-            makbuzId = IcKaydet(app, "makbuz", mkRow, mevcutMakbuz?.Id, MakbuzKalemleriDegisti(app, mevcutMakbuz, mkKalemler) ? (System.Collections.Generic.List<CY.Veri.Kayit>?)mkKalemler : null);
+            makbuzId = IcKaydet(app, "makbuz", mkRow, mevcutMakbuz?.Id, MakbuzKalemleriDegisti(app, mevcutMakbuz, mkKalemler) ? mkKalemler : null);
         }
         else if (mevcutMakbuz is not null)
         {
-            IcKaydet(app, "makbuz", new CY.Veri.Kayit { ["durum"] = "iptal" }, mevcutMakbuz.Id, null);
+            IcKaydet(app, "makbuz", new Kayit { ["durum"] = "iptal" }, mevcutMakbuz.Id, null);
         }
 
         string date = Ilk10(fis.Metin("tarih_saat"));
-        HareketYaz(app, new CY.Veri.Kayit { ["alim_fisi_id"] = fisId, ["tur"] = "fatura_alacak" },
-            tamam && br > 0 && faturali ? new CY.Veri.Kayit
+        HareketYaz(app, new Kayit { ["alim_fisi_id"] = fisId, ["tur"] = "fatura_alacak" },
+            tamam && br > 0 && faturali ? new Kayit
             {
                 ["cari_id"] = fis["cari_id"],
                 ["tarih"] = date,
@@ -174,8 +175,8 @@ public static partial class Sg
                 ["kaynak_belge"] = fis.Metin("fis_no"),
             } : null);
         decimal kom = dg.Fis.Ondalik("komisyon_tutar");
-        HareketYaz(app, new CY.Veri.Kayit { ["alim_fisi_id"] = fisId, ["tur"] = "komisyon_alacak" },
-            tamam && kom > 0 && !CY.Veri.Cevir.Bos(dg.Fis["komisyoncu_id"]) ? new CY.Veri.Kayit
+        HareketYaz(app, new Kayit { ["alim_fisi_id"] = fisId, ["tur"] = "komisyon_alacak" },
+            tamam && kom > 0 && !Cevir.Bos(dg.Fis["komisyoncu_id"]) ? new Kayit
             {
                 ["cari_id"] = dg.Fis["komisyoncu_id"],
                 ["tarih"] = date, ["tutar"] = kom,
@@ -183,7 +184,7 @@ public static partial class Sg
                 ["kaynak_belge"] = fis.Metin("fis_no"),
             } : null);
         decimal emKg = app.Db.DegerOndalik("SELECT COALESCE(SUM(`emanet_kalan_kg`), 0) FROM `alim_kalem` WHERE `alim_fisi_id` = ?", [fisId]);
-        app.Db.Guncelle("alim_fisi", new CY.Veri.Kayit
+        app.Db.Guncelle("alim_fisi", new Kayit
         {
             ["makbuz_id"] = makbuzId, ["emanet_kalan_kg"] = emKg,
             ["brut_tutar"] = br, ["emanet_kg"] = dg.Fis["emanet_kg"] ?? 0m,
@@ -192,7 +193,7 @@ public static partial class Sg
     }
 
     /// <summary>Makbuz kalemleri değişti mi (yeni çıktıyla)?</summary>
-    private static bool MakbuzKalemleriDegisti(CY.Veri.Uygulama app, CY.Veri.Kayit? mk, System.Collections.Generic.List<CY.Veri.Kayit> yeni)
+    private static bool MakbuzKalemleriDegisti(Uygulama app, Kayit? mk, List<Kayit> yeni)
     {
         if (mk is null)
             return true;
@@ -200,23 +201,23 @@ public static partial class Sg
         if (mevcut.Count != yeni.Count)
             return true;
         for (int i = 0; i < yeni.Count; i++)
-            if (mevcut[i].Tam("urun_id") != CY.Veri.Cevir.Tam(yeni[i]["urun_id"]) || Metin(mevcut[i]["sinif_kodu"]) != Metin(yeni[i]["sinif_kodu"])
+            if (mevcut[i].Tam("urun_id") != Cevir.Tam(yeni[i]["urun_id"]) || Metin(mevcut[i]["sinif_kodu"]) != Metin(yeni[i]["sinif_kodu"])
                 || Farkli(mevcut[i]["kg"], yeni[i]["kg"], 0.001m) || Farkli(mevcut[i]["birim_fiyat"], yeni[i]["birim_fiyat"], 0.001m))
                 return true;
         return false;
     }
 
     /// <summary>Fişin ekspertiz ölçüm kayıtları yeniden yazılır (yalnız tamamlandıysa ya da onay bekliyorsa).</summary>
-    public static void EkspertizOlcumYaz(CY.Veri.Uygulama app, CY.Veri.Kayit fis, AlimDegeri dg)
+    public static void EkspertizOlcumYaz(Uygulama app, Kayit fis, AlimDegeri dg)
     {
         long fisId = fis.Id;
         app.Db.Sorgu("DELETE FROM `ekspertiz_olcum` WHERE `alim_fisi_id` = ?", [fisId]);
         string durum = fis.Metin("durum");
         if (durum is not ("tamamlandi" or "onay_bekliyor") || dg.Eks is null)
             return;
-        string at = CY.Veri.Tr.Simdi();
+        string at = Tr.Simdi();
         foreach (var satir in dg.Eks.Satirlar)
-            app.Db.Ekle("ekspertiz_olcum", new CY.Veri.Kayit
+            app.Db.Ekle("ekspertiz_olcum", new Kayit
             {
                 ["alim_fisi_id"] = fisId, ["tarih"] = Ilk10(fis.Metin("tarih_saat")),
                 ["cari_id"] = fis["cari_id"], ["urun_id"] = fis["urun_id"],
@@ -229,19 +230,19 @@ public static partial class Sg
     #endregion
     #region Sil (on)
 
-    public static void AlimSilOnce(CY.Veri.Kayit fis, CY.Veri.Uygulama app)
+    public static void AlimSilOnce(Kayit fis, Uygulama app)
     {
         if (fis.Metin("durum") == "tamamlandi")
-            throw new CY.Veri.Hata("Tamamlanmış alım fişi silinemez; durumunu \"İptal\" yapın (stok, makbuz ve cari kayıtları geri alınır).");
+            throw new Hata("Tamamlanmış alım fişi silinemez; durumunu \"İptal\" yapın (stok, makbuz ve cari kayıtları geri alınır).");
         long fisId = fis.Id;
         if (app.Db.DegerOndalik("SELECT COALESCE(SUM(`fiyatlanan_kg`), 0) FROM `alim_kalem` WHERE `alim_fisi_id` = ?", [fisId]) > 0.0001m)
-            throw new CY.Veri.Hata("Emanetinden fiyatlama yapılmış fiş silinemez.");
+            throw new Hata("Emanetinden fiyatlama yapılmış fiş silinemez.");
         foreach (var parti in app.Db.Satirlar("SELECT * FROM `parti` WHERE `alim_fisi_id` = ?", [fisId]))
             PartiKaldir(app, parti);
         foreach (long mkId in app.Db.KolonTam("SELECT `id` FROM `makbuz` WHERE `kaynak_turu` = 'alim_fisi' AND `alim_fisi_id` = ?", [fisId]))
         {
             if (MakbuzAktarilmis(app.Db.Satir("SELECT * FROM `makbuz` WHERE `id` = ?", [mkId])))
-                throw new CY.Veri.Hata("Makbuzu e-Müstahsil'e aktarılmış fiş silinemez.");
+                throw new Hata("Makbuzu e-Müstahsil'e aktarılmış fiş silinemez.");
             app.Db.Sorgu("DELETE FROM `cari_hareket` WHERE `makbuz_id` = ?", [mkId]);
             app.Db.Sorgu("DELETE FROM `makbuz_kalem` WHERE `makbuz_id` = ?", [mkId]);
             app.Db.SilId("makbuz", mkId);
@@ -254,18 +255,18 @@ public static partial class Sg
     #endregion
     #region Yardımcılar
 
-    public static string KodAdi(CY.Veri.Uygulama app, string kod)
+    public static string KodAdi(Uygulama app, string kod)
     {
         var sozluk = app.Varlik("kalite_kriter").Alanlar["kod"].Secenekler;
         return sozluk is not null && sozluk.TryGetValue(kod, out var ad) ? ad : kod;
     }
 
     /// <summary>Bir ürünün ölçülebilir kalite kriterleri — kod, standart değer, tolerans, prim/kesinti adımı.</summary>
-    public static System.Collections.Generic.List<CY.Veri.Kayit> Kriterler(CY.Veri.Uygulama app, long urunId, string kullanim = "ekspertiz")
-        => app.Listele("kalite_kriter", new CY.Veri.Kosul { ["urun_id"] = urunId, ["kullanim"] = kullanim, ["aktif"] = 1 }, "sira ASC, id ASC");
+    public static List<Kayit> Kriterler(Uygulama app, long urunId, string kullanim = "ekspertiz")
+        => app.Listele("kalite_kriter", new Kosul { ["urun_id"] = urunId, ["kullanim"] = kullanim, ["aktif"] = 1 }, "sira ASC, id ASC");
 
     /// <summary>Bir ölçüm için sapma / prim-kesinti adet sayısı / red bilgisi.</summary>
-    public static KriterEtkisi KriterEtki(CY.Veri.Kayit k, decimal olcum)
+    public static KriterEtkisi KriterEtki(Kayit k, decimal olcum)
     {
         decimal std = k.Ondalik("standart_deger"), tol = k.Ondalik("tolerans");
         decimal adim = k.Ondalik("adim") > 0 ? k.Ondalik("adim") : 1m;
@@ -288,27 +289,27 @@ public static partial class Sg
         decimal kesilen = 0m; int adet = 0;
         if (kesintiSap > 0.000000001m)
         {
-            adet = (int)System.Math.Ceiling(System.Math.Round(kesintiSap / adim, 6, System.MidpointRounding.AwayFromZero));
+            adet = (int)Math.Ceiling(Math.Round(kesintiSap / adim, 6, MidpointRounding.AwayFromZero));
             kesilen = -adet * k.Ondalik("kesinti_adim");
             if (k.Ondalik("max_kesinti") > 0)
-                kesilen = System.Math.Max(kesilen, -k.Ondalik("max_kesinti"));
+                kesilen = Math.Max(kesilen, -k.Ondalik("max_kesinti"));
         }
         else if (k.Bool("prim_uygula") && primSap > 0.000000001m)
         {
-            adet = (int)System.Math.Floor(System.Math.Round(primSap / adim, 6, System.MidpointRounding.AwayFromZero));
+            adet = (int)Math.Floor(Math.Round(primSap / adim, 6, MidpointRounding.AwayFromZero));
             kesilen = adet * k.Ondalik("prim_adim");
             if (k.Ondalik("max_prim") > 0)
-                kesilen = System.Math.Min(kesilen, k.Ondalik("max_prim"));
+                kesilen = Math.Min(kesilen, k.Ondalik("max_prim"));
         }
         if ((k.MetinVeyaNull("etki_turu") ?? "yok") == "yok")
             kesilen = 0m;
         bool red = false;
-        if (!CY.Veri.Cevir.NullVeyaBos(k["red_siniri"]))
+        if (!Cevir.NullVeyaBos(k["red_siniri"]))
         {
             decimal rs = k.Ondalik("red_siniri");
             red = yon == "alt_sinir" ? olcum < rs : olcum > rs;
         }
-        return new KriterEtkisi(Yuvarla(kesilen, 4), adet, red, System.Math.Max(0m, kesintiSap), System.Math.Max(0m, primSap));
+        return new KriterEtkisi(Yuvarla(kesilen, 4), adet, red, Math.Max(0m, kesintiSap), Math.Max(0m, primSap));
     }
 
     public static JsonObject OlcumCoz(object? json)
@@ -318,7 +319,7 @@ public static partial class Sg
         if (json is not string s || string.IsNullOrWhiteSpace(s))
             return new JsonObject();
         try { return JsonNode.Parse(s) as JsonObject ?? new JsonObject(); }
-        catch (System.Text.Json.JsonException) { return new JsonObject(); }
+        catch (JsonException) { return new JsonObject(); }
     }
 
     public static decimal? JsonSayi(JsonNode? n)
@@ -336,9 +337,9 @@ public static partial class Sg
         return null;
     }
 
-    public static System.Collections.Generic.List<(string Kalibre, decimal Gram)> Kalibre(JsonObject o)
+    public static List<(string Kalibre, decimal Gram)> Kalibre(JsonObject o)
     {
-        var r = new System.Collections.Generic.List<(string, decimal)>();
+        var r = new List<(string, decimal)>();
         if (o["kalibre"] is JsonObject kg)
             foreach (var kv in kg)
             {
@@ -350,9 +351,9 @@ public static partial class Sg
     }
 
     /// <summary>Ölçüm alanlarını (nem/so2/…/tane100/randiman) yüzdeye çevirir.</summary>
-    public static System.Collections.Generic.Dictionary<string, decimal> OlcumDegerleri(JsonObject o)
+    public static Dictionary<string, decimal> OlcumDegerleri(JsonObject o)
     {
-        var r = new System.Collections.Generic.Dictionary<string, decimal>(System.StringComparer.Ordinal);
+        var r = new Dictionary<string, decimal>(StringComparer.Ordinal);
         foreach (string k in new[] { "nem", "so2", "kusur", "kuf", "yabanci", "sap", "bocek" })
         {
             var v = JsonSayi(o[k]);
@@ -381,13 +382,13 @@ public static partial class Sg
     }
 
     /// <summary>Ürünün analiz limitinden gelen filtre değeri (hedef pazar önce, sonra genel; yoksa null).</summary>
-    public static decimal? AnalizLimiti(CY.Veri.Uygulama app, long urunId, string kod, string pazar)
+    public static decimal? AnalizLimiti(Uygulama app, long urunId, string kod, string pazar)
     {
-        foreach (string hedef in System.Linq.Enumerable.Distinct(new[] { string.IsNullOrEmpty(pazar) ? "genel" : pazar, "genel" }))
+        foreach (string hedef in new[] { string.IsNullOrEmpty(pazar) ? "genel" : pazar, "genel" }.Distinct())
         {
             object? v = app.Db.Deger("SELECT `limit_degeri` FROM `kalite_kriter` WHERE `urun_id` = ? AND `kullanim` = 'analiz_limiti' AND `kod` = ? AND `hedef_pazar` = ? AND `aktif` = 1 AND `limit_degeri` IS NOT NULL ORDER BY `id` LIMIT 1", [urunId, kod, hedef]);
-            if (v is not null and not System.DBNull)
-                return CY.Veri.Cevir.Ondalik(v);
+            if (v is not null and not DBNull)
+                return Cevir.Ondalik(v);
         }
         return null;
     }

@@ -137,7 +137,7 @@ public static partial class Sg
         fis_["ambalaj_dara_kg"] = ambalajBirim;
         fis_["net_kg"] = net;
         fis_["nem"] = nem;
-        fis_["so2"] = eks.Degerler.TryGetValue("so2", out var so2) ? so2 : Cevir.NullVeyaBos(fis["so2"]) ? null : (object)Cevir.Ondalik(fis["so2"]);
+        fis_["so2"] = eks.Degerler.TryGetValue("so2", out var so2) ? so2 : Cevir.NullVeyaBos(fis["so2"]) ? null : Cevir.Ondalik(fis["so2"]);
         fis_["yabanci_madde"] = yab;
         fis_["randiman"] = rand;
         fis_["nem_duzeltilmis_kg"] = kg.NemDuzeltilmis;
@@ -189,7 +189,7 @@ public static partial class Sg
         var urun = app.Bul("urun", g.UrunId);
         var olcumJson = new JsonObject();
         foreach (var (kod, deger) in g.Olcum) olcumJson[kod] = deger;
-        var kalibre = g.Kalibre.Where(x => x.Item2 > decimal.Zero).ToList();
+        var kalibre = g.Kalibre.Where(x => x.Yuzde > decimal.Zero).ToList();
         if (kalibre.Count > 0)
         {
             var k = new JsonObject();
@@ -231,7 +231,7 @@ public static partial class Sg
         var hazirlanan = new List<Kayit>();
         if (urun is not null && urun.Metin("fiyat_yontemi") == "kalibre_dagilimli" && kalibre.Count > 0)
         {
-            var toplam = kalibre.Sum(x => x.Item2);
+            var toplam = kalibre.Sum(x => x.Yuzde);
             foreach (var (adi, kilo) in kalibre)
                 hazirlanan.Add(new Kayit
                 {

@@ -24,7 +24,7 @@ namespace SergiPro
                 return;
             }
             string gecerlilik = girdiler.Select(g => g.Metin("analiz_gecerlilik"))
-                .Where(s => s.Length > 0).DefaultIfEmpty(string.Empty).Min(System.StringComparer.Ordinal);
+                .Where(s => s.Length > 0).DefaultIfEmpty(string.Empty).Min(StringComparer.Ordinal);
             app.Db.Guncelle("parti", new Kayit
             {
                 ["analiz_durumu"] = "uygun",
@@ -33,7 +33,7 @@ namespace SergiPro
                 ["ota"] = EnCok("ota"),
                 ["so2"] = EnCok("so2"),
                 ["hedef_pazar"] = emir.MetinVeyaNull("hedef_pazar") ?? girdiler[0].MetinVeyaNull("hedef_pazar"),
-                ["analiz_gecerlilik"] = (object)(string.IsNullOrEmpty(gecerlilik) ? null : gecerlilik),
+                ["analiz_gecerlilik"] = string.IsNullOrEmpty(gecerlilik) ? null : gecerlilik,
             }, pid);
         }
 

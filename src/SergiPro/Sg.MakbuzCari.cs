@@ -173,7 +173,7 @@ public static partial class Sg
 
     /// <summary>Cari hareket türünden borç/alacak ayrımı Hareketler'deki çiftlerle sürer.</summary>
     public static (decimal Borc, decimal Alacak) BorcAlacak(string tur, decimal tutar)
-        => (Hareketler.TryGetValue(tur, out var d) ? d.Item2 : "borc") == "borc" ? (Yuvarla(tutar, 2), 0) : (0, Yuvarla(tutar, 2));
+        => (Hareketler.TryGetValue(tur, out var d) ? d.Yon : "borc") == "borc" ? (Yuvarla(tutar, 2), 0) : (0, Yuvarla(tutar, 2));
 
     public static void HareketYaz(Uygulama app, Kayit bag, Kayit? veri)
     {

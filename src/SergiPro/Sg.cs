@@ -57,7 +57,7 @@ public static partial class Sg
     private static readonly ThreadLocal<Dictionary<string, object?>> Bellek = new(() => new(StringComparer.Ordinal));
 
     /// <summary>Sevkiyat kaydı öncesi denetim: kur, sözleşme-müşteri eşleşmesi, parti kalanı, bloke ve ihracat engeli; boşsa GTİP doldurulur.</summary>
-    public static CY.Veri.Kayit SevkOnce(Kayit s, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
+    public static Kayit SevkOnce(Kayit s, Kayit? eski, Uygulama app, List<Kayit>? kalemler)
     {
         var durum = s.MetinVeyaNull("durum") ?? "planlandi";
 
