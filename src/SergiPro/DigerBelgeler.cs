@@ -22,7 +22,7 @@ public static class DigerBelgeler
                   c.Metin("telefon").Length > 0 ? "Tel: " + Tr.TelefonBicim(c.Metin("telefon")) : null,
               }.Where(x => !string.IsNullOrEmpty(x)).Select(x => x!).ToArray();
 
-    // ── 3. Ödeme makbuzu ─────────────────────────────────────
+    // ── Ödeme makbuzu ────────────────────────────────────────
     public static void OdemeMakbuzu(BelgeYazici b, Kayit h, Uygulama app)
     {
         var c   = app.Bul("cari", h.Tam("cari_id"));
@@ -48,7 +48,7 @@ public static class DigerBelgeler
             new Imza(h.Metin("tur") == "odeme" ? "Ödeyen" : "Tahsil eden", app.KullaniciAdi(h.TamVeyaNull("olusturan_id"))));
     }
 
-    // ── 4. Nakit / girdi avans senedi ────────────────────────
+    // ── Nakit / girdi avans senedi ───────────────────────────
     public static void AvansTeslim(BelgeYazici b, Kayit h, Uygulama app)
     {
         var c   = app.Bul("cari", h.Tam("cari_id"));
@@ -81,7 +81,7 @@ public static class DigerBelgeler
             new Imza("Teslim eden", app.KullaniciAdi(h.TamVeyaNull("olusturan_id"))));
     }
 
-    // ── 17. Cari ekstresi ────────────────────────────────────
+    // ── Cari ekstresi ────────────────────────────────────────
     public static void Ekstre(BelgeYazici b, Kayit c, Uygulama app)
     {
         var satirlar = SgRaporlar.Ekstre(app, c.Id);
@@ -127,7 +127,7 @@ public static class DigerBelgeler
         b.Not("Bakiye = alacak − borç. Pozitif bakiye firmanın cariye borcudur; avans ve girdi borcu ürün bedelinden mahsup edilir.");
     }
 
-    // ── 29. Parti etiketi ────────────────────────────────────
+    // ── Parti etiketi ────────────────────────────────────────
     public static void PartiEtiketi(BelgeYazici b, Kayit p, Uygulama app)
     {
         var urun = app.GorunumAdi("urun", p.Tam("urun_id"));
@@ -159,7 +159,7 @@ public static class DigerBelgeler
         b.Not("Karekod: " + qr + " · Kesik çizgilerden kesip çuvala / big bag'e yapıştırın.");
     }
 
-    // ── 30. İzlenebilirlik raporu (geri + ileri) ─────────────
+    // ── İzlenebilirlik raporu (geri + ileri) ─────────────────
     public static void Izlenebilirlik(BelgeYazici b, Kayit p, Uygulama app)
     {
         b.Kutular(
@@ -190,14 +190,14 @@ public static class DigerBelgeler
                 };
         IzBolumu("Geri izleme (bir önceki halka): üretici, köy, alım fişi", Sg.GeriIzle(app, p.Id));
         IzBolumu("İleri izleme (bir sonraki halka): işleme, sevkiyat, müşteri", Sg.IleriIzle(app, p.Id));
-        var anal = Sg.PartiAnalizleri(app, p.Id);
+        var analizler = Sg.PartiAnalizleri(app, p.Id);
         b.Bolum("Analiz sonuçları");
         b.Tablo(["Analiz", "Tarih", "Pazar", "Aflatoksin B1", "Toplam afla.", "Okratoksin A", "SO₂", "Sonuç", "Rapor"],
-            anal.Select(AnalizSatiri).ToList(), new[] { 3, 4, 5, 6 });
+            analizler.Select(AnalizSatiri).ToList(), new[] { 3, 4, 5, 6 });
         b.Not("5996 sayılı Kanun kapsamında bir önceki ve bir sonraki halka izlenebilirliği. Analiz rapor dosyaları analiz kayıtlarının eklerindedir.");
     }
 
-    // ── 31. İşleme kayıt raporu ──────────────────────────────
+    // ── İşleme kayıt raporu ──────────────────────────────────
     public static void IslemeRaporu(BelgeYazici b, Kayit e, Uygulama app)
     {
         b.TanimTablosu(new[]
@@ -238,7 +238,7 @@ public static class DigerBelgeler
             new Imza("Onaylayan", app.KullaniciAdi(e.TamVeyaNull("onaylayan"))));
     }
 
-    // ── 32. Satış sözleşmesi ─────────────────────────────────
+    // ── Satış sözleşmesi ─────────────────────────────────────
     public static void SatisSozlesmesi(BelgeYazici b, Kayit s, Uygulama app)
     {
         var c = app.Bul("cari", s.Tam("musteri_id"));
@@ -270,7 +270,7 @@ public static class DigerBelgeler
         b.Imzalar(new Imza("Satıcı", app.Ayar("firma_adi")), new Imza("Alıcı", c?.Metin("unvan")));
     }
 
-    // ── 33. Proforma · 34. Çeki listesi · 35. İrsaliye ───────
+    // ── Proforma · Çeki listesi · İrsaliye ───────────────────
     private static List<IReadOnlyList<string>> SevkSatirlari(Uygulama app, Kayit s, bool fiyatli)
     {
         var r = new List<IReadOnlyList<string>>();

@@ -158,16 +158,16 @@ public static class EMustahsilSayfasi
 
         var sb = new StringBuilder();
         sb.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
-        sb.AppendLine("<MustahsilMakbuzlari olusturma=\"" + Hy(Tr.Simdi()) + "\" alici_vkn=\"" + Hy(app.Ayar("firma_vergi_no")) + "\" alici=\"" + Hy(app.Ayar("firma_adi")) + "\">");
+        sb.AppendLine("<MustahsilMakbuzlari olusturma=\"" + XmlKacis(Tr.Simdi()) + "\" alici_vkn=\"" + XmlKacis(app.Ayar("firma_vergi_no")) + "\" alici=\"" + XmlKacis(app.Ayar("firma_adi")) + "\">");
         foreach (var m in makbuzlar)
         {
             var cari = app.Bul("cari", m.Tam("cari_id"));
-            sb.AppendLine("  <Makbuz no=\"" + Hy(m["makbuz_no"]) + "\" tarih=\"" + Hy(m["tarih"]) + "\">");
-            sb.AppendLine("    <Uretici tckn=\"" + Hy(cari?["tckn_vkn"]) + "\" ad=\"" + Hy(cari?["unvan"]) + "\" adres=\"" + Hy(Sg.KoyMetni(cari)) + "\" cks=\"" + Hy(cari?["cks_no"]) + "\"/>");
+            sb.AppendLine("  <Makbuz no=\"" + XmlKacis(m["makbuz_no"]) + "\" tarih=\"" + XmlKacis(m["tarih"]) + "\">");
+            sb.AppendLine("    <Uretici tckn=\"" + XmlKacis(cari?["tckn_vkn"]) + "\" ad=\"" + XmlKacis(cari?["unvan"]) + "\" adres=\"" + XmlKacis(Sg.KoyMetni(cari)) + "\" cks=\"" + XmlKacis(cari?["cks_no"]) + "\"/>");
             foreach (var k in app.Kalemler("makbuz", m.Id))
-                sb.AppendLine("    <Kalem urun=\"" + Hy(app.GorunumAdi("urun", k.Tam("urun_id"))) + "\" sinif=\"" + Hy(k["sinif_kodu"]) + "\" miktar=\"" + D(k.Ondalik("kg")) + "\" birim=\"KG\" birim_fiyat=\"" + D(k.Ondalik("birim_fiyat")) + "\" tutar=\"" + D(k.Ondalik("tutar")) + "\"/>");
+                sb.AppendLine("    <Kalem urun=\"" + XmlKacis(app.GorunumAdi("urun", k.Tam("urun_id"))) + "\" sinif=\"" + XmlKacis(k["sinif_kodu"]) + "\" miktar=\"" + D(k.Ondalik("kg")) + "\" birim=\"KG\" birim_fiyat=\"" + D(k.Ondalik("birim_fiyat")) + "\" tutar=\"" + D(k.Ondalik("tutar")) + "\"/>");
             sb.AppendLine("    <Kesintiler stopaj_orani=\"" + D(m.Ondalik("stopaj_orani")) + "\" stopaj=\"" + D(m.Ondalik("stopaj")) + "\" sgk=\"" + D(m.Ondalik("sgk_kesinti")) + "\" borsa=\"" + D(m.Ondalik("borsa_kesinti")) + "\" diger=\"" + D(m.Ondalik("diger_kesinti")) + "\"/>");
-            sb.AppendLine("    <Toplam brut=\"" + D(m.Ondalik("brut_tutar")) + "\" net=\"" + D(m.Ondalik("net_tutar")) + "\" borsa_tescil=\"" + (m.Bool("borsa_tescil") ? "1" : "0") + "\" tescil_no=\"" + Hy(m["borsa_tescil_no"]) + "\"/>");
+            sb.AppendLine("    <Toplam brut=\"" + D(m.Ondalik("brut_tutar")) + "\" net=\"" + D(m.Ondalik("net_tutar")) + "\" borsa_tescil=\"" + (m.Bool("borsa_tescil") ? "1" : "0") + "\" tescil_no=\"" + XmlKacis(m["borsa_tescil_no"]) + "\"/>");
             sb.AppendLine("  </Makbuz>");
         }
         sb.AppendLine("</MustahsilMakbuzlari>");
@@ -191,7 +191,7 @@ public static class EMustahsilSayfasi
         DisaAktar.Pdf(app, b, "stopaj-icmali-" + bas + "-" + bit);
     }
 
-    internal static string Hy(object? x) => SecurityElement.Escape(Cevir.Metin(x)) ?? string.Empty;
+    internal static string XmlKacis(object? x) => SecurityElement.Escape(Cevir.Metin(x)) ?? string.Empty;
 
     /// <param name="Oran">Stopaj oranı %</param>
     /// <param name="Adet">Makbuz adedi</param>

@@ -139,11 +139,11 @@ public static class FiyatlamaMasasiSayfasi
 		var bugun = Tr.Bugun();
 		var satirlar = yaslar.Select(x =>
 		{
-			var er = app.Bul("cari", x.CariId);
+			var cari = app.Bul("cari", x.CariId);
 			var cid = x.CariId;
 			var kalanGun = x.SonTarih == null ? 999 : Sg.Gun(bugun, x.SonTarih);
-			var wa = er?.Bool("whatsapp_izin") == true ? Sg.WaLink(er.MetinVeyaNull("telefon"), "Sayın " + er.Metin("unvan") + ", " + Sg.Kg(x.Kg, 0) + " fiyatlanmamış emanet ürününüz bulunmaktadır" + (x.SonTarih != null ? "; fiyatlama son tarihi " + Tr.TarihBicim(x.SonTarih) : "") + ". " + app.Ayar("firma_adi", "")) : null;
-			return (object[])[Baglanti(er?.Metin("unvan") ?? "#" + cid, () => { b.Parametreler.Clear(); b.Parametreler["cari"] = cid.ToString(Sg.Inv); b.Yenile(); }), Sg.KoyMetni(er), Tr.SayiBicim(x.Kg, 0), Tr.ParaBicim(x.Deger, "₺"), x.EnEski + " gün", x.SonTarih == null ? "—" : kalanGun <= 15 ? Rozet(Tr.TarihBicim(x.SonTarih) + (kalanGun < 0 ? " (geçti)" : " (" + kalanGun + " gün)"), "kirmizi") : Tr.TarihBicim(x.SonTarih), wa == null ? null : Buton("Hatırlat", "hayalet", "whatsapp", () => Ileti.Baglanti(wa))];
+			var wa = cari?.Bool("whatsapp_izin") == true ? Sg.WaLink(cari.MetinVeyaNull("telefon"), "Sayın " + cari.Metin("unvan") + ", " + Sg.Kg(x.Kg, 0) + " fiyatlanmamış emanet ürününüz bulunmaktadır" + (x.SonTarih != null ? "; fiyatlama son tarihi " + Tr.TarihBicim(x.SonTarih) : "") + ". " + app.Ayar("firma_adi", "")) : null;
+			return (object[])[Baglanti(cari?.Metin("unvan") ?? "#" + cid, () => { b.Parametreler.Clear(); b.Parametreler["cari"] = cid.ToString(Sg.Inv); b.Yenile(); }), Sg.KoyMetni(cari), Tr.SayiBicim(x.Kg, 0), Tr.ParaBicim(x.Deger, "₺"), x.EnEski + " gün", x.SonTarih == null ? "—" : kalanGun <= 15 ? Rozet(Tr.TarihBicim(x.SonTarih) + (kalanGun < 0 ? " (geçti)" : " (" + kalanGun + " gün)"), "kirmizi") : Tr.TarihBicim(x.SonTarih), wa == null ? null : Buton("Hatırlat", "hayalet", "whatsapp", () => Ileti.Baglanti(wa))];
 		}).ToList();
 		return Kart(GenisTablo(Tablo([new("Üretici", false, "2*", 170), new("Köy / ilçe", false, "2*", 150), new("Emanet kg", true), new("Güncel değer", true), new("En eski", true), new("Fiyatlama son tarihi"), new("")], satirlar,
 			["Toplam", "", Tr.SayiBicim(yaslar.Sum(x => x.Kg), 0), Tr.ParaBicim(yaslar.Sum(x => x.Deger), "₺"), "", "", ""], null, "Fiyatlanmamış emanet yok."), 950), "Tüm üreticilerin emanet bakiyesi", null, "Üreticiye tıklayınca fiyatlama ekranı açılır; son tarihi 15 günden az kalanlar kırmızıdır.");

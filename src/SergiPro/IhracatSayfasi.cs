@@ -66,8 +66,8 @@ public static class IhracatSayfasi
         foreach (var p in partiler)
         {
             var engel = Sg.IhracatEngel(app, p);
-            var analizUyumsuz = p.MetinVeyaNull("hedef_pazar");
-            if (engel == null && analizUyumsuz != null && analizUyumsuz != pazar && analizUyumsuz != "genel")
+            var analizPazari = p.MetinVeyaNull("hedef_pazar");
+            if (engel == null && analizPazari != null && analizPazari != pazar && analizPazari != "genel")
                 foreach (var (analizAlan, ad) in Sg.AnalizParametreleri)
                 {
                     if (Cevir.NullVeyaBos(p[analizAlan])) continue;

@@ -16,11 +16,10 @@ public static class PozisyonSayfasi {
         var guncel = new Dictionary<long, decimal>();
         foreach (var e in Sg.EmanetSatirlari(app)) {
             if (Cevir.Bos(e["parti_id"])) continue;
-            decimal g;
             var b = Sg.EmanetGuncelBirim(app, e);
-            if (b.HasValue) { g = b.Value; guncel[e.Tam("parti_id")] = g; }
+            if (b.HasValue) guncel[e.Tam("parti_id")] = b.Value;
         }
-        var t = new Dictionary<long, (decimal Kg, decimal EKg, decimal BGerc, decimal BDegr, decimal Deg)>();
+        var t = new Dictionary<long, (decimal Kg, decimal EmanetKg, decimal KendiKg, decimal KendiMaliyet, decimal Deger)>();
         foreach (var p in app.Db.Satirlar("SELECT `id`, `urun_id`, `kalan_kg`, `emanet_kg`, `birim_maliyet` FROM `parti` WHERE `kalan_kg` > 0.001")) {
             var kalan = p.Ondalik("kalan_kg");
             var em = Math.Min(p.Ondalik("emanet_kg"), kalan);
@@ -28,10 +27,10 @@ public static class PozisyonSayfasi {
             var gerc = p.Ondalik("birim_maliyet");
             var uid = p.Tam("urun_id");
             var a = t.GetValueOrDefault(uid);
-            t[uid] = (a.Kg + kalan, a.EKg + em, a.BGerc + km, a.BDegr + km * gerc, a.Deg + km * gerc + em * guncel.GetValueOrDefault(p.Id, gerc));
+            t[uid] = (a.Kg + kalan, a.EmanetKg + em, a.KendiKg + km, a.KendiMaliyet + km * gerc, a.Deger + km * gerc + em * guncel.GetValueOrDefault(p.Id, gerc));
         }
-        return t.ToDictionary(k => k.Key, k => new UrunMaliyeti(k.Value.Kg, k.Value.EKg,
-            k.Value.BGerc > 0 ? k.Value.BDegr / k.Value.BGerc : 0, k.Value.Kg > 0 ? k.Value.Deg / k.Value.Kg : 0));
+        return t.ToDictionary(k => k.Key, k => new UrunMaliyeti(k.Value.Kg, k.Value.EmanetKg,
+            k.Value.KendiKg > 0 ? k.Value.KendiMaliyet / k.Value.KendiKg : 0, k.Value.Kg > 0 ? k.Value.Deger / k.Value.Kg : 0));
     }
 
     /// <summary>Pozisyon sayfasını döndürür.</summary>
@@ -86,12 +85,12 @@ public static class PozisyonSayfasi {
                 new TabloSutunu("Net pozisyon (kg)", true, "*"), new TabloSutunu("Pozisyonun K/Z etkisi", true, "*")}, senaryoSatir, bos: "Kayıt bulunamadı."),
             Ui.Ipucu("Emanet borç yükü değişimi = borç yükü × x / 100 (fiyatlanmamış emanet fiyat artışında üreticiye fazla ödenir). Pozisyon etkisi = net pozisyon × güncel fiyat × x / 100.")),
             "Fiyat senaryosu", null, null));
-        govde.Children.Add(Ui.Kart(Trend(app), "Haftalık trend (günlük kapanışlar)", MaliyetKapanisDugmesi(app, b), null));
+        govde.Children.Add(Ui.Kart(Trend(app), "Haftalık trend (günlük kapanışlar)", KapanisDugmesi(app, b), null));
         return govde;
     }
 
     /// <summary>Yönetici ya da muhasebe rolüne günlük pozisyon kapanışını kaydeden düğme; diğer kullanıcılara null.</summary>
-    static UIElement? MaliyetKapanisDugmesi(Uygulama app, SayfaBaglami b) => app.Kimlik.Yonetici || app.Kimlik.RolIzinli("muhasebe") ? Ui.Buton("Günlük kapanışı kaydet", "ikincil", "kaydet",
+    static UIElement? KapanisDugmesi(Uygulama app, SayfaBaglami b) => app.Kimlik.Yonetici || app.Kimlik.RolIzinli("muhasebe") ? Ui.Buton("Günlük kapanışı kaydet", "ikincil", "kaydet",
         () => {
             if (KayitIslemleri.Dene(app, () => { app.Bildir("basari", "Pozisyon kapanışı kaydedildi (" + Sg.KapanisKaydet(app) + " ürün grubu)."); })) {
                 KayitIslemleri.Duyur("pozisyon_kapanis", 0);

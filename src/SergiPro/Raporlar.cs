@@ -21,12 +21,12 @@ namespace SergiPro
         {
             var sonuc = new Dictionary<long, EmanetYasi>();
             var urunCache = new Dictionary<long, Kayit>();
-            string bu = Tr.Bugun();
+            string bugun = Tr.Bugun();
             foreach (var k in Sg.EmanetSatirlari(app))
             {
                 long cid = k.Tam("cari_id");
                 if (!sonuc.TryGetValue(cid, out var y)) sonuc[cid] = y = new EmanetYasi { CariId = cid };
-                int yas = Sg.Gun(k.MetinVeyaNull("tarih_saat"), bu);
+                int yas = Sg.Gun(k.MetinVeyaNull("tarih_saat"), bugun);
                 int kova = yas <= 30 ? 0 : yas <= 60 ? 1 : yas <= 90 ? 2 : 3;
                 decimal kg = k.Ondalik("emanet_kalan_kg");
                 y.Kova[kova] += kg; y.Kg += kg;
@@ -45,7 +45,7 @@ namespace SergiPro
             var liste = EmanetYaslari(app);
             var bugun = Tr.Bugun();
             var satirlar = new List<object[]>();
-            var toplamKova = new decimal[4]; decimal toplamKg = 0, toplamDeger = 0;
+            var toplamKova = new decimal[KovaAdlari.Length]; decimal toplamKg = 0, toplamDeger = 0;
             foreach (var y in liste)
             {
                 long cid = y.CariId;
@@ -60,7 +60,7 @@ namespace SergiPro
                 satir.Add(y.EnEski + " gün");
                 satir.Add(y.SonTarih == null ? "—" : sonYakin ? Ui.Rozet(Tr.TarihBicim(y.SonTarih), "kirmizi") : Tr.TarihBicim(y.SonTarih));
                 satirlar.Add(satir.ToArray());
-                for (int i = 0; i < 4; i++) toplamKova[i] += y.Kova[i];
+                for (int i = 0; i < KovaAdlari.Length; i++) toplamKova[i] += y.Kova[i];
                 toplamKg += y.Kg; toplamDeger += y.Deger;
             }
             var alt = new List<object> { "Toplam" };

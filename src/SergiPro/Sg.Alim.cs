@@ -46,8 +46,8 @@ public static partial class Sg
             string birlesen = (koy + (koy.Length > 0 && ilce.Length > 0 ? " / " : string.Empty) + ilce).Trim();
             fis["koy"] = birlesen.Length > 0 ? birlesen : null;
         }
-        var kalemler0 = kalemler ?? (eski is null ? new List<Kayit>() : app.Kalemler("alim_fisi", eski.Id));
-        AlimDegeri dg = AlimDegerle(app, fis, kalemler0);
+        var mevcutKalemler = kalemler ?? (eski is null ? new List<Kayit>() : app.Kalemler("alim_fisi", eski.Id));
+        AlimDegeri dg = AlimDegerle(app, fis, mevcutKalemler);
         foreach (var (ad, deger) in dg.Fis)
             fis[ad] = deger;
         fis["ekspertiz_dokum"] = dg.Dokum.Count > 0 ? string.Join("\n", dg.Dokum) : null;
@@ -87,27 +87,27 @@ public static partial class Sg
         {
             var kalem = kalemler[i];
             long kalemId = kalem.Id;
-            var su = i < dg.Kalemler.Count ? dg.Kalemler[i] : null;
-            if (su is not null)
-                app.Db.Guncelle("alim_kalem", su, kalemId);
+            var hesapKalemi = i < dg.Kalemler.Count ? dg.Kalemler[i] : null;
+            if (hesapKalemi is not null)
+                app.Db.Guncelle("alim_kalem", hesapKalemi, kalemId);
             var parti = Cevir.Bos(kalem["parti_id"]) ? null : app.Db.Satir("SELECT * FROM `parti` WHERE `id` = ?", [kalem.Tam("parti_id")]);
             if (parti is not null && parti.Tam("alim_fisi_id") != fisId)
             {
                 parti = null;                               // bayat parti_id
                 app.Db.Guncelle("alim_kalem", new Kayit { ["parti_id"] = null }, kalemId);
             }
-            if (tamam && su is not null && su.Ondalik("odenecek_kg") > 0)
+            if (tamam && hesapKalemi is not null && hesapKalemi.Ondalik("odenecek_kg") > 0)
             {
-                long ambTutar = (long)Yuvarla(fis.Tam("ambalaj_adedi") * su.Ondalik("pay_yuzde") / 100m, 0);
-                var aRow = new Kayit
+                long ambalajAdedi = (long)Yuvarla(fis.Tam("ambalaj_adedi") * hesapKalemi.Ondalik("pay_yuzde") / 100m, 0);
+                var partiKaydi = new Kayit
                 {
                     ["tur"] = "ham", ["kaynak"] = "alim", ["alim_fisi_id"] = fisId,
-                    ["urun_id"] = fis["urun_id"], ["sinif_kodu"] = su["sinif_kodu"], ["cari_id"] = fis["cari_id"],
-                    ["depo_id"] = su["depo_id"], ["giris_tarihi"] = Ilk10(fis.Metin("tarih_saat")),
-                    ["giris_kg"] = su["odenecek_kg"], ["ambalaj_adedi"] = ambTutar,
+                    ["urun_id"] = fis["urun_id"], ["sinif_kodu"] = hesapKalemi["sinif_kodu"], ["cari_id"] = fis["cari_id"],
+                    ["depo_id"] = hesapKalemi["depo_id"], ["giris_tarihi"] = Ilk10(fis.Metin("tarih_saat")),
+                    ["giris_kg"] = hesapKalemi["odenecek_kg"], ["ambalaj_adedi"] = ambalajAdedi,
                     ["nem"] = fis["nem"], ["ic_piyasa"] = fis.Tam("ihracata_uygun_on") == 1 ? 0L : 1L,
                 };
-                long pId = IcKaydet(app, "parti", aRow, parti?.Id);
+                long pId = IcKaydet(app, "parti", partiKaydi, parti?.Id);
                 if (parti is null)
                     app.Db.Guncelle("alim_kalem", new Kayit { ["parti_id"] = pId }, kalemId);
                 partiIdleri.Add(pId);
@@ -135,19 +135,19 @@ public static partial class Sg
             var mkKalemler = new List<Kayit>();
             for (int i = 0; i < dg.Kalemler.Count; i++)
             {
-                var su = dg.Kalemler[i];
-                bool emanet = su.Tam("emanet") == 1;
-                if (emanet || su.Ondalik("odenecek_kg") <= 0)
+                var hesapKalemi = dg.Kalemler[i];
+                bool emanet = hesapKalemi.Tam("emanet") == 1;
+                if (emanet || hesapKalemi.Ondalik("odenecek_kg") <= 0)
                     continue;
                 mkKalemler.Add(new Kayit
                 {
                     ["urun_id"] = fis["urun_id"],
-                    ["sinif_kodu"] = su["sinif_kodu"],
-                    ["kg"] = su["odenecek_kg"],
-                    ["birim_fiyat"] = su["birim_fiyat"],
+                    ["sinif_kodu"] = hesapKalemi["sinif_kodu"],
+                    ["kg"] = hesapKalemi["odenecek_kg"],
+                    ["birim_fiyat"] = hesapKalemi["birim_fiyat"],
                 });
             }
-            var mkRow = new Kayit
+            var makbuzKaydi = new Kayit
             {
                 ["tarih"] = Ilk10(fis.Metin("tarih_saat")), ["cari_id"] = fis["cari_id"],
                 ["kaynak_turu"] = "alim_fisi", ["alim_fisi_id"] = fisId,
@@ -156,20 +156,20 @@ public static partial class Sg
                 ["aciklama"] = "Alım fişi " + fis.Metin("fis_no"),
             };
             if (mevcutMakbuz is not null && mevcutMakbuz.Metin("durum") == "veri_hazir")
-                mkRow["durum"] = "veri_hazir";
-            makbuzId = IcKaydet(app, "makbuz", mkRow, mevcutMakbuz?.Id, MakbuzKalemleriDegisti(app, mevcutMakbuz, mkKalemler) ? mkKalemler : null);
+                makbuzKaydi["durum"] = "veri_hazir";
+            makbuzId = IcKaydet(app, "makbuz", makbuzKaydi, mevcutMakbuz?.Id, MakbuzKalemleriDegisti(app, mevcutMakbuz, mkKalemler) ? mkKalemler : null);
         }
         else if (mevcutMakbuz is not null)
         {
             IcKaydet(app, "makbuz", new Kayit { ["durum"] = "iptal" }, mevcutMakbuz.Id, null);
         }
 
-        string date = Ilk10(fis.Metin("tarih_saat"));
+        string tarih = Ilk10(fis.Metin("tarih_saat"));
         HareketYaz(app, new Kayit { ["alim_fisi_id"] = fisId, ["tur"] = "fatura_alacak" },
             tamam && br > 0 && faturali ? new Kayit
             {
                 ["cari_id"] = fis["cari_id"],
-                ["tarih"] = date,
+                ["tarih"] = tarih,
                 ["tutar"] = Yuvarla(br - dg.UreticiMasraf, 2),
                 ["aciklama"] = "Faturalı alım " + fis.Metin("fis_no") + " (stopaj uygulanmaz)",
                 ["kaynak_belge"] = fis.Metin("fis_no"),
@@ -179,7 +179,7 @@ public static partial class Sg
             tamam && kom > 0 && !Cevir.Bos(dg.Fis["komisyoncu_id"]) ? new Kayit
             {
                 ["cari_id"] = dg.Fis["komisyoncu_id"],
-                ["tarih"] = date, ["tutar"] = kom,
+                ["tarih"] = tarih, ["tutar"] = kom,
                 ["aciklama"] = "Komisyon: " + fis.Metin("fis_no") + " · " + (cari?.Metin("unvan") ?? string.Empty),
                 ["kaynak_belge"] = fis.Metin("fis_no"),
             } : null);

@@ -73,17 +73,17 @@ public static partial class Sg
         paylar = n == 0 ? [] : topPay > decimal.Zero ? paylar.Select(p => p / topPay * 100m).ToList() : Enumerable.Repeat(100m / n, n).ToList();
         var dagilim = paylar.Select(p => Yuvarla(kg.Odenecek * p / 100m, 0)).ToList();
         if (n > 0) dagilim[paylar.IndexOf(paylar.Max())] += kg.Odenecek - dagilim.Sum(); // artık en büyük paya
-        var dg = fis.MetinVeyaNull("alim_turu") ?? "fiyatli";
-        var dk = fis.MetinVeyaNull("tarih_saat") ?? Tr.Simdi();
+        var alimTuru = fis.MetinVeyaNull("alim_turu") ?? "fiyatli";
+        var tarihSaat = fis.MetinVeyaNull("tarih_saat") ?? Tr.Simdi();
         var bazlar = new List<string>();
         decimal fTop = 0, fKg = 0, eTop = 0, eKg = 0;
         long varsDepo = 0;
         for (var s = 0; s < n; s++)
         {
             var k = kalemler[s];
-            long emanet = dg == "emanet" ? 1 : dg == "fiyatli" ? 0 : (k.Bool("emanet") == true ? 1 : 0);
+            long emanet = alimTuru == "emanet" ? 1 : alimTuru == "fiyatli" ? 0 : (k.Bool("emanet") ? 1 : 0);
             var kod = Metin(k["sinif_kodu"]);
-            var kf = KalemFiyat(app, urun, kod, dk, kaliteDzt, sabit, rand);
+            var kf = KalemFiyat(app, urun, kod, tarihSaat, kaliteDzt, sabit, rand);
             if (kf.Hata is not null)
             {
                 if (emanet == 1)
@@ -133,24 +133,23 @@ public static partial class Sg
         if (masrafKgToplam == decimal.Zero) masrafKgToplam = 1;
         foreach (var s in d.Kalemler) // masraf payı: ödenecek kg oranına orantılı (emanet kalemler dahil tüm kalemlere dağıtılır).
             s["masraf_payi"] = Yuvarla(firmaToplamMasraf * s.Ondalik("odenecek_kg") / masrafKgToplam, 2);
-        var fis_ = d.Fis;
-        fis_["ambalaj_dara_kg"] = ambalajBirim;
-        fis_["net_kg"] = net;
-        fis_["nem"] = nem;
-        fis_["so2"] = eks.Degerler.TryGetValue("so2", out var so2) ? so2 : Cevir.NullVeyaBos(fis["so2"]) ? null : Cevir.Ondalik(fis["so2"]);
-        fis_["yabanci_madde"] = yab;
-        fis_["randiman"] = rand;
-        fis_["nem_duzeltilmis_kg"] = kg.NemDuzeltilmis;
-        fis_["odenecek_kg"] = kg.Odenecek;
-        fis_["kalite_duzeltme_yuzde"] = kaliteDzt;
-        fis_["sabit_duzeltme_tl"] = sabit;
-        fis_["kg_dusum_yuzde"] = eks.KgDusum;
-        fis_["red_onerisi"] = eks.Red ? 1L : 0L;
-        fis_["ihracata_uygun_on"] = eks.IhracataUygunOn ? 1L : 0L;
-        fis_["brut_tutar"] = Yuvarla(fTop, 2);
-        fis_["emanet_kg"] = eKg;
-        fis_["komisyon_tutar"] = komisTutar;
-        fis_["komisyoncu_id"] = komisID;
+        d.Fis["ambalaj_dara_kg"] = ambalajBirim;
+        d.Fis["net_kg"] = net;
+        d.Fis["nem"] = nem;
+        d.Fis["so2"] = eks.Degerler.TryGetValue("so2", out var so2) ? so2 : Cevir.NullVeyaBos(fis["so2"]) ? null : Cevir.Ondalik(fis["so2"]);
+        d.Fis["yabanci_madde"] = yab;
+        d.Fis["randiman"] = rand;
+        d.Fis["nem_duzeltilmis_kg"] = kg.NemDuzeltilmis;
+        d.Fis["odenecek_kg"] = kg.Odenecek;
+        d.Fis["kalite_duzeltme_yuzde"] = kaliteDzt;
+        d.Fis["sabit_duzeltme_tl"] = sabit;
+        d.Fis["kg_dusum_yuzde"] = eks.KgDusum;
+        d.Fis["red_onerisi"] = eks.Red ? 1L : 0L;
+        d.Fis["ihracata_uygun_on"] = eks.IhracataUygunOn ? 1L : 0L;
+        d.Fis["brut_tutar"] = Yuvarla(fTop, 2);
+        d.Fis["emanet_kg"] = eKg;
+        d.Fis["komisyon_tutar"] = komisTutar;
+        d.Fis["komisyoncu_id"] = komisID;
         d.FiyatliKg = fKg;
         d.EmanetDeger = Yuvarla(eTop, 2);
         d.UreticiMasraf = Yuvarla(ureticiMasraf, 2);

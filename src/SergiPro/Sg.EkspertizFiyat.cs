@@ -39,12 +39,12 @@ public static partial class Sg
             if (etki.Red) not += " · RED SINIRI AŞILDI";
             sonuc.Satirlar.Add(new EkspertizSatiri(kod, k.Metin("ad"), ham, std, deger, turu, birim, etki.Red, not, etki.Kademe));
         }
-        decimal ham_yuzde = yuzde;
+        decimal hamYuzde = yuzde;
         decimal mk = urun.Ondalik("max_toplam_kesinti"), mp = urun.Ondalik("max_toplam_prim");
         if (mk > 0) yuzde = Math.Max(-mk, yuzde);
         yuzde = mp > 0 ? Math.Min(mp, yuzde) : Math.Min(0, yuzde);
-        if (Math.Abs(ham_yuzde - yuzde) > 0.0001m)
-            sonuc.Uyarilar.Add("Toplam kalite düzeltmesi ürün sınırına kırpıldı (" + Isaret(ham_yuzde, 2) + "% → " + Isaret(yuzde, 2) + "%).");
+        if (Math.Abs(hamYuzde - yuzde) > 0.0001m)
+            sonuc.Uyarilar.Add("Toplam kalite düzeltmesi ürün sınırına kırpıldı (" + Isaret(hamYuzde, 2) + "% → " + Isaret(yuzde, 2) + "%).");
 
         // so2 eşiği: kükürtlü üründe AB limiti aşılırsa ihracata uygun değil; kükürtsüzde eşik aşılırsa uyarı
         if (veri.TryGetValue("so2", out decimal so2))

@@ -4,7 +4,7 @@ using CY.Veri;
 namespace SergiPro;
 
 /// <summary>
-/// S — Finans (Muhasebe) hesaplarının sonuç tipleri.
+/// Finans (muhasebe) hesaplarının sonuç tipleri.
 /// </summary>
 public static partial class Sg
 {

@@ -340,13 +340,13 @@ public static partial class Sg
     }
 
     /// <summary>Sessiz seçenekle yapılan iç kayıt; kayıt sürerken <see cref="Ic"/> true döner.</summary>
-    public static long IcKaydet(Uygulama app, string v, Kayit veri, long? id = default, IEnumerable<Kayit>? kalemler = null)
+    public static long IcKaydet(Uygulama app, string varlik, Kayit veri, long? id = default, IEnumerable<Kayit>? kalemler = null)
     {
         Ic(1);
 
         try
         {
-            return app.Kaydet(v, veri, id, kalemler, KaydetSecenek.SessizSecenek);
+            return app.Kaydet(varlik, veri, id, kalemler, KaydetSecenek.SessizSecenek);
         }
         finally
         {

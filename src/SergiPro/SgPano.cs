@@ -188,19 +188,19 @@ public static class SgPano
             decimal stok = DepoStok(app, d.Id);
             decimal kapasite = d.Ondalik("kapasite_kg");
             double oran = kapasite > 0 ? (double)Math.Min(1, stok / kapasite) : 0;
-            string tus = oran > 0.9 ? "kirmizi" : oran > 0.75 ? "turuncu" : "yesil";
+            string renk = oran > 0.9 ? "kirmizi" : oran > 0.75 ? "turuncu" : "yesil";
             long id = d.Id;
             kutu.Children.Add(Ui.ListeOgesi(d.Metin("ad"),
                 Kg(stok, 0) + (kapasite > 0 ? " / " + Kg(kapasite, 0) + " · %" + Tr.SayiBicim((decimal)oran * 100, 0) : string.Empty),
-                tus, kapasite > 0 ? Ui.IlerlemeCubugu(oran, tus) : null, () => Gezgin.Liste("parti", new { depo_id = id })));
+                renk, kapasite > 0 ? Ui.IlerlemeCubugu(oran, renk) : null, () => Gezgin.Liste("parti", new { depo_id = id })));
         }
-        var strok = app.Db.Satirlar(
+        var stoklar = app.Db.Satirlar(
             "SELECT `urun_id`, SUM(`kalan_kg`) AS `kg` FROM `parti` WHERE `kalan_kg` > 0.001 GROUP BY `urun_id` ORDER BY `kg` DESC LIMIT 8");
-        if (strok.Count > 0)
+        if (stoklar.Count > 0)
         {
             kutu.Children.Add(Ui.UstBaslik("Ürün bazında stok (kg)"));
             kutu.Children.Add(Ui.CubukGrafik(
-                strok.Select(r => (app.GorunumAdi("urun", r.Tam("urun_id")), (double)r.Ondalik("kg"))), "sayi", 180));
+                stoklar.Select(r => (app.GorunumAdi("urun", r.Tam("urun_id")), (double)r.Ondalik("kg"))), "sayi", 180));
         }
         return kutu;
     }
