@@ -2,8 +2,6 @@ using CY.Veri;
 using static CY.Veri.Cevir;
 using static System.Text.RegularExpressions.Regex;
 
-#pragma warning disable IDE0130
-
 namespace SergiPro;
 
 /// <summary>Emanet fiyatlama, müstahsil makbuzu ve cari hareket kayıt kancaları; avans kapama,
