@@ -278,16 +278,14 @@ public static class DigerBelgeler
         foreach (var sv in app.Kalemler("sevkiyat", s.Id))
         {
             var p = app.Bul("parti", sv.Tam("parti_id"));
-            List<string> l;
-            var kolon = new[]
+            var l = new[]
             {
                 (sira++).ToString(Sg.Inv),
                 p?.Metin("parti_no"),
                 K(app.GorunumAdi("urun", p?.Tam("urun_id") ?? 0)) + (p != null && p.Metin("sinif_kodu").Length > 0 ? " · " + p.Metin("sinif_kodu") : ""),
                 sv.Tam("ambalaj_adedi") > 0 ? sv.Tam("ambalaj_adedi").ToString(Sg.Inv) : "—",
                 Tr.SayiBicim(sv["kg"], 0),
-            };
-            l = kolon.ToList();
+            }.ToList();
             if (fiyatli)
             {
                 l.Add(Tr.SayiBicim(sv.Ondalik("birim_fiyat"), 4));

@@ -47,7 +47,7 @@ public static class EMustahsilSayfasi
 
         // Aktarılacak makbuzlar — dosya üretimi ve aktarıldı işaretleme.
         var secim = new List<(CheckBox Onay, Kayit Makbuz)>();
-        List<Kayit> secilenler() => secim.Where(x => x.Onay.IsChecked == true).Select(x => x.Makbuz).ToList();
+        List<Kayit> Secilenler() => secim.Where(x => x.Onay.IsChecked == true).Select(x => x.Makbuz).ToList();
         var tablo = Ui.Tablo(new[] { new TabloSutunu(string.Empty, false, "34"), new TabloSutunu("Makbuz"), new TabloSutunu("Tarih"), new TabloSutunu("Üretici / TCKN", false, "2*", 180), new TabloSutunu("Kg", true), new TabloSutunu("Brüt", true), new TabloSutunu("Stopaj", true), new TabloSutunu("Net", true), new TabloSutunu("Son gün") }, bekleyen.Select(m =>
         {
             var onay = new CheckBox { IsChecked = true };
@@ -61,11 +61,11 @@ public static class EMustahsilSayfasi
                 Tr.ParaBicim(m["net_tutar"]), geciken ? Ui.Rozet(Tr.TarihBicim(m["aktarim_son_tarih"]), "kirmizi", false) : Tr.TarihBicim(m["aktarim_son_tarih"]) };
         }).ToList(), bos: "Aktarılacak makbuz verisi yok.");
         var aktarimDugmeleri = Ui.Yatay(8,
-            Ui.Buton("Excel'e aktar", "ikincil", "excel", () => ExcelAktar(app, secilenler())),
-            Ui.Buton("XML dosyası", "ikincil", "indir", () => XmlAktar(app, secilenler())),
+            Ui.Buton("Excel'e aktar", "ikincil", "excel", () => ExcelAktar(app, Secilenler())),
+            Ui.Buton("XML dosyası", "ikincil", "indir", () => XmlAktar(app, Secilenler())),
             yazabilir ? Ui.Buton("Aktarıldı olarak işaretle", "ana", "gonder", () =>
             {
-                List<Kayit> secili = secilenler();
+                List<Kayit> secili = Secilenler();
                 if (secili.Count == 0 || !Ileti.Sor(secili.Count + " makbuz \"e-Müstahsil'e aktarıldı\" durumuna alınsın mı?", "e-Müstahsil", "İşaretle", "Vazgeç")) return;
                 if (KayitIslemleri.Dene(app, () =>
                 {

@@ -58,7 +58,7 @@ public static partial class Sg
     /// Alım kaleminin kalite fiyatlama satırı: baz fiyat, düzeltmeler,
     /// birim fiyat, tutar, tahmini tutar ve fiyat farkı.
     /// </summary>
-    public sealed partial record FiyatlamaSatiri(
+    public sealed record FiyatlamaSatiri(
         long AlimKalemId, long AlimFisiId, string FisNo, string AlimTarihi,
         string SinifKodu, decimal FiyatlananKg, int BeklemeGun, decimal BazFiyat,
         decimal KaliteDuzeltme, decimal SabitDuzeltme, decimal BirimFiyat,

@@ -36,16 +36,16 @@ public static class SgArayuz
     var gövde = Ui.Dikey(10, Ui.Izgara(kpi, 2, 10));
     // Komut çubuğu.
     var dugmeler = new WrapPanel();
-    void ir(UIElement b) { if (b is FrameworkElement f) f.Margin = new Thickness(0, 0, 8, 8); dugmeler.Children.Add(b); }
-    if (emanet > 0 && app.Kimlik.RolIzinli("muhasebe")) ir(Ui.Buton("Emanet fiyatla", "ana", "etiket", () => Gezgin.Sayfa("fiyatlama-masasi", new { cari = id })));
+    void DugmeEkle(UIElement b) { if (b is FrameworkElement f) f.Margin = new Thickness(0, 0, 8, 8); dugmeler.Children.Add(b); }
+    if (emanet > 0 && app.Kimlik.RolIzinli("muhasebe")) DugmeEkle(Ui.Buton("Emanet fiyatla", "ana", "etiket", () => Gezgin.Sayfa("fiyatlama-masasi", new { cari = id })));
     if (para)
     {
-      ir(Ui.Buton("Ekstre yazdır", "ikincil", "yazdir", () => Gezgin.Yazdir("cari", id, "ekstre")));
+      DugmeEkle(Ui.Buton("Ekstre yazdır", "ikincil", "yazdir", () => Gezgin.Yazdir("cari", id, "ekstre")));
       if (c.Bool("whatsapp_izin"))
       {
         string? wa = Sg.WaLink(c.MetinVeyaNull("telefon"), "Sayın " + c.Metin("unvan") + ", " + Tr.TarihBicim(Tr.Bugun()) + " itibarıyla cari bakiyeniz " + Tr.ParaBicim(Sg.Bakiye(app, id))
           + (emanet > 0 ? ", fiyatlanmamış emanetiniz " + Sg.Kg(emanet) : "") + ". " + app.Ayar("firma_adi", ""));  // izin + geçerli telefon yoksa düğme hiç yok
-        if (wa != null) ir(Ui.Buton("WhatsApp ile özet", "hayalet", "whatsapp", () => Ileti.Baglanti(wa)));
+        if (wa != null) DugmeEkle(Ui.Buton("WhatsApp ile özet", "hayalet", "whatsapp", () => Ileti.Baglanti(wa)));
       }
     }
     if (dugmeler.Children.Count > 0) gövde.Children.Add(dugmeler);
@@ -104,7 +104,7 @@ public static class SgArayuz
     if (p.Ondalik("emanet_kg") > 0) kpi.Add(Ui.Istatistik("Fiyatlanmamış emanet", Sg.Kg(p.Ondalik("emanet_kg")), "saat", "turuncu", "Maliyet tahmini"));
     if (Sg.MaliyetGorur(app)) kpi.Add(Ui.Istatistik("Birim maliyet", Tr.ParaBicim(p.Ondalik("birim_maliyet")) + "/kg", "hesap", p.Metin("maliyet_durumu") == "tahmini" ? "turuncu" : "yesil", p.Metin("maliyet_durumu") == "tahmini" ? "Tahmini (emanet içeriyor)" : "Kesin"));
     var icerik = Ui.Dikey(10, Ui.Izgara(kpi, 2, 10));
-    var geriRef = new List<(string A, object B)>();  // geri izleme: alım → ekspertiz → üretici
+    var geriRef = new List<(string Etiket, object Deger)>();  // geri izleme: alım → ekspertiz → üretici
     Kayit? af;
     if (!Cevir.Bos(p["alim_fisi_id"]) && (af = app.Bul("alim_fisi", p.Tam("alim_fisi_id"))) != null)
     {
@@ -211,5 +211,5 @@ public static class SgArayuz
   }
 
   /// <summary>Tek sütunlu tanım listesi.</summary>
-  public static UIElement TekSutunTanim(params (string A, object? B)[] ciftler) => Ui.TanimListesi(ciftler.Select(c => new KeyValuePair<string, object?>(c.A, c.B)), 1);
+  public static UIElement TekSutunTanim(params (string Etiket, object? Deger)[] ciftler) => Ui.TanimListesi(ciftler.Select(c => new KeyValuePair<string, object?>(c.Etiket, c.Deger)), 1);
 }
