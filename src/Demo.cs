@@ -236,8 +236,8 @@ public static class SgDemo
     /// <summary>Tek bir alım fişi; doğru alan adları ve gerçekçi tartı/ölçüm değerleriyle.</summary>
     private static long Alim(Uygulama app, string kod, long cariId, string tur, int gun, Action<Sg.AlimGirdisi>? ayar = null)
     {
-        var urunRow = app.Bul("urun", Urun(kod))!;
-        var g = new Sg.AlimGirdisi { CariId = cariId, UrunId = urunRow.Id, AlimTuru = tur, Durum = "tamamlandi" };
+        var urun = app.Bul("urun", Urun(kod))!;
+        var g = new Sg.AlimGirdisi { CariId = cariId, UrunId = urun.Id, AlimTuru = tur, Durum = "tamamlandi" };
         decimal net;
         switch (kod)
         {

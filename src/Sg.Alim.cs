@@ -215,7 +215,7 @@ public static partial class Sg
         string durum = fis.Metin("durum");
         if (durum is not ("tamamlandi" or "onay_bekliyor") || dg.Eks is null)
             return;
-        string at = Tr.Simdi();
+        string simdi = Tr.Simdi();
         foreach (var satir in dg.Eks.Satirlar)
             app.Db.Ekle("ekspertiz_olcum", new Kayit
             {
@@ -223,7 +223,7 @@ public static partial class Sg
                 ["cari_id"] = fis["cari_id"], ["urun_id"] = fis["urun_id"],
                 ["kod"] = satir.Kod, ["ad"] = satir.Ad, ["olcum"] = satir.Olcum, ["aralik"] = satir.Aralik,
                 ["etki"] = satir.Etki, ["etki_turu"] = satir.Tur, ["red"] = satir.Red ? 1L : 0L, ["aciklama"] = satir.Metin,
-                ["olusturma"] = at, ["guncelleme"] = at, ["olusturan_id"] = app.Kimlik.Kullanici?.Id,
+                ["olusturma"] = simdi, ["guncelleme"] = simdi, ["olusturan_id"] = app.Kimlik.Kullanici?.Id,
             });
     }
 

@@ -298,7 +298,7 @@ public static partial class Sg
                 string yon = k.Metin("yon");
                 decimal kg = k.Ondalik("kg");
                 if (yon == "girdi" || kg <= 0) continue; // kg'sız çıktı: parti açılmaz
-                var ura = new Kayit
+                var partiKaydi = new Kayit
                 {
                     ["tur"] = birlestirme ? "ihracat" : yon == "cikti" ? "mamul" : "yan_urun",
                     ["kaynak"] = birlestirme ? "birlestirme" : "isleme", ["isleme_emri_id"] = id,
@@ -311,7 +311,7 @@ public static partial class Sg
                     // İç piyasa girdisi işleme çıktısına geçer; birleştirme partisinde işaretlenmez.
                     ["ic_piyasa"] = h.IcPiyasa && !birlestirme ? 1L : 0L,
                 };
-                long pid = IcKaydet(app, "parti", ura);
+                long pid = IcKaydet(app, "parti", partiKaydi);
                 app.Db.Guncelle("isleme_kalem", new Kayit { ["olusan_parti_id"] = pid }, k.Id);
                 if (birlestirme)
                     BirlesikAnalizYaz(app, pid, e, h.Partiler.Where(x => x is not null).Select(x => x!).ToList());
